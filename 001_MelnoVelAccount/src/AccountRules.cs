@@ -1,0 +1,52 @@
+namespace MelnoVel.Account;
+
+/// <summary>Règles de compte, identiques sur le serveur et dans le logiciel.</summary>
+public static class AccountRules
+{
+    /// <summary>Longueur minimale d'un mot de passe — recommandation actuelle (NIST SP 800-63B).</summary>
+    public const int MinPasswordLength = 10;
+
+    /// <summary>Retourne un message si le mot de passe est trop faible, sinon <see langword="null"/>.</summary>
+    public static string? CheckPassword(string password)
+    {
+        if (string.IsNullOrEmpty(password) || password.Length < MinPasswordLength)
+        {
+            return $"Le mot de passe doit contenir au moins {MinPasswordLength} caractères.";
+        }
+        if (password.Length > 200)
+        {
+            return "Le mot de passe est trop long.";
+        }
+        // Needs at least one letter and one non-letter. Digits, symbols and spaces all count as
+        // non-letters, so "abcdefghij" fails but "abcdefghi!" passes.
+        if (!password.Any(char.IsLetter) || !password.Any(c => !char.IsLetter(c)))
+        {
+            return "Le mot de passe doit mélanger des lettres et au moins un chiffre ou un symbole.";
+        }
+        return null;
+    }
+
+    /// <summary>Adresse normalisée (minuscules, sans espaces) — c'est par elle qu'on retrouve le compte.</summary>
+    public static string Normalize(string email) => email.Trim().ToLowerInvariant();
+
+    /// <summary>Vrai si l'adresse a une forme plausible d'adresse e-mail.</summary>
+    public static bool IsEmail(string email)
+    {
+        if (string.IsNullOrWhiteSpace(email) || email.Length > 254)
+        {
+            return false;
+        }
+        try
+        {
+            System.Net.Mail.MailAddress parts = new(email.Trim());
+            // Comparing with the trimmed input refuses forms MailAddress would accept, such as a
+            // display name with the address in angle brackets. The dot test refuses hosts like
+            // "localhost".
+            return parts.Address == email.Trim() && parts.Host.Contains('.');
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace MelnoVel.App.Views;
+
+public partial class LeagueView : UserControl
+{
+    /// <summary>
+    /// The code-behind only loads the XAML markup and holds no logic.
+    /// </summary>
+    public LeagueView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,3 @@
+namespace MelnoVel.Core.Models;
+
+public sealed record HandEvaluation(uint Value, HandCategory Category, string Description);
