@@ -50,3 +50,20 @@ public static class AccountRules
         }
     }
 }
+
+/// <summary>Règles d'une photo de profil, identiques sur le serveur et dans le logiciel.</summary>
+public static class AvatarRules
+{
+    /// <summary>Taille maximale d'une photo préparée (JPEG 256 px), en octets.</summary>
+    public const int MaxBytes = 512 * 1024;
+
+    /// <summary>Retourne un message si l'image ne peut pas servir de photo, sinon <see langword="null"/>.</summary>
+    public static string? Check(byte[] jpeg)
+    {
+        if (jpeg is null || jpeg.Length < 4 || jpeg[0] != 0xFF || jpeg[1] != 0xD8 || jpeg[^2] != 0xFF || jpeg[^1] != 0xD9)
+        {
+            return "La photo doit être une image JPEG.";
+        }
+        return jpeg.Length > MaxBytes ? "La photo est trop lourde (512 Ko au maximum)." : null;
+    }
+}

@@ -53,7 +53,16 @@ public sealed record TierLimits(
     bool AllTableThemes,
     bool PredefinedPrograms,
     int CoachMessagesPerMonth,
-    int FreeQuestionsPerMonth);
+    int FreeQuestionsPerMonth,
+    bool LiveTournament,
+    bool Voice)
+{
+    /// <summary>Tous les thèmes de table.</summary>
+    public bool AllThemes => AllTableThemes;
+
+    /// <summary>Questions au coach IA par mois.</summary>
+    public int CoachPerMonth => FreeQuestionsPerMonth;
+}
 
 /// <summary>Catalogue des niveaux d'abonnement.</summary>
 public static class Tiers
@@ -139,7 +148,9 @@ public static class Tiers
             AllTableThemes: false,
             PredefinedPrograms: false,
             CoachMessagesPerMonth: 2,
-            FreeQuestionsPerMonth: 5),
+            FreeQuestionsPerMonth: 5,
+            LiveTournament: false,
+            Voice: false),
         Tier.Starter => new TierLimits(
             ExercisesPerDay: 60,
             TournamentsPerDay: 5,
@@ -149,7 +160,9 @@ public static class Tiers
             AllTableThemes: true,
             PredefinedPrograms: true,
             CoachMessagesPerMonth: 10,
-            FreeQuestionsPerMonth: 60),
+            FreeQuestionsPerMonth: 60,
+            LiveTournament: true,
+            Voice: true),
         Tier.Pro => new TierLimits(
             ExercisesPerDay: null,
             TournamentsPerDay: null,
@@ -159,7 +172,9 @@ public static class Tiers
             AllTableThemes: true,
             PredefinedPrograms: true,
             CoachMessagesPerMonth: 25,
-            FreeQuestionsPerMonth: 300),
+            FreeQuestionsPerMonth: 300,
+            LiveTournament: true,
+            Voice: true),
         Tier.Elite => new TierLimits(
             ExercisesPerDay: null,
             TournamentsPerDay: null,
@@ -169,7 +184,9 @@ public static class Tiers
             AllTableThemes: true,
             PredefinedPrograms: true,
             CoachMessagesPerMonth: 60,
-            FreeQuestionsPerMonth: 800),
+            FreeQuestionsPerMonth: 800,
+            LiveTournament: true,
+            Voice: true),
         _ => Limits(Tier.Free),
     };
 

@@ -5,6 +5,13 @@ using System.Text.Json.Serialization;
 namespace MelnoVel.Account;
 
 // ---------- DTOs ----------
+public sealed record RegisterRequest(string Email, string Password, string DisplayName, string? ReferralCode, bool AcceptTerms);
+public sealed record LoginRequest(string Email, string Password, string Device);
+public sealed record RefreshRequest(string RefreshToken);
+public sealed record EmailRequest(string Email);
+public sealed record TokenRequest(string Token);
+public sealed record ResetPasswordRequest(string Token, string NewPassword);
+public sealed record ReferralInfo(string Code, string Link, int Invited, int Confirmed, int Subscribed, int Rewards, int RemainingThisYear, int RewardDays);
 public sealed record ChangePasswordRequest(string CurrentPassword, string NewPassword);
 public sealed record DeleteAccountRequest(string Password);
 public sealed record CheckoutRequest(string Plan);
@@ -35,4 +42,6 @@ public sealed record CoachAskRequest(
     public bool Mental => Mode == MentalMode;
 }
 public sealed record CoachAnswer(string Answer, int? RemainingToday);
+/// <summary>Réponse du coach en streaming : quota restant et morceaux de texte au fil de l'eau.</summary>
+public sealed record CoachStreamReader(int? RemainingToday, IAsyncEnumerable<string> Chunks);
 public sealed record SpeakRequest(string Text, string? Voice = null);
