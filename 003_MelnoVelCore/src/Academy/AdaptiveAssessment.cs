@@ -23,12 +23,12 @@ public sealed class AdaptiveAssessment
     public AssessmentLength Length { get; }
 
     /// <summary>
-    /// Any length other than Short asks 5 questions per skill.
+    /// Any length other than Quick asks 5 questions per skill.
     /// </summary>
     public static int PerSkill(AssessmentLength l) => l switch
     {
-        AssessmentLength.Short => 3,
-        AssessmentLength.Medium => 5,
+        AssessmentLength.Quick => 3,
+        AssessmentLength.Complete => 5,
         _ => 5,
     };
 
@@ -45,7 +45,7 @@ public sealed class AdaptiveAssessment
     }
 
     /// <summary>
-    /// For example, 4 skills with Short give 4 × 3 = 12 questions.
+    /// For example, 4 skills with Quick give 4 × 3 = 12 questions.
     /// </summary>
     public int Total => _skills.Count * _perSkill;
     public int Asked => _state.Values.Sum(v => v.Asked);

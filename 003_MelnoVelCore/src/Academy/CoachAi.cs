@@ -12,15 +12,6 @@ public sealed record CoachContext(Situation Situation, Evaluation Evaluation, Pl
 /// <summary>Sortie du coach : un verdict explicite + le raisonnement vérifiable + les limites.</summary>
 public sealed record CoachExplanation(string Headline, string Body, IReadOnlyList<string> Details, string Limits);
 
-/// <summary>
-/// Implémentation interchangeable. Défaut : <see cref="CoachExplainer"/> (déterministe, hors-ligne).
-/// </summary>
-public interface ICoachLanguageModel
-{
-    bool Available { get; }
-    Task<string> ExplainAsync(CoachContext context, CancellationToken ct = default);
-}
-
 public sealed class NoLanguageModel : ICoachLanguageModel
 {
     public bool Available => false;

@@ -161,7 +161,7 @@ public static class Diagnosis
 
         // 2. Biais mathématiques : surestimation ou sous-estimation.
         int mathOver = 0, mathUnder = 0;
-        foreach (var a in math.Where(a => a.Verdict != Verdict.Perfect))
+        foreach (var a in math.Where(a => a.Verdict != Verdict.Correct))
         {
             // TryParse uses the current culture; answers that don't parse in both fields count in
             // neither bias.

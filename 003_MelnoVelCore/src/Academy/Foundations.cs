@@ -51,22 +51,6 @@ public enum TermLevel { Beginner, Intermediate, Advanced }
 /// <summary>La cadence de répétition dépend du statut de l'élève.</summary>
 public enum TermStatus { New, Learning, Known }
 
-/// <summary>Le lexique poker, organisé par usage et non par ordre alphabétique.</summary>
-public enum GlossaryCategory
-{
-    /// <summary>Base : les mots sans lesquels on ne comprend rien.</summary>
-    Bases,
-    Actions,
-    Positions,
-    /// <summary>Mains et combinaisons.</summary>
-    Mains,
-    Mathematiques,
-    Strategie,
-    Tournoi,
-    /// <summary>Tournures familières.</summary>
-    Jargon,
-}
-
 /// <summary>
 /// Math is not paired with an opposite like the four style tendencies.
 /// </summary>

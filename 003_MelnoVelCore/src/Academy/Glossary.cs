@@ -12,16 +12,6 @@ public enum GlossaryCategory
     Bases, Actions, Positions, Mains, Mathematiques, Strategie, Tournoi, Jargon,
 }
 
-/// <summary>Entrée du dictionnaire.</summary>
-public sealed record GlossaryTerm(
-    string Term,
-    string En,
-    GlossaryCategory Category,
-    TermLevel Level,
-    string Definition,
-    string Example,
-    IReadOnlyList<string> Related);
-
 /// <summary>
 /// Dictionnaire de poker français : ~165 entrées (termes anglais poker réellement utilisés en jeu en
 /// ligne, traduction en français clair) plus définitions statistiques des HUD et termes de tournoi.

@@ -47,7 +47,7 @@ public sealed class HistoryService
             return BuildDrill(s, interrupted, nextSteps, positioning, globalRating, known);
 
         // At most 5000 reviews are read. Ordering by Id numbers items from 1 in recording order.
-        var reviews = Sessions.Reviews(sessionId: s.Id, take: 5000).OrderBy(r => r.Id).ToList();
+        var reviews = Sessions.Reviews(sessionId: s.Id, limit: 5000).OrderBy(r => r.Id).ToList();
         var items = reviews.Select((r, i) =>
         {
             var term = Glossary.Find(r.Term);
@@ -57,9 +57,9 @@ public sealed class HistoryService
             // and expected terms.
             return r.Mode != "quiz"
                 ? new ReportItem(i + 1, category, term is null ? r.Term : $"{term.Term} ({term.English}) : {term.Definition}",
-                    r.Correct ? "Je savais" : "À revoir", "", r.Correct ? Verdict.Optimal : Verdict.Mistake)
+                    r.Correct ? "Je savais" : "À revoir", "", r.Correct ? Verdict.Correct : Verdict.MinorError)
                 : new ReportItem(i + 1, category, term?.Definition ?? r.Term, r.Chosen ?? "", r.Term,
-                    r.Correct ? Verdict.Optimal : Verdict.Mistake);
+                    r.Correct ? Verdict.Correct : Verdict.MinorError);
         }).ToList();
         // The end time is the last review's CreatedAt. With no reviews it falls back to EndedAt,
         // then StartedAt.

@@ -110,7 +110,7 @@ public sealed class ProgressService(AcademyRepository repo)
         IReadOnlyList<PokerFormat> formats = repo.GetProfile().PreferredFormats;
         // Only rated skills in the preferred formats count; with none, the result is
         // InitialRating.
-        var rated = repo.GetSkills().Where(s => s.Rated && Skills.Get(s.Skill).Format is { } f && formats.Contains(f)).ToList();
+        var rated = repo.GetSkills().Where(s => s.Rated && Skills.Get(s.Skill).Formats.Any(formats.Contains)).ToList();
         return rated.Count == 0 ? InitialRating : Math.Round(rated.Average(s => s.Rating), 1);
     }
 
@@ -147,8 +147,8 @@ public sealed class ProgressService(AcademyRepository repo)
         SelfLevel reach = includeDeclared ? (SelfLevel)Math.Max((int)(profile.SelfLevel ?? 0), (int)profile.Rank)
             : profile.Rank;
         return Skills.All
-            .Where(k => k.MinRank <= reach && k.Format is { } f && profile.PreferredFormats.Contains(f))
-            .Select(k => (k.Id, (PokerFormat)k.Format!))
+            .Where(k => k.MinRank <= reach && k.Formats.Any(profile.PreferredFormats.Contains))
+            .Select(k => (k.Id, k.Formats.First(profile.PreferredFormats.Contains)))
             .ToList();
     }
 
@@ -225,7 +225,7 @@ public sealed class ProgressService(AcademyRepository repo)
     private ActiveCourse Begin(string code, string name, IReadOnlyList<CourseDay> days, bool intensive)
     {
         ActiveCourse c = repo.StartCourse(code, name, days, intensive);
-        repo.DeleteUnstartedProgram("daily", DateTime.Today.ToString("yyyy-MM-dd"), keepCourseDay1: true);
+        repo.DeleteUnstartedProgram("daily", DateTime.Today.ToString("yyyy-MM-dd"), force: true);
         repo.AddMemory("course", $"Programme « {name} » commencé ({days.Count} jours{(intensive ? ", mode intensif" : "")}).");
         return c;
     }
@@ -248,7 +248,7 @@ public sealed class ProgressService(AcademyRepository repo)
         // course.
         if (existing?.Done >= existing?.Target && repo.GetActiveCourse() is { Finished: false })
         {
-            repo.DeleteUnstartedProgram("daily", today, keepCourseDay1: true);
+            repo.DeleteUnstartedProgram("daily", today, force: true);
             return true;
         }
         return false;
@@ -297,7 +297,7 @@ public sealed class ProgressService(AcademyRepository repo)
         return repo.GetAttempts(1, DateTimeOffset.Now.AddDays(-60), 3000)
             .GroupBy(a => a.SituationId)
             .Select(g => g.OrderBy(a => a.Id).ToList())
-            .Where(h => h.Any(a => a.Verdict is Verdict.Error or Verdict.MajorError))
+            .Where(h => h.Any(a => a.Verdict is Verdict.MinorError or Verdict.MajorError))
             .Select(h =>
             {
                 // Réussites consécutives les plus récentes : deux suffisent à sortir de la liste.
@@ -384,7 +384,7 @@ public sealed class ProgressService(AcademyRepository repo)
     {
         IReadOnlyList<PokerFormat> formats = repo.GetProfile().PreferredFormats;
         // Unlike GlobalRating, unrated skills count here as 0.
-        return repo.GetSkills().Where(s => Skills.Get(s.Skill).Format is { } f && formats.Contains(f)).Select(s => s.Rated ? s.Rating : 0).ToList();
+        return repo.GetSkills().Where(s => Skills.Get(s.Skill).Formats.Any(formats.Contains)).Select(s => s.Rated ? s.Rating : 0).ToList();
     }
 
     public RankStatus RankStatus()
@@ -447,7 +447,7 @@ public sealed class ProgressService(AcademyRepository repo)
         IReadOnlyList<PokerFormat> formats = repo.GetProfile().PreferredFormats;
         var rng = new Random(seed);
         List<SkillInfo> skills = Skills.All
-            .Where(k => k.MinRank <= target.Rank && k.Format is { } f && formats.Contains(f))
+            .Where(k => k.MinRank <= target.Rank && k.Formats.Any(formats.Contains))
             .OrderBy(_ => rng.Next()).ToList();
         if (skills.Count == 0)
             throw new InvalidOperationException("Aucune compétence disponible pour vos formats de jeu.");
@@ -457,7 +457,7 @@ public sealed class ProgressService(AcademyRepository repo)
         // 3 questions and two skills 2. The final shuffle keeps the order from following that
         // cycle. The same seed and skill list give the same exam.
         return Enumerable.Range(0, n)
-            .Select(i => new AssessmentItem(skills[i % skills.Count].Id, difficulty))
+            .Select(i => new AssessmentItem(skills[i % skills.Count].Id, skills[i % skills.Count].Formats.First(formats.Contains), difficulty, rng.Next(1, int.MaxValue)))
             .OrderBy(_ => rng.Next())
             .ToList();
     }
@@ -539,7 +539,7 @@ public sealed class ProgressService(AcademyRepository repo)
             .OrderByDescending(x => x.Item2).ToList();
         IReadOnlyList<PokerFormat> formats = repo.GetProfile().PreferredFormats;
         // The three lowest ratings in the player's formats, unrated skills included.
-        var toReview = repo.GetSkills().Where(s => Skills.Get(s.Skill).Format is { } f && formats.Contains(f))
+        var toReview = repo.GetSkills().Where(s => Skills.Get(s.Skill).Formats.Any(formats.Contains))
             .OrderBy(s => s.Rating).Take(3).Select(s => s.Skill).ToList();
         // Integer division: attempts without a duration count as zero and partial minutes are
         // dropped.

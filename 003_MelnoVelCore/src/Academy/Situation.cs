@@ -54,7 +54,7 @@ public sealed record Situation
     /// <summary>Stores Options.</summary>
     public required IReadOnlyList<AnswerOption> Options { get; init; }
     /// <summary>Stores Data.</summary>
-    public IReadOnlyDictionary<string, string> Data { get; init; } = new Dictionary<string, string>();
+    public Dictionary<string, string> Data { get; init; } = new Dictionary<string, string>();
     /// <summary>Stores HandClass.</summary>
     public string HandClass => HeroCards.Count == 2 ? HandClasses.Name(HandClasses.Of(HeroCards[0], HeroCards[1])) : "";
 
@@ -67,7 +67,7 @@ public sealed record Situation
             $"{Skill}|{Format}|{HeroPosition}|{VillainPosition}|{HandClass}|{StackBb:0}",
         SkillId.Equity when Board.Count == 0 && VillainCards.Count == 2 =>
             $"{Skill}|{HandClass}|{HandClasses.Name(HandClasses.Of(VillainCards[0], VillainCards[1]))}",
-        SkillId.ContinuationBet or SkillId.BetSizing or SkillId.HandReading =>
+        SkillId.CBet or SkillId.RiverBet or SkillId.HandRead =>
             $"{Skill}|{Question}|{string.Join("|", History)}|{string.Join(",", Options.Select(o => o.Id))}",
         _ => $"{Skill}|{Question}",
     };

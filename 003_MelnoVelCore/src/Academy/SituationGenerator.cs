@@ -200,7 +200,7 @@ public sealed class SituationGenerator
         // Les positions sont numérotées avec le bouton à 1 : places à son
         // gauche, jusqu'à la grosse blinde à droite.
         var seats = Enumerable.Range(1, players).ToList();
-        var names = MelnoVel.Core.Hands.Positions.Assign(seats, buttonIndex: 1);
+        var names = MelnoVel.Core.Hands.Positions.Assign(seats, dealerSeat: 1);
 
         // Le joueur s'assied n'importe où autour de la table.
         var heroIndex = rng.Next(players);
@@ -297,7 +297,7 @@ public sealed class SituationGenerator
         // draws or rules would alter them.
         var size = d <= 2 ? 6 : d <= 4 ? 8 : 9;
         var seats = Enumerable.Range(1, size).ToList();
-        var names = MelnoVel.Core.Hands.Positions.Assign(seats, buttonIndex: 1);
+        var names = MelnoVel.Core.Hands.Positions.Assign(seats, dealerSeat: 1);
         // Au premier palier, le joueur est assis près du bouton.
         var heroIndex = d <= 1 ? rng.Next(0, 3) : rng.Next(0, size);
         var heroPos = names[1 + heroIndex];

@@ -9,9 +9,9 @@ public sealed record StrategyResult
     /// <summary>Stores RecommendedOption.</summary>
     public required string RecommendedOption { get; init; }
     /// <summary>Stores Frequencies.</summary>
-    public IReadOnlyDictionary<string, double> Frequencies { get; init; } = new Dictionary<string, double>();
+    public Dictionary<string, double> Frequencies { get; init; } = new Dictionary<string, double>();
     /// <summary>Stores EvBb.</summary>
-    public IReadOnlyDictionary<string, double> EvBb { get; init; } = new Dictionary<string, double>();
+    public Dictionary<string, double> EvBb { get; init; } = new Dictionary<string, double>();
     /// <summary>Stores EvUnit.</summary>
     public string EvUnit { get; init; } = "BB";
     /// <summary>Stores Equity.</summary>
@@ -39,5 +39,5 @@ public sealed record StrategyResult
     /// <summary>Stores Facts.</summary>
     public IReadOnlyList<string> Facts { get; init; } = [];
     /// <summary>Stores Parameters.</summary>
-    public IReadOnlyDictionary<string, string> Parameters { get; init; } = new Dictionary<string, string>();
+    public Dictionary<string, string> Parameters { get; init; } = new Dictionary<string, string>();
 }

@@ -263,7 +263,7 @@ WHERE id = $id",
             new() { ["$h"] = handId, ["$p"] = playerId, ["$s"] = seat, ["$pos"] = position, ["$st"] = startingStack });
     }
 
-    public void AddAction(long handId, long playerId, Street street, string actionType, double? amount, int sequence, double confidence)
+    public void AddAction(long handId, long playerId, Street street, string actionType, double? amount, int sequence, double confidence = 1.0)
     {
         using var c = _db.Open();
         Db.Execute(c,
@@ -276,7 +276,7 @@ VALUES ($h, $p, $st, $a, $am, $seq, $t, $c)",
             });
     }
 
-    public void AddCardObservation(long handId, long? playerId, Card card, CardZone zone, double confidence)
+    public void AddCardObservation(long handId, long? playerId, Card card, CardZone zone, double confidence = 1.0)
     {
         using var c = _db.Open();
         // The zone is stored upper-case; GetHand parses it ignoring case.

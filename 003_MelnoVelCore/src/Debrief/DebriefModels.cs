@@ -4,28 +4,6 @@ using MelnoVel.Core.Academy;
 
 namespace MelnoVel.Core.Debrief;
 
-/// <summary>One stack reading on the tournament arc (for the stack graph).</summary>
-public sealed record StackPoint(int HandNumber, double StackBb);
-
-/// <summary>How one hand went.</summary>
-public sealed record HandRecord(
-    int Number,
-    StreetKind EnteredStreet,
-    bool HadDecision,
-    DecisionGrade? WorstGrade,
-    double EvLossBb,
-    string Label);
-
-/// <summary>An imported decision that can be replayed in the existing single-hand decision trainer.</summary>
-public sealed record PivotalHand(
-    int HandNumber,
-    DecisionGrade Grade,
-    double EvLossBb,
-    int CacheRecordId,
-    int SampleIndex,
-    string Spot,
-    string Title);
-
 /// <summary>
 /// One skill's share of the tournament's decisions, errors and lost expected value.
 /// </summary>

@@ -120,9 +120,9 @@ public sealed class DebriefRecorder
         var g = _game; var hero = g.Hero; int bb = g.Level.BigBlind;
         // Showdown requires a winner holding a shown combination, with the hero's cards shown and
         // the hero not folded.
-        bool wentToShowdown = g.LastWinners.Any(w => w.Combo != "") && hero.ShowCards && !hero.Folded;
+        bool wentToShowdown = g.LastWinners.Any(w => w.Hand != "") && hero.ShowCards && !hero.Folded;
         var opp = g.Players.Where(p => !p.IsHero && p.ShowCards && !p.Folded && p.Cards.Count == 2).ToList();
-        int heroShare = g.LastWinners.Where(w => w.Player == hero).Sum(w => w.Share);
+        int heroShare = g.LastWinners.Where(w => w.Player == hero).Sum(w => w.Amount);
         // A fold wins over every other outcome, and winning outright requires that no one else
         // shared the pot.
         string result = hero.Folded ? "Couché"

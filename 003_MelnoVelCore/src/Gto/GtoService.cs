@@ -43,7 +43,7 @@ public GtoService(IPokerEngine engine, IPermissionService permissions,
     {
         _permissions.Demand(scope, "GTO_ANALYSIS");
         _permissions.Demand(scope, "EQUITY_CALCULATOR");
-        if (scope.Context == ExecutionContext.Study)
+        if (scope.Context == UsageContext.Study)
             _permissions.Demand(scope, "STRATEGY_ADVICE");
     }
 

@@ -36,5 +36,5 @@ public sealed record AnalyzedHand(
 
     /// <summary>The hand held at least one decision the trainer would flag.</summary>
     public Boolean HasError => Decisions.Any(d => d.Verdict is
-        Verdict.Mistake or Verdict.Blunder);
+        Verdict.MinorError or Verdict.MajorError);
 }

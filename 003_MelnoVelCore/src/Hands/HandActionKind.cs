@@ -11,6 +11,7 @@ public enum HandActionKind
     Bet,
     /// <summary>Relance complète ; le montant inclut la mise déjà engagée de ce tour.</summary>
     Raise,
+    Overbet,
 }
 
 public enum HandStreet

@@ -153,7 +153,7 @@ public sealed class HandAnalyzer(StrategyService strategy)
         // distance: same seat is negligible, one seat earlier is minor, further is major.
         // Otherwise raising is the mistake: one seat too loose is minor, more is major.
         if (tightness <= order)
-            data["severity:fold"] = (tightness == order ? Verdict.Negligible
+            data["severity:fold"] = (tightness == order ? Verdict.Acceptable
                 : tightness == order - 1 ? Verdict.MinorError : Verdict.MajorError).ToString();
         else
             data["severity:raise"] = (tightness == order + 1 ? Verdict.MinorError : Verdict.MajorError).ToString();

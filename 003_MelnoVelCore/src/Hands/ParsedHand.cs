@@ -85,5 +85,5 @@ public sealed record HandAction(HandStreet Street, string Player, HandActionKind
     decimal Added, decimal StreetTotal, bool AllIn)
 {
     /// <summary>Action volontaire : ce que la main doit au joueur, pas ce que l'argent lui a fait.</summary>
-    public bool Voluntary => Kind is not (HandActionKind.PostBlind or HandActionKind.PostAnte or HandActionKind.Overbet);
+    public bool Voluntary => Kind is not (HandActionKind.SmallBlind or HandActionKind.BigBlind or HandActionKind.Ante or HandActionKind.Overbet);
 }

@@ -34,7 +34,7 @@ public static class TiltDetector
     /// </summary>
     public static bool IsTrigger(HandRecord h) => IsBadBeat(h) || h.DeltaBb <= -BigLossBb;
 
-    public static bool IsError(DecisionRecord d) => d.Verdict is Verdict.Error or Verdict.MajorError;
+    public static bool IsError(DecisionRecord d) => d.Verdict is Verdict.MinorError or Verdict.MajorError;
 
     /// <summary>
     /// Action labels are matched exactly and case-sensitively. A call ("Suit") counts as committing
@@ -98,7 +98,7 @@ public static class TiltDetector
             || after.Decisions < MinDecisionsAfter
             || other.Decisions < MinDecisionsAfter)
         {
-            return new TiltReport(TiltLevel.NeedsData,
+            return new TiltReport(TiltLevel.NotEnoughData,
                 triggersCount, badBeatsCount, bustsAfterCount, totalCount,
                 after, other,
                 $"Pas encore assez de données : il faut au moins {MinEvents} coups durs et {MinDecisionsAfter} décisions après ceux-ci "

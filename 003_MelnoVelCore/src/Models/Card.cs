@@ -83,4 +83,5 @@ public readonly record struct Card(int Rank, int Suit)
 
     /// <summary>Formate un ensemble de cartes en une chaîne "Ah Ks".</summary>
     public static string Format(IEnumerable<Card> cards) => string.Join(" ", cards);
+    public static string Format(Card a, Card b) => Format([a, b]);
 }

@@ -1,5 +1,3 @@
-using MelnoVel.Core.Equity;
-
 namespace MelnoVel.Core.Models;
 
 /// <summary>Number of outs and the cards that make them.</summary>

@@ -21,7 +21,7 @@ public static class OpponentBook
             var foldedSeats = obsActions.Where(a => a.Kind == ObservedKind.Fold).Select(a => a.Player).ToHashSet();
 
             // Joueurs ayant replié préflop.
-            var foldedPreflop = obsActions.Where(a => a.Street == ObservedStreet.Preflop && a.Kind == ObservedKind.Fold)
+            var foldedPreflop = obsActions.Where(a => a.Street == 0 && a.Kind == ObservedKind.Fold)
                                           .Select(a => a.Player)
                                           .ToHashSet();
 

@@ -1,7 +1,6 @@
 using MelnoVel.Core.Data;
 using MelnoVel.Core.Hands;
 using MelnoVel.Core.Models;
-using MelnoVel.Core.Recognition;
 using MelnoVel.Core.Training;
 
 namespace MelnoVel.Core.Opponents;
@@ -182,7 +181,7 @@ public sealed class OpponentStats
 
     // Actions observées depuis un historique de main saisi après coup.
     public static List<ObservedAction> FromHistory(ParsedHand h) =>
-        h.Actions.Where(a => a.Kind is not (HandActionKind.PostAnte or HandActionKind.PostSmallBlind or HandActionKind.PostBigBlind))
+        h.Actions.Where(a => a.Kind is not (HandActionKind.Ante or HandActionKind.SmallBlind or HandActionKind.BigBlind))
          .Select(a => new ObservedAction((int)a.Street, a.Player,
              a.Kind switch { HandActionKind.Fold => ObservedKind.Fold, HandActionKind.Check => ObservedKind.Check,
                              HandActionKind.Call => ObservedKind.Call, _ => ObservedKind.Raise })).ToList();

@@ -41,11 +41,11 @@ public sealed class OpponentTracker
         {
             var actor = game.Players[actorIdx];
             var foldedPreflop = game.HandLog.Any(a =>
-                a.Player == actor && a.Street == TrainerStreet.Preflop && a.Action == TrainerAction.Fold);
+                a.Player == actor && a.Street == Models.Street.Preflop && a.Action == TrainerAction.Fold);
             // A-t-il joué après le flop : il a agi sur une rue suivante ou il est
             // allé jusqu'à l'abattage sans passer avant le flop.
             var playedPostflop = sawFlop && !foldedPreflop &&
-                (game.HandLog.Any(a => a.Player == actor && a.Street != TrainerStreet.Preflop) || showdown);
+                (game.HandLog.Any(a => a.Player == actor && a.Street != Models.Street.Preflop) || showdown);
 
             // Showdown is credited only to a player who played after the flop and had not folded
             // by the end.

@@ -56,7 +56,7 @@ public static class Features
 /// </summary>
 public static class ContextCodes
 {
-    // Code du contexte en majuscules (LiveTraining → LIVETRAINING) ; Parse ignore la casse.
+    // Code du contexte en majuscules (Live → LIVE) ; Parse ignore la casse.
     public static string ToCode(this UsageContext c) => c.ToString().ToUpperInvariant();
     /// <summary>
     /// Throws ArgumentException for a name that is not a UsageContext. It also accepts numeric

@@ -30,7 +30,7 @@ public sealed class PermissionService : IPermissionService
 
     public PermissionService(PokerRepository repository) => _repository = repository;
 
-    // Refus par défaut ; en contexte LiveTraining, les fonctionnalités sensibles exigent en plus une source
+    // Refus par défaut ; en contexte Live, les fonctionnalités sensibles exigent en plus une source
     // et une date de vérification sur la règle enregistrée.
     public PermissionDecision CheckFeaturePermission(long platformId, string featureCode, UsageContext context)
     {
@@ -46,9 +46,9 @@ public sealed class PermissionService : IPermissionService
         if (row == null) return new(false, featureCode, context, "Aucune règle documentée (refus par défaut)");
         // The source is passed on with the denial so the rule behind it can be shown.
         if (!row.Allowed) return new(false, featureCode, context, "Interdit par les règles enregistrées pour cette salle", row.SourceUrl);
-        // Only LiveTraining combined with a live-sensitive feature needs this extra check. Any
+        // Only Live combined with a live-sensitive feature needs this extra check. Any
         // other context is allowed on the row alone.
-        if (context == UsageContext.LiveTraining && Features.LiveSensitive.Contains(featureCode))
+        if (context == UsageContext.Live && Features.LiveSensitive.Contains(featureCode))
         {
             // A blank or whitespace-only source or date counts as missing, so the feature stays
             // denied.

@@ -59,6 +59,7 @@ public static class HandClasses
     /// <summary>
     /// 13 pairs × 6 + 78 suited × 4 + 78 offsuit × 12 = 1326 combos.
     /// </summary>
+    public const int TotalCombos = 1326;
     public static bool IsPair(int index) => index < 13;
     public static bool IsSuited(int index) => index >= 13 && index < 91;
 

@@ -22,7 +22,7 @@ public static class PushFoldSolver
 
         // Each class is weighted by its combo count, so ranges are averaged over combos, not over
         // classes.
-        double[] w = Enumerable.Range(0, n).Select(HandClasses.Combos).ToArray();
+        double[] w = Enumerable.Range(0, n).Select(i => (double)HandClasses.Combos(i)).ToArray();
         var push = Enumerable.Repeat(0.5, n).ToArray();
         var call = Enumerable.Repeat(0.5, n).ToArray();
         var pushEv = new double[n];

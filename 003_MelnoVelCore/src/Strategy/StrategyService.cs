@@ -318,10 +318,10 @@ public sealed class StrategyService
             RequiredEquity = required,
             PotBb = s.PotBb,
             Source = ReferenceSource.Estimate,
-            Confidence = equity.Kind == CalculationKind.ExactEnumeration ? .95 : .9,
+            Confidence = equity.Kind == ResultKind.Exact ? .95 : .9,
             Limits = $"Équité calculée contre la range supposée de l'adversaire ({s.VillainRangeLabel})." +
                      $" Si sa range réelle diffère, la décision peut changer." +
-                     (equity.Kind != CalculationKind.ExactEnumeration ? $" Monte-Carlo : ±{1.96 * equity.Players[0].StdError:P1}." : ""),
+                     (equity.Kind != ResultKind.Exact ? $" Monte-Carlo : ±{1.96 * equity.Players[0].StdError:P1}." : ""),
             Facts =
             [
                 $"Pot de {s.PotBb:0.#} BB, il faut payer {s.ToCallBb:0.#} BB : équité requise {required:P1}.",
@@ -378,8 +378,8 @@ public sealed class StrategyService
             Frequencies = new() { [bucket.ToString()] = 1 },
             Equity = e,
             Source = ReferenceSource.ExactCalculation,
-            Confidence = equity.Kind == CalculationKind.ExactEnumeration ? 1.0 : .97,
-            Limits = equity.Kind == CalculationKind.ExactEnumeration
+            Confidence = equity.Kind == ResultKind.Exact ? 1.0 : .97,
+            Limits = equity.Kind == ResultKind.Exact
                 ? "Énumération complète de tous les boards possibles."
                 : $"Monte-Carlo, {equity.Trials:N0} tirages.",
             Facts = [$"Équité exacte : {e:P1} (victoire {equity.Players[0].Win:P1}, partage {equity.Players[0].Tie:P1})."],
@@ -471,7 +471,7 @@ public sealed class StrategyService
         {
             RecommendedOption = analysis.Best,
             Frequencies = new() { [analysis.Best] = 1 },
-            EvBb = analysis.Evs,
+            EvBb = new(analysis.Evs),
             Equity = analysis.EquityVsRange,
             PotBb = s.PotBb,
             Source = ReferenceSource.Estimate,

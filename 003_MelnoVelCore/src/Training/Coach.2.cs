@@ -503,7 +503,7 @@ public sealed class Coach
             PushFoldZone = !postflop && s.EffBb <= 12,
             Source = postflop ? "Équité contre les ranges estimées et EV estimée de chaque option" : "Équité contre les ranges estimées",
             Options = options,
-            Skill = postflop ? (legal.ToCall > 0 ? SkillId.FacingBet : g.Street == Street.River ? SkillId.RiverSize : SkillId.ValueBetOrBluff) : null
+            Skill = postflop ? (legal.ToCall > 0 ? SkillId.PotOdds : g.Street == Street.River ? SkillId.RiverBet : SkillId.CBet) : null
         };
     }
 
@@ -561,7 +561,7 @@ public sealed class Coach
         // fold is not flagged.
         bool needsEv = jammed || (stepped && a.Kind is AdviceKind.Raise or AdviceKind.AllIn) ||
                        (played != TrainerAction.Fold && a.Kind == AdviceKind.Fold && !theoretical);
-        return new CoachFeedback(false, reason.TrimEnd('.') + ".", 0, needsEv) { Verdict = needsEv ? Verdict.AbuseRisk : Verdict.Deviation };
+        return new CoachFeedback(false, reason.TrimEnd('.') + ".", 0, needsEv) { Verdict = needsEv ? Verdict.MajorError : Verdict.MinorError };
     }
 
     /// <summary>Notation sans liste d'options : s'appuie sur l'EV du suivi et sur le type de
@@ -630,7 +630,7 @@ public sealed class Coach
             return new CoachFeedback(true, taken == best
                 ? $"Meilleure option ({a.Concept.ToLowerInvariant()}). {a.Reason}"
                 : $"Bonne décision : « {taken.Label} » vaut presque autant que « {best.Label} » (écart {lossBb:0.#} BB).", 0, false)
-            { Verdict = taken == best ? Verdict.Best : Verdict.Ok };
+            { Verdict = taken == best ? Verdict.Correct : Verdict.Acceptable };
 
         bool passiveReplaced = played is TrainerAction.Check or TrainerAction.Call && Aggressive(best.Kind);
         // A passive play that should have been aggressive is severe beyond max(3 BB, half pot),
@@ -647,7 +647,7 @@ public sealed class Coach
                 : $"Mise ou relance trop optimiste (équité {a.Equity:P0}) : « {best.Label} » valait environ {lossBb:0.#} BB de plus.",
             _ => $"« {best.Label} » valait environ {lossBb:0.#} BB de plus."
         };
-        return new CoachFeedback(false, msg, loss, severe) { Verdict = severe ? Verdict.AbuseRisk : Verdict.Deviation };
+        return new CoachFeedback(false, msg, loss, severe) { Verdict = severe ? Verdict.MajorError : Verdict.MinorError };
     }
 
     private sealed record Spot(TrainerGame Game, TrainerPlayer Hero, LegalActions Legal, List<TrainerPlayer> Opponents,

@@ -47,7 +47,7 @@ public sealed record CoachAdvice
 public sealed record CoachFeedback(bool Good, string Text, double EvLost, bool Major = false)
 {
     /// <summary>Verdict structuré (dérivé ; portée conservée pour garder le constructeur à 4 paramètres).</summary>
-    public Verdict Verdict { get; init; } = Good ? Verdict.BestPlay : Major ? Verdict.Blunder : Verdict.Inaccuracy;
+    public Verdict Verdict { get; init; } = Good ? Verdict.Correct : Major ? Verdict.MajorError : Verdict.MinorError;
 }
 
 /// <summary>Statistiques de session du coach.</summary>

@@ -54,7 +54,7 @@ public sealed class TrainerRecorder
         foreach (var i in game.AliveAtHandStart)
         {
             var p = game.Players[i];
-            var won = game.LastWinners.Where(w => w.Player == p).Sum(w => w.Share);
+            var won = game.LastWinners.Where(w => w.Player == p).Sum(w => w.Amount);
             // Needs winnings already paid into Stack and Contributed not yet cleared. A final
             // 2100, with 900 won and 300 put in, gives 1500.
             var startStack = p.Stack - won + p.Contributed;   // stack terminal - gains + mise ⇒ stack de début
@@ -92,11 +92,11 @@ public sealed class TrainerRecorder
 
         // Any winner with a hand category marks a showdown. Otherwise the last street comes from
         // board size: 0 preflop, 3 flop, 4 turn, else river.
-        var ended = game.LastWinners.Any(w => w.Category != "")
+        var ended = game.LastWinners.Any(w => w.Hand != "")
             ? Street.Showdown
             : game.Board.Count switch { 0 => Street.Preflop, 3 => Street.Flop, 4 => Street.Turn, _ => Street.River };
         // The pot written is the sum of winner shares.
-        _repo.UpdateHand(handRow, ended, game.LastWinners.Sum(w => w.Share), 1,
+        _repo.UpdateHand(handRow, ended, game.LastWinners.Sum(w => w.Amount), 1,
             DateTimeOffset.Now);
         LastHandId = handRow;
     }
