@@ -18,6 +18,84 @@ public sealed class HandAnalyzer(StrategyService strategy)
 {
     private const string ApproxNote = "Approximation : référence cash game 6 joueurs, 100 BB.";
 
+    /// <summary>
+    /// Rejoue les actions de la main dans l'ordre : statistiques du hero (mêmes définitions
+    /// que OpponentStats) et décisions jugées au passage.
+    /// </summary>
+    public AnalyzedHand Analyze(ParsedHand h)
+    {
+        var hero = h.Hero!;
+        var bb = (double)h.BigBlind;
+        // Bouton 0 : ligne de table absente, les positions restent inconnues (« ? »).
+        var seatPos = Positions.Assign(h.Seats.Select(s => s.Seat).ToList(), h.ButtonSeat == 0 ? null : h.ButtonSeat);
+        string PosOf(string name) => h.Seats.FirstOrDefault(s => s.Name == name) is { } seat && seatPos.TryGetValue(seat.Seat, out var p) ? p : "?";
+        var pos = PosOf(hero);
+        var players = h.Seats.Count;
+
+        var decisions = new List<HandDecision>();
+        var folded = new HashSet<string>();
+        int raises = 0, callers = 0, aggressive = 0, passive = 0;
+        bool vpip = false, pfr = false, threeBetChance = false, threeBet = false;
+        HandAction? lastRaise = null, lastBet = null;
+        HandStreet? heroFold = null;
+        var street = HandStreet.Preflop;
+        decimal pot = 0, heroIn = 0, heroStreet = 0;
+
+        foreach (var a in h.Actions)
+        {
+            if (a.Street != street) { street = a.Street; lastBet = null; heroStreet = 0; }
+            // Antes et blindes ne sont pas des décisions.
+            if (a.Player == hero && a.Kind is not (HandActionKind.Ante or HandActionKind.SmallBlind or HandActionKind.BigBlind))
+            {
+                if (a.Street == HandStreet.Preflop)
+                {
+                    if (a.Kind is HandActionKind.Call or HandActionKind.Raise) vpip = true;
+                    if (a.Kind == HandActionKind.Raise) pfr = true;
+                    // Occasion de 3-bet : la première action face à exactement une relance.
+                    if (raises == 1 && !threeBetChance) { threeBetChance = true; threeBet = a.Kind == HandActionKind.Raise; }
+                    if (PreflopDecision(h, hero, pos, players, a, raises, callers, lastRaise, folded, PosOf) is { } d) decisions.Add(d);
+                }
+                else
+                {
+                    if (a.Kind is HandActionKind.Bet or HandActionKind.Raise) aggressive++;
+                    else if (a.Kind == HandActionKind.Call) passive++;
+                    // Payer ou passer face à une mise, seul contre un adversaire, quand plus rien ne
+                    // suit : à la river, ou face à un tapis (le sien ou celui de l'adversaire).
+                    var owed = lastBet is null ? 0 : lastBet.StreetTotal - heroStreet;
+                    var left = h.StackOf(hero) - heroIn;
+                    var toCall = Math.Min(owed, left);
+                    if (a.Kind is HandActionKind.Call or HandActionKind.Fold && owed > 0 && h.HeroCards.Count == 2
+                        && h.Seats.Count(s => s.Name != hero && !folded.Contains(s.Name)) == 1
+                        && (a.Street == HandStreet.River || lastBet!.AllIn || toCall == left))
+                        // Le pot compte la mise à payer, sans la part qu'on ne peut pas couvrir.
+                        decisions.Add(CallDecision(h, a, (double)(pot - owed + toCall) / bb, (double)toCall / bb));
+                }
+                if (a.Kind == HandActionKind.Fold) heroFold = a.Street;
+            }
+
+            if (a.Kind == HandActionKind.Fold) folded.Add(a.Player);
+            if (a.Kind is HandActionKind.Bet or HandActionKind.Raise) lastBet = a;
+            if (a.Street == HandStreet.Preflop && a.Kind == HandActionKind.Raise) { raises++; lastRaise = a; }
+            if (a.Street == HandStreet.Preflop && a.Kind == HandActionKind.Call) callers++;
+            pot += a.Added;
+            if (a.Player == hero)
+            {
+                heroIn += a.Added;
+                if (a.Kind != HandActionKind.Ante) heroStreet = a.StreetTotal;
+            }
+        }
+
+        // Comme OpponentBook : flop distribué sans avoir passé préflop ; abattage si le hero
+        // n'a jamais passé et qu'il reste au moins deux joueurs, ou deux mains montrées.
+        var sawFlop = h.Board.Count >= 3 && heroFold is not HandStreet.Preflop;
+        var showdown = sawFlop && heroFold is null
+                    && (h.Seats.Count(s => !folded.Contains(s.Name)) >= 2 || h.Shown.Count >= 2);
+        return new AnalyzedHand(h.Key, h.Site, h.HandId, h.PlayedAt, h.Tournament, h.Stakes, hero,
+            Card.Format(h.HeroCards), pos, players, (double)h.Net(hero) / bb, (double)h.StackOf(hero) / bb,
+            vpip, pfr, threeBetChance, threeBet, sawFlop, showdown,
+            showdown && h.Collected.GetValueOrDefault(hero) > 0, aggressive, passive, decisions);
+    }
+
     // ---------- décisions préflop ----------
 
     /// <summary>
