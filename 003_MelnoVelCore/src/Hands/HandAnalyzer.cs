@@ -25,7 +25,6 @@ public sealed class HandAnalyzer(StrategyService strategy)
     public AnalyzedHand Analyze(ParsedHand h)
     {
         var hero = h.Hero!;
-        var bb = (double)h.BigBlind;
         // Bouton 0 : ligne de table absente, les positions restent inconnues (« ? »).
         var seatPos = Positions.Assign(h.Seats.Select(s => s.Seat).ToList(), h.ButtonSeat == 0 ? null : h.ButtonSeat);
         string PosOf(string name) => h.Seats.FirstOrDefault(s => s.Name == name) is { } seat && seatPos.TryGetValue(seat.Seat, out var p) ? p : "?";
@@ -68,7 +67,7 @@ public sealed class HandAnalyzer(StrategyService strategy)
                         && h.Seats.Count(s => s.Name != hero && !folded.Contains(s.Name)) == 1
                         && (a.Street == HandStreet.River || lastBet!.AllIn || toCall == left))
                         // Le pot compte la mise à payer, sans la part qu'on ne peut pas couvrir.
-                        decisions.Add(CallDecision(h, a, (double)(pot - owed + toCall) / bb, (double)toCall / bb));
+                        decisions.Add(CallDecision(h, a, (double)((pot - owed + toCall) / h.BigBlind), (double)(toCall / h.BigBlind)));
                 }
                 if (a.Kind == HandActionKind.Fold) heroFold = a.Street;
             }
@@ -91,7 +90,7 @@ public sealed class HandAnalyzer(StrategyService strategy)
         var showdown = sawFlop && heroFold is null
                     && (h.Seats.Count(s => !folded.Contains(s.Name)) >= 2 || h.Shown.Count >= 2);
         return new AnalyzedHand(h.Key, h.Site, h.HandId, h.PlayedAt, h.Tournament, h.Stakes, hero,
-            Card.Format(h.HeroCards), pos, players, (double)h.Net(hero) / bb, (double)h.StackOf(hero) / bb,
+            Card.Format(h.HeroCards), pos, players, (double)(h.Net(hero) / h.BigBlind), (double)(h.StackOf(hero) / h.BigBlind),
             vpip, pfr, threeBetChance, threeBet, sawFlop, showdown,
             showdown && h.Collected.GetValueOrDefault(hero) > 0, aggressive, passive, decisions);
     }
