@@ -1,6 +1,9 @@
 using System.Net;
 using System.Text;
 using MelnoVel.Account;
+using MelnoVel.Core.Academy;
+using MelnoVel.Core.Data;
+using MelnoVel.Core.Infrastructure;
 using MelnoVel.Server;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -196,5 +199,65 @@ public class CoachLeagueLiveServerTests : StandInTest
         await c.LiveBackAsync();
         await c.UnregisterLiveAsync();
         Assert.False((await c.LiveStateAsync()).IAmRegistered);
+    }
+}
+
+public class CloudSyncServerTests : StandInTest
+{
+    /// <summary>Le stockage cloud de la synchronisation sur AccountClient, comme AccountCloudStore de l'application le fait sur AccountSession.</summary>
+    private sealed class ClientCloudStore(AccountClient api) : ICloudStore
+    {
+        public async Task<CloudInfo> InfoAsync() =>
+            await api.SyncInfoAsync() is { } r ? new CloudInfo(r.Version, r.UpdatedAt, r.Device, r.Size) : null!;
+
+        public Task<byte[]> DownloadAsync() => api.SyncDownloadAsync();
+
+        public async Task<long> UploadAsync(byte[] data, long baseVersion, string device)
+        {
+            try { return await api.SyncUploadAsync(data, baseVersion, device); }
+            catch (AccountException ex) when (ex.Code == "sync_conflict") { throw new CloudConflictException(); }
+        }
+    }
+
+    private static (MelnoVelDatabase Db, CloudSync Sync) Device(string dir, string name)
+    {
+        var db = new MelnoVelDatabase(Path.Combine(dir, name + ".db"));
+        db.Migrate();
+        return (db, new CloudSync(db, new AppSettings { DatabasePath = db.FilePath }, () => { }, new AppLogger(Path.Combine(dir, "logs"))));
+    }
+
+    [Fact] // Métier 25
+    public async Task SecondDeviceGetsTheProgressAndAStaleBaseIsRefused()
+    {
+        var dir = Directory.CreateTempSubdirectory("melnovel-sync-").FullName;
+        try
+        {
+            var api = await SignUp("eleve@exemple.fr");
+            var id = (await api.MeAsync()).Id;
+            var store = new ClientCloudStore(api);
+            var (dbA, pcA) = Device(dir, "a");
+            var (dbB, pcB) = Device(dir, "b");
+            new AchievementService(dbA).Award("first_win");
+
+            Assert.Null(await api.SyncInfoAsync());
+            Assert.Equal(CloudSync.Outcome.Uploaded, await pcA.SyncAsync(store, id, "PC A"));
+            var info = await api.SyncInfoAsync();
+            Assert.Equal((1L, "PC A"), (info!.Version, info.Device));
+            // Le second poste reçoit la progression du premier, puis le premier reprend la copie du second.
+            await pcB.SyncAsync(store, id, "PC B");
+            Assert.Contains(new AchievementService(dbB).Earned(), e => e.Badge.Code == "first_win");
+            Assert.Equal(CloudSync.Outcome.Restored, await pcA.SyncAsync(store, id, "PC A"));
+            Assert.Equal(CloudSync.Outcome.Nothing, await pcB.SyncAsync(store, id, "PC B"));
+
+            var stale = await Assert.ThrowsAsync<AccountException>(() => api.SyncUploadAsync(CloudCopy.Export(dbA), 1, "PC A"));
+            Assert.Equal(("sync_conflict", HttpStatusCode.Conflict), (stale.Code, stale.Status));
+            await Assert.ThrowsAsync<CloudConflictException>(() => store.UploadAsync(CloudCopy.Export(dbA), 1, "PC A"));
+            await api.ReportProgressAsync(new ProgressReport("Novice", 1200, 1, 0, 0, 1, 1, DateTimeOffset.UtcNow, new Dictionary<string, double>()));
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
     }
 }
