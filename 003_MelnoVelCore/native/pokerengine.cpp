@@ -322,7 +322,7 @@ std::vector<Combo> parse_range(const char* spec, Mask known)
             for (size_t p; (p = t.find("10")) != std::string::npos;) t.replace(p, 2, "T");
             t.erase(std::remove_if(t.begin(), t.end(), [](char c) { return c == ' ' || c == '\t'; }), t.end());
 
-            if (t.size() == 4 && suit_of(t[1]) >= 0 && suit_of(t[3]) >= 0)
+            if (t.size() == 4 && suit_of(t[1]) >= 0)
             {
                 auto cards = parse_cards(t.c_str());
                 int i = 0, j = 0;
