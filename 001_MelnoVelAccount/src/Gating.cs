@@ -98,6 +98,7 @@ public sealed class FeatureGate
         Feature.MentalRoutines => Tier >= Tier.Starter,
         Feature.TiltDetector => Tier >= Tier.Pro,
         Feature.MentalCoach => Tier >= Tier.Pro,
+        Feature.CoachIa => Limits.CoachPerMonth > 0,
         _ => false,
     };
 

@@ -26,6 +26,7 @@ public enum Feature
     /// after it keeps the values of all existing members unchanged.
     /// </summary>
     IntensiveMode, HandAnalysis, MentalRoutines, TiltDetector, MentalCoach,
+    CoachIa,
 }
 
 /// <summary>Présentation d'un niveau d'abonnement.</summary>

@@ -94,9 +94,9 @@ public sealed class AppServices : IAsyncDisposable
         }
 
         var integrity = database.IntegrityCheck();
-        // A failed integrity check does not stop startup. The module is marked NotImplemented, and
+        // A failed integrity check does not stop startup. The module is marked Degraded, and
         // the check's text appears in its detail.
-        modules.Set(ModDatabase, integrity == "ok" ? ModuleState.Ready : ModuleState.NotImplemented,
+        modules.Set(ModDatabase, integrity == "ok" ? ModuleState.Ready : ModuleState.Degraded,
                     $"Schéma v{database.SchemaVersion} — intégrité : {integrity}");
 
         var repository = new PokerRepository(database);
@@ -139,7 +139,7 @@ public sealed class AppServices : IAsyncDisposable
             log.Error("engine", "Moteur C++ indisponible : " + engineError);
         }
 
-        modules.Set(ModCoach, ModuleState.NotImplemented, "Explications calculées par le moteur · modèle de langage non branché");
+        modules.Set(ModCoach, ModuleState.Degraded, "Explications calculées par le moteur · modèle de langage non branché");
 
         return services;
     }

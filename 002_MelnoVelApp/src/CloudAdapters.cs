@@ -40,9 +40,9 @@ public static class CloudSyncRunner
         try
         {
             var outcome = await s.Cloud.SyncAsync(new AccountCloudStore(s.Account), acc.Id, "PC · " + Environment.MachineName);
-            // Only a pull or a conflict changes local data; Updated is raised on the UI thread,
+            // Only a restore or a merge changes local data; Updated is raised on the UI thread,
             // and is skipped when there is no running Application.
-            if (outcome is CloudSync.Outcome.Pulled or CloudSync.Outcome.Conflict)
+            if (outcome is CloudSync.Outcome.Restored or CloudSync.Outcome.Merged)
                 System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => Updated?.Invoke());
         }
         catch (Exception ex)

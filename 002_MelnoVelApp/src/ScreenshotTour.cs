@@ -95,12 +95,12 @@ public static class ScreenshotTour
             {
                 var rv = (RangesViewModel)vm.Pages.First(p => p is RangesViewModel);
                 Nav(typeof(RangesViewModel));
-                rv.Mode = RangeMode.Reference;
+                rv.Mode = 0;   // consultation
                 rv.SelectedSpot = rv.Spots.First(s => s.Spot?.Id == "rfi-BTN");
                 await Shot("ranges-reference", 1500);
                 rv.SelectedSpot = rv.Spots.First(s => s.Spot?.Id == "bb-btn-call");
                 await Shot("ranges-defense", 1000);
-                rv.Mode = RangeMode.Construction;
+                rv.Mode = 1;   // construction
                 rv.SelectedSpot = rv.Spots.First(s => s.Spot?.Id == "rfi-CO");
                 // Paints every cell whose class percentile is below 0.30 before the check.
                 foreach (var c in rv.Cells.Where(c => PreflopRanking.Percentile(c.Class) < 0.30))
@@ -144,7 +144,7 @@ public static class ScreenshotTour
                 {
                     var skill = skills[i];
                     Nav(typeof(ExercisesViewModel),
-                        (skill, PokerFormat.CashHoldem6));
+                        (skill, PokerFormat.Cash));
                     await Task.Delay(800);
                     if (exercises.LessonVisible)
                     {
@@ -170,14 +170,14 @@ public static class ScreenshotTour
                 var rep = S.Mental;
                 // Seeds each record only when absent, so repeated runs add no duplicates.
                 if (rep.TodayCheckIn() == null)
-                    rep.SaveCheckIn(new CheckIn(Feeling: 4, Energy: 2, Focus: 3, Sleep: 3, Note: "Courte nuit"));
+                    rep.SaveCheckIn(new CheckIn(Mood: 4, Energy: 2, Sleep: 3, Calm: 3, Note: "Courte nuit"));
                 if (rep.LatestTiltAnswers() is null)
                     rep.SaveTiltAnswers(new TiltAnswers(new[] { 3, 1, 2, 1, 0, 2, 1, 1, 2, 1, 3, 1, 0, 2, 1, 0 }));
                 if (rep.Sessions(100).Count == 0)
                 {
                     long id = rep.StartSession(new MentalSession
                     {
-                        Kind = SessionKind.Mtt, Goal = "Défendre ma grosse blinde",
+                        Kind = SessionKind.Online, Goal = "Défendre ma grosse blinde",
                         MaxMinutes = 90, MaxLoss = "2 buy-ins", Intention = "Passer mes mains limites hors de position"
                     });
                     // Relies on StartSession leaving that session open. The with expression copies
@@ -238,7 +238,7 @@ public static class ScreenshotTour
 
             // Un exercice avec leçon (préflop), la question, puis la correction.
             var ex = (ExercisesViewModel)vm.Pages.First(p => p is ExercisesViewModel);
-            Nav(typeof(ExercisesViewModel), (SkillId.PreflopRfi, PokerFormat.CashHoldem6));
+            Nav(typeof(ExercisesViewModel), (SkillId.PreflopOpen, PokerFormat.Cash));
             await Task.Delay(800);
             if (ex.LessonVisible)
             {

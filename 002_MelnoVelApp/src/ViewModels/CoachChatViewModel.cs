@@ -112,8 +112,8 @@ public sealed partial class CoachChatViewModel : ObservableObject
     /// <summary>Niveau conversationnel du joueur (voir <see cref="ProgressService.ExplanationLevel"/>).</summary>
     private static string LevelCode() => S.Progress.ExplanationLevel() switch
     {
-        PlayerLevel.Novice or PlayerLevel.Beginner => "beginner",
-        PlayerLevel.Experienced or PlayerLevel.Grinder => "advanced",
+        PlayerLevel.Beginner or PlayerLevel.ConfirmedBeginner => "beginner",
+        PlayerLevel.Advanced or PlayerLevel.Expert => "advanced",
         _ => "intermediate",
     };
 
@@ -173,7 +173,7 @@ public sealed partial class CoachChatViewModel : ObservableObject
         // Only blunders from the last 14 days count. Skills are ranked by number of blunders, and
         // at most three are listed.
         var since = DateTimeOffset.Now.AddDays(-14);
-        foreach (var grp in S.Academy.GetAttempts(1, since: since).Where(a => a.Verdict == Verdict.Blunder)
+        foreach (var grp in S.Academy.GetAttempts(1, since: since).Where(a => a.Verdict == Verdict.MajorError)
                      .GroupBy(a => a.Skill).OrderByDescending(g => g.Count()).Take(3))
             facts.Add($"Erreurs majeures sur 14 jours en « {Skills.Get(grp.Key).Name} » : {grp.Count()}");
 

@@ -211,13 +211,13 @@ public sealed partial class DashboardViewModel : PageViewModel
 
         Errors.Clear();
         // Keeps the first eight mistakes or blunders, in the order GetAttempts returns them.
-        foreach (var a in attempts.Where(a => a.Verdict is Verdict.Blunder or Verdict.Mistake).Take(8))
+        foreach (var a in attempts.Where(a => a.Verdict is Verdict.MajorError or Verdict.MinorError).Take(8))
         {
             Errors.Add(new ErrorLine(a.CreatedAt.ToLocalTime().ToString("dd/MM HH:mm", Fr),
                 Skills.Get(a.Skill).Name,
-                a.Verdict == Verdict.Blunder ? "Erreur importante" : "Petite erreur",
+                a.Verdict == Verdict.MajorError ? "Erreur importante" : "Petite erreur",
                 $"Réponse « {MelnoVel.Core.Strategy.StrategyService.Label(a.Chosen)} » au lieu de « {MelnoVel.Core.Strategy.StrategyService.Label(a.Recommended)} »" +
-                (a.EvLoss is > 0 ? $" · −{a.EvLoss:0.00} {(a.Skill == SkillId.Tournaments ? "pts de gains" : "BB")}" : "")));
+                (a.EvLoss is > 0 ? $" · −{a.EvLoss:0.00} {(a.Skill == SkillId.Icm ? "pts de gains" : "BB")}" : "")));
         }
         HasErrors = Errors.Count > 0;
 

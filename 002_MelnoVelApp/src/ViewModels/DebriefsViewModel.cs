@@ -97,10 +97,10 @@ public sealed partial class DebriefsViewModel : ObservableObject
         // Erreurs décision par décision, triées par coût.
         ErrorsList.Clear();
         // Only mistakes and blunders are listed, costliest first, capped at 15.
-        foreach (var x in d.DecisionList.Where(x => x.Verdict is Verdict.Mistake or Verdict.Blunder).OrderByDescending(x => x.EvLossBb).Take(15))
+        foreach (var x in d.DecisionList.Where(x => x.Verdict is Verdict.MinorError or Verdict.MajorError).OrderByDescending(x => x.EvLossBb).Take(15))
             ErrorsList.Add(new DecisionLine($"n°{x.HandNumber}", x.Street,
                 $"{x.HeroCards}{(x.Board != "" ? " · board " + x.Board : "")} · {x.Position} · {x.StackBb:0.#} BB",
-                x.Action, x.Recommended, x.Verdict == Verdict.Blunder ? "Erreur importante" : "Petite erreur", x.Verdict.ToString(), x.Method));
+                x.Action, x.Recommended, x.Verdict == Verdict.MajorError ? "Erreur importante" : "Petite erreur", x.Verdict.ToString(), x.Method));
     }
 
     [RelayCommand]

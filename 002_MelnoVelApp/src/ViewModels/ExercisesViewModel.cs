@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using MelnoVel.Core.Academy;
 using MelnoVel.Core.Models;
 using MelnoVel.Core.Strategy;
-using MelnoVel.App.Services;
 namespace MelnoVel.App.ViewModels;
 
 /// <summary>Entraînement : bilan, programme du jour, entraînement libre, examen de grade,
@@ -196,7 +195,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
         SelectedSelfLevel = profile.SelfLevel is { } sl ? SelfLevelChoices.First(c => c.Id == sl) : null;
         PlayCash = profile.PreferredFormats.Contains(PokerFormat.Cash);
         PlayMtt = profile.PreferredFormats.Contains(PokerFormat.Mtt);
-        PlaySng = profile.PreferredFormats.Contains(PokerFormat.Sng);
+        PlaySng = profile.PreferredFormats.Contains(PokerFormat.SitAndGo);
         // A stored objective outside the fixed list is shown as unselected.
         Objective = Objectives.Contains(profile.Objective ?? "") ? profile.Objective : null;
         Positioning = true;
@@ -213,7 +212,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
         var formats = new List<PokerFormat>();
         if (PlayCash) formats.Add(PokerFormat.Cash);
         if (PlayMtt) formats.Add(PokerFormat.Mtt);
-        if (PlaySng) formats.Add(PokerFormat.Sng);
+        if (PlaySng) formats.Add(PokerFormat.SitAndGo);
         var profile = S.Academy.GetProfile();
         S.Academy.SaveProfile(profile with
         {
@@ -301,7 +300,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
         // Counts today's attempts since local midnight, excluding assessments. The limit of 5000
         // caps the count.
         var today = S.Academy.GetAttempts(since: new DateTimeOffset(DateTime.Today), limit: 5000).Count(a => a.Mode != "assessment");
-        var gateCheck = gate.CanStartExercises(today);
+        var gateCheck = gate.CanStartExercises(today, false);
         if (!gateCheck.Allowed)
         {
             // A refused start leaves nothing queued.
@@ -568,7 +567,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
             var eval = await Task.Run(() => S.Strategy.Grade(s, optionId));
             // README §10.3 : répondre après avoir consulté l'aide ne peut plus donner une
             // réussite parfaite — le verdict est ramené à l'erreur mineure (score 0,75).
-            if (_hintUsed && eval.Verdict == Verdict.Success)
+            if (_hintUsed && eval.Verdict == Verdict.Correct)
                 eval = eval with { Verdict = Verdict.MinorError, Score = 0.75 };
             // Record runs after the rating is read into before, so the gain computed below
             // reflects this answer.
@@ -622,7 +621,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
                     $"Erreurs répétées en « {Skills.Get(s.Skill).Name} » ({recent.Count} erreurs majeures en 7 jours).");
 
             VerdictKind = eval.Verdict.ToString();
-            VerdictText = coach.Headline + (eval.Verdict == Verdict.Success
+            VerdictText = coach.Headline + (eval.Verdict == Verdict.Correct
                 ? ""
                 : " · réponse attendue : " + CoachExplainer.OptionLabel(s, eval.Result.RecommendedOption));
             Explanation = coach.Body;
@@ -638,7 +637,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
 
             // README §6 : chat coach guidé par boutons fixes (« Pourquoi ma réponse est mauvaise ? »...).
             var (chatReason, chatCore) = CoachChatViewModel.ForExercise(s, eval, coach.Body);
-            Chat.SetContext(chatReason, chatCore, eval.Verdict == Verdict.Success
+            Chat.SetContext(chatReason, chatCore, eval.Verdict == Verdict.Correct
                 ? ["Quelle est la règle à retenir ?", "Dans quel cas la réponse changerait ?"]
                 : ["Pourquoi ma réponse est une erreur ?", "Comment raisonner la prochaine fois ?", "Dans quel cas ma réponse serait bonne ?"]);
 

@@ -98,7 +98,7 @@ public sealed partial class HandsViewModel : PageViewModel
     {
         // Access is re-read on every showing, so a subscription change takes effect without
         // restarting.
-        FullAccess = S.Account.Gate.Has(Feature.FullHandAnalysis);
+        FullAccess = S.Account.Gate.Has(Feature.HandAnalysis);
         AccessText = FullAccess
             ? "Formule Elite : toutes vos mains sont analysées."
             : $"Aperçu : les {PreviewHands} mains les plus récentes de chaque import sont analysées. "
@@ -222,7 +222,7 @@ public sealed partial class HandsViewModel : PageViewModel
                     .Select(x => x.Action + " : " + x.Why);
                 Opponents.Add(new OpponentBookLine(e.Name, e.Read.Name,
                     "confiance " + e.Read.Confidence,
-                    e.Stats.Describe(extended: true), string.Join("\n", exploits)));
+                    e.Stats.Describe(full: true), string.Join("\n", exploits)));
             }
             OpponentsText = entries.Count == 0
                 ? "Aucun adversaire n'apparaît dans au moins 15 de vos mains : importez davantage de mains pour profiler les joueurs que vous croisez souvent."
@@ -245,7 +245,7 @@ public sealed partial class HandsViewModel : PageViewModel
             var verdict = h.Worst;
             HandLines.Add(new HandLine(h.Key, h.PlayedAt.ToString("dd/MM HH:mm", Fr), h.Position,
                 h.HeroCards, h.NetBb.ToString("+0.#;-0.#;0", Fr) + " BB", h.NetBb >= 0,
-                verdict switch { Verdict.MajorError => "Erreur", Verdict.MinorError => "Imprécision", Verdict.Correct or Verdict.Good => "Juste", _ => "" },
+                verdict switch { Verdict.MajorError => "Erreur", Verdict.MinorError => "Imprécision", Verdict.Correct or Verdict.Acceptable => "Juste", _ => "" },
                 verdict?.ToString() ?? "", h.Stakes));
         }
         // The first hand with an error is preselected, falling back to the first hand.
@@ -266,9 +266,9 @@ public sealed partial class HandsViewModel : PageViewModel
 
         foreach (var d in h.Decisions)
             Decisions.Add(new DecisionView(d.Spot,
-                d.Verdict switch { Verdict.Good => "Bonne décision", Verdict.Correct => "Acceptable", Verdict.MinorError => "Imprécision", _ => "Erreur" },
+                d.Verdict switch { Verdict.Correct => "Bonne décision", Verdict.Acceptable => "Acceptable", Verdict.MinorError => "Imprécision", _ => "Erreur" },
                 d.Verdict.ToString(),
-                $"Vous avez choisi « {d.Chosen.Label()} » · le moteur conseille « {d.Recommended.Label()} »"
+                $"Vous avez choisi « {StrategyService.Label(d.Chosen)} » · le moteur conseille « {StrategyService.Label(d.Recommended)} »"
                 + (d.EvLossBb is { } loss && loss > 0.005 ? $" · coût estimé {d.EvLossBb:0.##} {d.EvUnit}" : ""),
                 d.Facts, d.Note));
 
@@ -286,9 +286,9 @@ public sealed partial class HandsViewModel : PageViewModel
             var who = Who(a.Player);
             var verb = a.Kind switch
             {
-                HandActionKind.PostAnte => "paie l'ante (" + Bb(a.Added) + ")",
-                HandActionKind.PostSmallBlind => "paie la petite blinde (" + Bb(a.Added) + ")",
-                HandActionKind.PostBigBlind => "paie la grosse blinde (" + Bb(a.Added) + ")",
+                HandActionKind.Ante => "paie l'ante (" + Bb(a.Added) + ")",
+                HandActionKind.SmallBlind => "paie la petite blinde (" + Bb(a.Added) + ")",
+                HandActionKind.BigBlind => "paie la grosse blinde (" + Bb(a.Added) + ")",
                 HandActionKind.Fold => "passe",
                 HandActionKind.Check => "checke",
                 HandActionKind.Call => "suit " + Bb(a.Added),
@@ -361,7 +361,7 @@ public sealed partial class HandsViewModel : PageViewModel
             var progress = new Progress<string>(t => Message = t);
             // The limit is read from the gate at import time, not from FullAccess. Null means no
             // limit.
-            var limit = S.Account.Gate.Has(Feature.FullHandAnalysis) ? (int?)null : PreviewHands;
+            var limit = S.Account.Gate.Has(Feature.HandAnalysis) ? (int?)null : PreviewHands;
             var service = new HandImportService(S.Hands, S.Strategy);
             // Parsing and analysis run off the UI thread.
             var result = await Task.Run(() =>
@@ -401,8 +401,8 @@ public sealed partial class HandsViewModel : PageViewModel
     private void TrainWeakest()
     {
         if (_weakest is not { } skill) return;
-        // The first tag of the weakest skill is passed to training. It may be null.
-        NavigateTo?.Invoke(typeof(TrainingViewModel), Skills.Get(skill).Tags.FirstOrDefault());
+        // The weakest skill is trained in its first format.
+        NavigateTo?.Invoke(typeof(ExercisesViewModel), (skill, Skills.Get(skill).Formats[0]));
     }
 
     [RelayCommand]

@@ -16,7 +16,7 @@ namespace MelnoVel.App.ViewModels
 {
     public sealed partial class LabViewModel : PageViewModel
     {
-        [ObservableProperty] private UsageContext _context = UsageContext.Training;
+        [ObservableProperty] private UsageContext _context = UsageContext.Study;
         [ObservableProperty] private PlatformRow? _platform;
         [ObservableProperty] private HandRow? _selectedHand;
 
@@ -40,7 +40,7 @@ namespace MelnoVel.App.ViewModels
         public ObservableCollection<HandRow> Hands { get; } = new();
         public ObservableCollection<GtoFinding> Findings { get; } = new();
         public ObservableCollection<ActionLine> HandActions { get; } = new();
-        public UsageContext[] Contexts { get; } = { UsageContext.Training, UsageContext.Replay };
+        public UsageContext[] Contexts { get; } = { UsageContext.Study, UsageContext.Replay };
 
         /// <summary>
         /// A new scope is built on each read. Platform 1 is used when none is selected.
@@ -219,9 +219,9 @@ namespace MelnoVel.App.ViewModels
                 HandActions.Add(new ActionLine(a.Street, who.GetValueOrDefault(a.PlayerId, "?"), a.ActionType, a.Amount?.ToString("0.##") ?? ""));
 
             // cartes réellement observées, à la place du placeholder de range
-            var heroCards = detail.Cards.Where(c => c.Zone == CardZone.Hole).Select(c => c.CardCode);
+            var heroCards = detail.Cards.Where(c => c.Zone == CardZone.Hero).Select(c => c.CardCode);
             var board = detail.Cards.Where(c => c.Zone == CardZone.Board).Select(c => c.CardCode);
-            var newPlayers = detail.Cards.Where(c => c.Zone == CardZone.NewPlayer)
+            var newPlayers = detail.Cards.Where(c => c.Zone == CardZone.Showdown)
                 .GroupBy(c => c.PlayerId).Select(g => string.Concat(g.Select(c => c.CardCode)));
 
             // The hero line comes first, then one line per opponent with shown cards. "random"

@@ -15,7 +15,7 @@ public static class LeagueSync
     public static LeagueProgressRequest Compute(AppServices s, DateTimeOffset weekStart)
     {
         // Initial-assessment attempts are excluded, matching the points rules shown to the player.
-        var attempts = s.Academy.GetAttempts(1, from: weekStart, limit: 5000)
+        var attempts = s.Academy.GetAttempts(1, since: weekStart, limit: 5000)
             .Where(a => a.Mode != "assessment").ToList();
 
         // Only 200 debriefs are read, and then only this week's wins are counted.
@@ -29,9 +29,9 @@ public static class LeagueSync
         return new LeagueProgressRequest(
             Grade:   s.Academy.GetProfile(1).Rank.ToString(),
             Points:  points,
-            Attempts: attempts.Count,
-            Correct: attempts.Count(a => a.Verdict is Verdict.Correct or Verdict.CorrectNoTag),
-            Wins:    wins);
+            Exercises: attempts.Count,
+            Correct: attempts.Count(a => a.Verdict is Verdict.Correct or Verdict.Acceptable),
+            TournamentWins: wins);
     }
 
     /// <summary>Envoie la semaine au serveur si le joueur a rejoint le classement.</summary>
@@ -41,7 +41,7 @@ public static class LeagueSync
             return null;
         try
         {
-            var (_, ws) = LeagueRules.WeekOf(DateTimeOffset.UtcNow);
+            var (_, ws, _) = LeagueRules.WeekOf(DateTimeOffset.UtcNow);
             return await s.Account.LeagueProgressAsync(Compute(s, ws));
         }
         catch (Exception e)

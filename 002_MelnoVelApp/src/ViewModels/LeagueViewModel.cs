@@ -161,7 +161,7 @@ public sealed partial class LeagueViewModel : PageViewModel
             // The local flag is set only after the server has accepted the join.
             S.Settings.LeagueJoined = true;
             S.SaveSettings();
-            var (_, ws) = LeagueRules.WeekOf(DateTimeOffset.UtcNow);
+            var (_, ws, _) = LeagueRules.WeekOf(DateTimeOffset.UtcNow);
             // This week's totals are pushed right away so the player appears in the ranking.
             Show(await S.Account.LeagueProgressAsync(LeagueSync.Compute(S, ws)));
         }

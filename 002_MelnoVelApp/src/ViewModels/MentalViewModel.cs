@@ -119,10 +119,11 @@ public sealed partial class MentalViewModel : PageViewModel
             MentalChat.SetContext(
                 "Conversation de préparation mentale depuis l'onglet Mental.",
                 Array.Empty<string>(),
+                new[] {
                 "Comment ne plus partir en tilt après un bad beat ?",
                 "Je perds depuis deux semaines, je doute de moi",
                 "Aide-moi à préparer ma prochaine session",
-                "Comment rester concentré sur un long tournoi ?");
+                "Comment rester concentré sur un long tournoi ?" });
         }
     }
 
@@ -180,8 +181,8 @@ public sealed partial class MentalViewModel : PageViewModel
         ReadinessAdvice = readiness.Advice;
         var color = readiness.Level switch
         {
-            ReadinessLevel.Good => Color.FromRgb(0x34, 0xD3, 0x99),
-            ReadinessLevel.AlmostGood => Color.FromRgb(0xFB, 0xBF, 0x24),
+            ReadinessLevel.Green => Color.FromRgb(0x34, 0xD3, 0x99),
+            ReadinessLevel.Caution => Color.FromRgb(0xFB, 0xBF, 0x24),
             _ => Color.FromRgb(0xF8, 0x71, 0x71),
         };
         ReadinessBrush = new SolidColorBrush(color);
@@ -207,7 +208,7 @@ public sealed partial class MentalViewModel : PageViewModel
         LoadJournal();
         // The breathing advice only replaces the label when the exercise is not running, so the
         // live phase label is never overwritten.
-        if (MentalAdvisor.Assess(check).Level != ReadinessLevel.Good && !BreathRunning)
+        if (MentalAdvisor.Assess(check).Level != ReadinessLevel.Green && !BreathRunning)
         {
             BreathLabel = "Conseil : commencez par cet exercice de respiration avant votre séance.";
         }
@@ -282,8 +283,8 @@ public sealed partial class MentalViewModel : PageViewModel
     public IReadOnlyList<SessionKindChoice> Kinds { get; } = new[]
     {
         new SessionKindChoice(SessionKind.Training, "Entraînement"),
-        new SessionKindChoice(SessionKind.OnlineCash, "Partie en ligne"),
-        new SessionKindChoice(SessionKind.LiveCash, "Partie en live"),
+        new SessionKindChoice(SessionKind.Online, "Partie en ligne"),
+        new SessionKindChoice(SessionKind.Live, "Partie en live"),
     };
 
     [ObservableProperty] private string _goal = "";
@@ -612,15 +613,15 @@ public sealed partial class MentalViewModel : PageViewModel
         DetectorHasData = report.Level != default;
         DetectorTitle = report.Level switch
         {
-            TiltLevel.Marked => "Tilt marqué après les coups durs",
-            TiltLevel.Elevated => "Légère baisse après les coups durs",
+            TiltLevel.Strong => "Tilt marqué après les coups durs",
+            TiltLevel.Light => "Légère baisse après les coups durs",
             TiltLevel.None => "Aucun tilt mesuré",
             _ => "Pas encore assez de données",
         };
         DetectorBrush = report.Level switch
         {
-            TiltLevel.Marked => new SolidColorBrush(Color.FromRgb(0xF8, 0x71, 0x71)),
-            TiltLevel.Elevated => new SolidColorBrush(Color.FromRgb(0xFB, 0xBF, 0x24)),
+            TiltLevel.Strong => new SolidColorBrush(Color.FromRgb(0xF8, 0x71, 0x71)),
+            TiltLevel.Light => new SolidColorBrush(Color.FromRgb(0xFB, 0xBF, 0x24)),
             TiltLevel.None => new SolidColorBrush(Color.FromRgb(0x34, 0xD3, 0x99)),
             _ => new SolidColorBrush(Color.FromRgb(0x94, 0xA3, 0xB8)),
         };

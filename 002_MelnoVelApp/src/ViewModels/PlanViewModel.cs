@@ -33,9 +33,9 @@ public sealed partial class PlanViewModel : PageViewModel
     [ObservableProperty] private string _mathText = "";
     [ObservableProperty] private string _speedText = "";
     [ObservableProperty] private string _evText = "";
-    /// <summary>Le détail ne s'ouvre pas sans Catalyseur.</summary>
+    /// <summary>Le détail ne s'ouvre pas sans Starter.</summary>
     [ObservableProperty] private bool _showDetails;
-    /// <summary>Les conseils ne s'ouvrent pas sans Stratège.</summary>
+    /// <summary>Les conseils ne s'ouvrent pas sans Pro.</summary>
     [ObservableProperty] private bool _showAdvice;
     public ObservableCollection<TendencyBar> Tendencies { get; } = new();
     public ObservableCollection<string> Strengths { get; } = new();
@@ -90,10 +90,10 @@ public sealed partial class PlanViewModel : PageViewModel
     {
         FeatureGate gate = S.Account.Gate;
         TierName = gate.TierName;
-        ShowDetails = gate.Tier >= Tier.Catalyseur;
-        ShowAdvice = gate.Tier >= Tier.Stratege;
-        CanPersonal = gate.Has(Feature.ParcoursPersonnalises);
-        CanIntensive = gate.Has(Feature.ParcoursIntensifs);
+        ShowDetails = gate.Tier >= Tier.Starter;
+        ShowAdvice = gate.Tier >= Tier.Pro;
+        CanPersonal = gate.Has(Feature.PersonalPlan);
+        CanIntensive = gate.Has(Feature.IntensiveMode);
         // The toggle is cleared when the tier lacks intensive courses, so it cannot stay on after
         // a downgrade. The start commands still also require CanIntensive.
         if (!CanIntensive) Intensive = false;
@@ -216,7 +216,7 @@ public sealed partial class PlanViewModel : PageViewModel
             // Without the daily program feature, every course is locked with the Starter message
             // whatever the rank. The rank check applies only after that. A null lock means the
             // card is available.
-            string? lock_ = !gate.Has(Feature.ProgrammeDuJour) ? "Inclus dès la formule Starter"
+            string? lock_ = !gate.Has(Feature.PredefinedPrograms) ? "Inclus dès la formule Starter"
                 : (course.MinRank > rank ? "Dès le grade " + Ranks.Get(course.MinRank).Name : null);
             Catalog.Add(new CourseCard(course.Code, course.Name, course.Summary, course.Audience,
                 $"{course.Days.Count} jours", lock_ is null, lock_, active?.Code == course.Code));
@@ -244,7 +244,7 @@ public sealed partial class PlanViewModel : PageViewModel
     {
         // The gate is read again here rather than through the cached flags, and nothing starts if
         // the player declines the replacement.
-        if (!S.Account.Gate.Has(Feature.ProgrammeDuJour) || !ConfirmReplace()) return;
+        if (!S.Account.Gate.Has(Feature.PredefinedPrograms) || !ConfirmReplace()) return;
         ActiveCourse course = S.Progress.StartCourse(code!, Intensive && CanIntensive);
         Message = $"Programme « {course.Name} » commencé : lancez la première journée quand vous voulez.";
         Refresh();
@@ -301,7 +301,7 @@ public sealed partial class PlanViewModel : PageViewModel
     private void QuickAssessment() => NavigateTo?.Invoke(typeof(ExercisesViewModel), AssessmentLength.Quick);
 
     [RelayCommand]
-    private void FullAssessment() => NavigateTo?.Invoke(typeof(ExercisesViewModel), AssessmentLength.Full);
+    private void FullAssessment() => NavigateTo?.Invoke(typeof(ExercisesViewModel), AssessmentLength.Complete);
 
     /// <summary>Les formules d'abonnement se consultent sur la page du compte.</summary>
     [RelayCommand]

@@ -277,10 +277,10 @@ public sealed partial class RangesViewModel : PageViewModel
             {
                 // Order matters: opens take precedence, then raises, so a class listed under both
                 // 3bet and call shows as a raise.
-                cell.State = opens.Contains(cell.Class) ? CellState.Opens
-                    : raises.Contains(cell.Class) ? CellState.DefenseRaise
-                    : calls.Contains(cell.Class) ? CellState.DefenseCall
-                    : CellState.Fold;
+                cell.State = opens.Contains(cell.Class) ? CellState.Reference
+                    : raises.Contains(cell.Class) ? CellState.ReferenceRaise
+                    : calls.Contains(cell.Class) ? CellState.ReferenceCall
+                    : CellState.None;
             }
 
             // La largeur annoncée est celle de la ligne affichée.
@@ -299,11 +299,11 @@ public sealed partial class RangesViewModel : PageViewModel
             var reference = spot.Reference;
             foreach (var cell in Cells)
             {
-                // Painted and in the reference is Correct, painted only is Wrong, reference only
-                // is Missing, neither is Fold.
+                // Painted and in the reference is Correct, painted only is Extra, reference only
+                // is Missing, neither is None.
                 cell.State = _user.Contains(cell.Class)
-                    ? (reference.Contains(cell.Class) ? CellState.Correct : CellState.Wrong)
-                    : (reference.Contains(cell.Class) ? CellState.Missing : CellState.Fold);
+                    ? (reference.Contains(cell.Class) ? CellState.Correct : CellState.Extra)
+                    : (reference.Contains(cell.Class) ? CellState.Missing : CellState.None);
             }
         }
         else
@@ -312,7 +312,7 @@ public sealed partial class RangesViewModel : PageViewModel
             // qu'après « Vérifier »: on ne spoile pas le coloriage.
             foreach (var cell in Cells)
             {
-                cell.State = _user.Contains(cell.Class) ? CellState.Selected : CellState.Fold;
+                cell.State = _user.Contains(cell.Class) ? CellState.User : CellState.None;
             }
         }
 
@@ -360,7 +360,7 @@ public sealed partial class RangesViewModel : PageViewModel
 
         // Only the touched cell is repainted, but width and notation are recomputed from the whole
         // set.
-        cell.State = _paintValue ? CellState.Selected : CellState.Fold;
+        cell.State = _paintValue ? CellState.User : CellState.None;
         WidthText = Width(_user);
         Notation = _user.Count == 0 ? "—" : RangeText.Format(_user);
     }

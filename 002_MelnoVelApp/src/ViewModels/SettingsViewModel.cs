@@ -151,7 +151,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         ExplanationLevel = profile.ExplanationLevel;
         PrefCash = profile.PreferredFormats.Contains(PokerFormat.Cash);
         PrefMtt = profile.PreferredFormats.Contains(PokerFormat.Mtt);
-        PrefSng = profile.PreferredFormats.Contains(PokerFormat.Sng);
+        PrefSng = profile.PreferredFormats.Contains(PokerFormat.SitAndGo);
         Memory.Clear();
         foreach (var entry in S.Academy.GetMemory()) Memory.Add(entry);
         HasMemory = Memory.Count > 0;
@@ -164,7 +164,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         var formats = new List<PokerFormat>();
         if (PrefCash) formats.Add(PokerFormat.Cash);
         if (PrefMtt) formats.Add(PokerFormat.Mtt);
-        if (PrefSng) formats.Add(PokerFormat.Sng);
+        if (PrefSng) formats.Add(PokerFormat.SitAndGo);
         // Nothing is saved when no format is ticked, so a stored profile always has at least one
         // preferred format.
         if (formats.Count == 0) { Message = "Choisissez au moins un format."; return; }
@@ -213,7 +213,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         var existing = S.Repository.ListPermissions(value.Id);
         // Builds the full grid of three contexts × every feature in Features.All. A pair with no
         // stored row shows as Allowed = false, so anything not yet documented stays refused.
-        foreach (var context in new[] { UsageContext.Manual, UsageContext.ReplayImport, UsageContext.LiveBackground })
+        foreach (var context in new[] { UsageContext.Study, UsageContext.Replay, UsageContext.Live })
             foreach (var feature in Features.All)
             {
                 var row = existing.FirstOrDefault(x => x.FeatureCode == feature && x.Context == context);

@@ -127,7 +127,7 @@ public sealed partial class TrainerViewModel : PageViewModel
         // Les adversaires experts sont réservés aux formules payantes : sans cet accès,
         // le niveau retombe à intermédiaire.
         if (chosen == SkillLevel.Expert && App.Services != null &&
-            !S.Account.Gate.Has(Feature.TrainerExpert))
+            !S.Account.Gate.Has(Feature.ExpertBots))
             return SkillLevel.Intermediate;
 
         return chosen;
@@ -205,9 +205,9 @@ public sealed partial class TrainerViewModel : PageViewModel
         // ShowAdvice turns the prompt on, so it is turned back off here after the decision.
         AdviceVisible = false;        // déjà décidé : on montre le verdict, pas l'incitation
         VerdictGood = fb.Good;
-        VerdictTitle = fb.Verdict == Verdict.Best ? "Bonne décision"
-            : fb.Verdict == Verdict.Ok ? "Décision correcte"
-            : fb.Verdict == Verdict.Error ? "Erreur importante" : "Décision à revoir";
+        VerdictTitle = fb.Verdict == Verdict.Correct ? "Bonne décision"
+            : fb.Verdict == Verdict.Acceptable ? "Décision correcte"
+            : fb.Verdict == Verdict.MajorError ? "Erreur importante" : "Décision à revoir";
         // The coach's recommendation is appended only when the decision was not judged good.
         VerdictText = fb.Text + (fb.Good ? "" : " Le coach conseillait : " + a.Headline + ". " + a.Reason);
         VerdictVisible = true;
@@ -264,7 +264,7 @@ public sealed partial class TrainerViewModel : PageViewModel
     partial void OnThemeChanged(TableTheme value)
     {
         ThemeNote = null;
-        if (App.Services != null && !S.Account.Gate.Has(Feature.AdvancedThemes) &&
+        if (App.Services != null && !S.Account.Gate.Has(Feature.TableThemes) &&
             TableTheme.All.ToList().IndexOf(value) >= FreeThemes)
         {
             ThemeNote = "« " + value.Name + " » est réservé aux abonnés (dès la formule Starter).";
@@ -481,7 +481,7 @@ public sealed partial class TrainerViewModel : PageViewModel
         // This is only a notice. The actual downgrade happens in ResolveBotLevel and in
         // MaxBotLevel below.
         if (BotLevel.Id == "Expert" &&
-            !gate.Has(Feature.TrainerExpert))
+            !gate.Has(Feature.ExpertBots))
             Message = "Adversaires experts : réservés aux formules Pro et Elite. Ce tournoi se joue contre des intermédiaires.";
 
         S.Settings.TournamentsCount++;
@@ -505,7 +505,7 @@ public sealed partial class TrainerViewModel : PageViewModel
                 BotLevel = botLevel,
                 AdaptiveBots = BotLevel.Id == "adaptive",
                 // Formule gratuite : adversaires intermédiaires au plus.
-                MaxBotLevel = gate.Has(Feature.TrainerExpert) ? SkillLevel.Expert : SkillLevel.Intermediate
+                MaxBotLevel = gate.Has(Feature.ExpertBots) ? SkillLevel.Expert : SkillLevel.Intermediate
             },
             c => engine.EvaluateHand(c).Value);
         _game.Describer = c => engine.EvaluateHand(c).Description;

@@ -6,7 +6,7 @@ using MelnoVel.Core.Training;
 namespace MelnoVel.App.ViewModels;
 
 /// <summary>Un siege pret a etre affiche.</summary>
-public sealed class TrainerSeat : ObservableObject
+public sealed partial class TrainerSeat : ObservableObject
 {
     public required int Index { get; init; }
     /// Position en % du cadre du feutre.
@@ -52,7 +52,7 @@ public sealed class TrainerSeat : ObservableObject
 public sealed record ProfileChoice(OpponentProfile? Profile, string Name);
 
 /// <summary>Une ligne de l'onglet Adversaires : guess + verite + pastille.</summary>
-public sealed class OpponentLine : ObservableObject
+public sealed partial class OpponentLine : ObservableObject
 {
     public required TrainerPlayer Player { get; init; }
     /// <summary>
