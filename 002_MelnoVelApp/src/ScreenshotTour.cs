@@ -139,7 +139,7 @@ public static class ScreenshotTour
 
                 // Les deux exercices : leçon, question puis correction.
                 var exercises = (ExercisesViewModel)vm.Pages.First(p => p is ExercisesViewModel);
-                SkillId[] skills = { SkillId.Multiway, SkillId.Probe };
+                SkillId[] skills = { SkillId.OpponentRead, SkillId.Exploit };
                 for (int i = 0; i < skills.Length; i++)
                 {
                     var skill = skills[i];

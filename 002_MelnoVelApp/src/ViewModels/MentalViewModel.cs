@@ -507,7 +507,7 @@ public sealed partial class MentalViewModel : PageViewModel
     {
         var tilt = Repo.LatestTiltAnswers();
         // The profile is null when no tilt test has been saved.
-        var profile = tilt is null ? null : TiltProfile.Score(tilt.Value.Answers.Scores);
+        var profile = tilt is null ? null : TiltProfile.Score(tilt.Value.Value.Scores);
         RiskMessage = MentalAdvisor.RiskMessage(Repo.Sessions(60).Select(s => s.Session), profile);
     }
 
@@ -534,7 +534,7 @@ public sealed partial class MentalViewModel : PageViewModel
         {
             return;
         }
-        var profile = TiltProfile.Score(saved.Value.Answers.Scores);
+        var profile = TiltProfile.Score(saved.Value.Value.Scores);
         TiltSummary = profile.Summary;
         TiltDate = "Test fait le " + saved.Value.At.LocalDateTime.ToString("d MMMM yyyy", Fr);
         // Scores whose trigger is among the main triggers are highlighted.

@@ -206,6 +206,39 @@ public sealed class ProgressService(AcademyRepository repo)
 
     public ActiveCourse? ActiveCourse() => repo.GetActiveCourse();
 
+    /// <summary>
+    /// Programme du jour, créé au premier appel de la journée : la journée du cours en cours, sinon
+    /// les priorités du diagnostic complétées par les compétences accessibles les plus faibles.
+    /// Le volume suit le temps disponible du profil (<see cref="Courses.Volume"/>).
+    /// </summary>
+    public TrainingProgram TodayProgram()
+    {
+        string today = DateTime.Today.ToString("yyyy-MM-dd");
+        if (repo.GetProgram("daily", today) is { } existing)
+            return existing;
+        UserProfile profile = repo.GetProfile();
+        IReadOnlyList<SkillRating> ratings = repo.GetSkills();
+        double Rating(SkillId s) => ratings.FirstOrDefault(r => r.Skill == s)?.Rating ?? InitialRating;
+        ProgramItem Item(SkillId s, int count, int offset, bool intensive, string reason)
+        {
+            IReadOnlyList<PokerFormat> formats = Skills.Get(s).Formats;
+            return new ProgramItem(0, s, formats.FirstOrDefault(profile.PreferredFormats.Contains, formats[0]),
+                Math.Clamp(RecommendedDifficulty(Rating(s)) + offset, 1, 5),
+                Courses.Volume(count, profile.DailyMinutes, intensive), 0, reason);
+        }
+
+        if (repo.GetActiveCourse() is { Finished: false } course)
+            return repo.SaveProgram("daily", today,
+                course.Today.Steps.Select(st => Item(st.Skill, st.Count, st.DifficultyOffset, course.Intensive, course.Today.Goal)),
+                courseDay: course.DaysDone + 1);
+
+        List<SkillId> available = AvailableSkills().Select(a => a.Skill).ToList();
+        List<SkillId> priorities = Diagnose().Priorities.Where(available.Contains).ToList();
+        IEnumerable<ProgramItem> items = priorities.Concat(available.OrderBy(Rating)).Distinct().Take(3)
+            .Select(s => Item(s, 5, 0, false, priorities.Contains(s) ? "Priorité de votre diagnostic" : "Compétence à renforcer"));
+        return repo.SaveProgram("daily", today, items);
+    }
+
     /// <summary>Programme standard (académie ou intensif), commencé aujourd'hui.</summary>
     public ActiveCourse StartCourse(string code, bool intensive = false)
     {
