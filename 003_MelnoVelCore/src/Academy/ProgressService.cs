@@ -110,7 +110,7 @@ public sealed class ProgressService(AcademyRepository repo)
         IReadOnlyList<PokerFormat> formats = repo.GetProfile().PreferredFormats;
         // Only rated skills in the preferred formats count; with none, the result is
         // InitialRating.
-        var rated = repo.GetSkills().Where(s => s.Rated && Skills.Get(s.Skill).Format is { } f && formats.Contains(f)).ToList();
+        var rated = repo.GetSkills().Where(s => s.Rated && Skills.Get(s.Skill).Formats.Any(formats.Contains)).ToList();
         return rated.Count == 0 ? InitialRating : Math.Round(rated.Average(s => s.Rating), 1);
     }
 
@@ -147,8 +147,8 @@ public sealed class ProgressService(AcademyRepository repo)
         SelfLevel reach = includeDeclared ? (SelfLevel)Math.Max((int)(profile.SelfLevel ?? 0), (int)profile.Rank)
             : profile.Rank;
         return Skills.All
-            .Where(k => k.MinRank <= reach && k.Format is { } f && profile.PreferredFormats.Contains(f))
-            .Select(k => (k.Id, (PokerFormat)k.Format!))
+            .Where(k => k.MinRank <= reach && k.Formats.Any(profile.PreferredFormats.Contains))
+            .Select(k => (k.Id, k.Formats.First(profile.PreferredFormats.Contains)))
             .ToList();
     }
 
@@ -206,6 +206,39 @@ public sealed class ProgressService(AcademyRepository repo)
 
     public ActiveCourse? ActiveCourse() => repo.GetActiveCourse();
 
+    /// <summary>
+    /// Programme du jour, créé au premier appel de la journée : la journée du cours en cours, sinon
+    /// les priorités du diagnostic complétées par les compétences accessibles les plus faibles.
+    /// Le volume suit le temps disponible du profil (<see cref="Courses.Volume"/>).
+    /// </summary>
+    public TrainingProgram TodayProgram()
+    {
+        string today = DateTime.Today.ToString("yyyy-MM-dd");
+        if (repo.GetProgram("daily", today) is { } existing)
+            return existing;
+        UserProfile profile = repo.GetProfile();
+        IReadOnlyList<SkillRating> ratings = repo.GetSkills();
+        double Rating(SkillId s) => ratings.FirstOrDefault(r => r.Skill == s)?.Rating ?? InitialRating;
+        ProgramItem Item(SkillId s, int count, int offset, bool intensive, string reason)
+        {
+            IReadOnlyList<PokerFormat> formats = Skills.Get(s).Formats;
+            return new ProgramItem(0, s, formats.FirstOrDefault(profile.PreferredFormats.Contains, formats[0]),
+                Math.Clamp(RecommendedDifficulty(Rating(s)) + offset, 1, 5),
+                Courses.Volume(count, profile.DailyMinutes, intensive), 0, reason);
+        }
+
+        if (repo.GetActiveCourse() is { Finished: false } course)
+            return repo.SaveProgram("daily", today,
+                course.Today.Steps.Select(st => Item(st.Skill, st.Count, st.DifficultyOffset, course.Intensive, course.Today.Goal)),
+                courseDay: course.DaysDone + 1);
+
+        List<SkillId> available = AvailableSkills().Select(a => a.Skill).ToList();
+        List<SkillId> priorities = Diagnose().Priorities.Where(available.Contains).ToList();
+        IEnumerable<ProgramItem> items = priorities.Concat(available.OrderBy(Rating)).Distinct().Take(3)
+            .Select(s => Item(s, 5, 0, false, priorities.Contains(s) ? "Priorité de votre diagnostic" : "Compétence à renforcer"));
+        return repo.SaveProgram("daily", today, items);
+    }
+
     /// <summary>Programme standard (académie ou intensif), commencé aujourd'hui.</summary>
     public ActiveCourse StartCourse(string code, bool intensive = false)
     {
@@ -225,7 +258,7 @@ public sealed class ProgressService(AcademyRepository repo)
     private ActiveCourse Begin(string code, string name, IReadOnlyList<CourseDay> days, bool intensive)
     {
         ActiveCourse c = repo.StartCourse(code, name, days, intensive);
-        repo.DeleteUnstartedProgram("daily", DateTime.Today.ToString("yyyy-MM-dd"), keepCourseDay1: true);
+        repo.DeleteUnstartedProgram("daily", DateTime.Today.ToString("yyyy-MM-dd"), force: true);
         repo.AddMemory("course", $"Programme « {name} » commencé ({days.Count} jours{(intensive ? ", mode intensif" : "")}).");
         return c;
     }
@@ -248,7 +281,7 @@ public sealed class ProgressService(AcademyRepository repo)
         // course.
         if (existing?.Done >= existing?.Target && repo.GetActiveCourse() is { Finished: false })
         {
-            repo.DeleteUnstartedProgram("daily", today, keepCourseDay1: true);
+            repo.DeleteUnstartedProgram("daily", today, force: true);
             return true;
         }
         return false;
@@ -297,7 +330,7 @@ public sealed class ProgressService(AcademyRepository repo)
         return repo.GetAttempts(1, DateTimeOffset.Now.AddDays(-60), 3000)
             .GroupBy(a => a.SituationId)
             .Select(g => g.OrderBy(a => a.Id).ToList())
-            .Where(h => h.Any(a => a.Verdict is Verdict.Error or Verdict.MajorError))
+            .Where(h => h.Any(a => a.Verdict is Verdict.MinorError or Verdict.MajorError))
             .Select(h =>
             {
                 // Réussites consécutives les plus récentes : deux suffisent à sortir de la liste.
@@ -384,7 +417,7 @@ public sealed class ProgressService(AcademyRepository repo)
     {
         IReadOnlyList<PokerFormat> formats = repo.GetProfile().PreferredFormats;
         // Unlike GlobalRating, unrated skills count here as 0.
-        return repo.GetSkills().Where(s => Skills.Get(s.Skill).Format is { } f && formats.Contains(f)).Select(s => s.Rated ? s.Rating : 0).ToList();
+        return repo.GetSkills().Where(s => Skills.Get(s.Skill).Formats.Any(formats.Contains)).Select(s => s.Rated ? s.Rating : 0).ToList();
     }
 
     public RankStatus RankStatus()
@@ -447,7 +480,7 @@ public sealed class ProgressService(AcademyRepository repo)
         IReadOnlyList<PokerFormat> formats = repo.GetProfile().PreferredFormats;
         var rng = new Random(seed);
         List<SkillInfo> skills = Skills.All
-            .Where(k => k.MinRank <= target.Rank && k.Format is { } f && formats.Contains(f))
+            .Where(k => k.MinRank <= target.Rank && k.Formats.Any(formats.Contains))
             .OrderBy(_ => rng.Next()).ToList();
         if (skills.Count == 0)
             throw new InvalidOperationException("Aucune compétence disponible pour vos formats de jeu.");
@@ -457,7 +490,7 @@ public sealed class ProgressService(AcademyRepository repo)
         // 3 questions and two skills 2. The final shuffle keeps the order from following that
         // cycle. The same seed and skill list give the same exam.
         return Enumerable.Range(0, n)
-            .Select(i => new AssessmentItem(skills[i % skills.Count].Id, difficulty))
+            .Select(i => new AssessmentItem(skills[i % skills.Count].Id, skills[i % skills.Count].Formats.First(formats.Contains), difficulty, rng.Next(1, int.MaxValue)))
             .OrderBy(_ => rng.Next())
             .ToList();
     }
@@ -539,7 +572,7 @@ public sealed class ProgressService(AcademyRepository repo)
             .OrderByDescending(x => x.Item2).ToList();
         IReadOnlyList<PokerFormat> formats = repo.GetProfile().PreferredFormats;
         // The three lowest ratings in the player's formats, unrated skills included.
-        var toReview = repo.GetSkills().Where(s => Skills.Get(s.Skill).Format is { } f && formats.Contains(f))
+        var toReview = repo.GetSkills().Where(s => Skills.Get(s.Skill).Formats.Any(formats.Contains))
             .OrderBy(s => s.Rating).Take(3).Select(s => s.Skill).ToList();
         // Integer division: attempts without a duration count as zero and partial minutes are
         // dropped.
