@@ -21,7 +21,7 @@ public partial class RangesView : UserControl
                 // The default view is shared per collection, so this guard stops repeated
                 // DataContext changes from stacking duplicate groupings.
                 if (view.GroupDescriptions.Count == 0)
-                    view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(RangeSpotOption.Group)));
+                    view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(RangeSpotChoice.Group)));
             }
         };
     }
