@@ -31,13 +31,13 @@ public class AccountGateTests
         Assert.True(pro.CanStartExercises(10_000, false).Allowed);
         Assert.Null(pro.ExercisesLeft(10_000));
 
-        Feature[] features = [Feature.ExpertBots, Feature.Voice, Feature.PredefinedPrograms, Feature.TiltDetector, Feature.HandAnalysis, Feature.FullHistory];
+        Feature[] features = [Feature.ExpertBots, Feature.Voice, Feature.PredefinedPrograms, Feature.TiltDetector, Feature.HandAnalysis, Feature.FullHistory, Feature.CoachIa];
         bool[][] expected =
         [
-            [false, false, false, false, false, false],
-            [false, true, true, false, false, true],
-            [true, true, true, true, false, true],
-            [true, true, true, true, true, true],
+            [false, false, false, false, false, false, true],
+            [false, true, true, false, false, true, true],
+            [true, true, true, true, false, true, true],
+            [true, true, true, true, true, true, true],
         ];
         foreach (var tier in new[] { Tier.Free, Tier.Starter, Tier.Pro, Tier.Elite })
             Assert.Equal(expected[(int)tier], features.Select(new FeatureGate(tier).Has));

@@ -1,10 +1,9 @@
-using MelnoVel.Account;
 using MelnoVel.Core.Academy;
 using Xunit;
 
 namespace MelnoVel.Tests;
 
-public class ProgramAndCoachJobsTests
+public class ProgramJobTests
 {
     // Métier 7 : le programme du jour, d'après le profil puis d'après la journée du cours suivi.
     [Fact]
@@ -25,12 +24,5 @@ public class ProgramAndCoachJobsTests
 
         for (int i = 0; i < 3; i++) t.Answer(SkillId.Positions, 1, Verdict.Correct, 1, id: "p" + i);
         Assert.Equal(3, t.Progress.TodayProgram().Done);
-    }
-
-    // Métier 11 : le coach IA est ouvert à chaque formule (le serveur compte les questions).
-    [Fact]
-    public void CoachIsOpenToEveryTier()
-    {
-        Assert.All(Enum.GetValues<Tier>(), tier => Assert.True(new FeatureGate(tier).Has(Feature.CoachIa)));
     }
 }
