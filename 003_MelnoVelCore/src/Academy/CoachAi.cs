@@ -65,7 +65,7 @@ public static class CoachExplainer
         // 2. Explication adaptée au niveau
         var body = c.Level switch
         {
-            <= PlayerLevel.Beginner => Beginner(s, ev, best),
+            <= PlayerLevel.ConfirmedBeginner => Beginner(s, ev, best),
             PlayerLevel.Intermediate => Intermediate(s, ev, best),
             _ => Advanced(s, ev, best),
         };
