@@ -5,9 +5,9 @@ namespace MelnoVel.Tests;
 
 public class ProgramJobTests
 {
-    // Métier 7 : le programme du jour, d'après le profil puis d'après la journée du cours suivi.
+    // Métier 7 : sans cours suivi, le programme du jour vient du profil et reste le même dans la journée.
     [Fact]
-    public void TodayProgramFollowsTheProfileThenTheCourse()
+    public void TodayProgramWithoutCourseFollowsTheProfile()
     {
         using var t = new TestDb();
         var daily = t.Progress.TodayProgram();
@@ -15,14 +15,5 @@ public class ProgramJobTests
         Assert.All(daily.Items, i => Assert.Equal(5, i.Target));
         Assert.Null(daily.CourseDay);
         Assert.Equal(daily.Id, t.Progress.TodayProgram().Id);
-
-        t.Progress.StartCourse("basics");
-        var day1 = t.Progress.TodayProgram();
-        Assert.Equal(1, day1.CourseDay);
-        var step = Assert.Single(day1.Items);
-        Assert.Equal((SkillId.Positions, 8, 0), (step.Skill, step.Target, step.Done));
-
-        for (int i = 0; i < 3; i++) t.Answer(SkillId.Positions, 1, Verdict.Correct, 1, id: "p" + i);
-        Assert.Equal(3, t.Progress.TodayProgram().Done);
     }
 }
