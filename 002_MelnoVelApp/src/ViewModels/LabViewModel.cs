@@ -230,8 +230,9 @@ namespace MelnoVel.App.ViewModels
             Board = string.Join(" ", board);
             // A missing pot becomes 0, which hides the pot-odds rows in Equity.
             Pot = detail.Hand.Pot ?? 0;
-            // The position is left empty when no player is nicknamed "Héros".
-            Position = detail.Players.FirstOrDefault(p => p.Nickname == "Héros")?.Position ?? "";
+            // The hero is recorded by TrainerRecorder under the nickname "Vous"; without that row the
+            // position is left empty.
+            Position = detail.Players.FirstOrDefault(p => p.Nickname == "Vous")?.Position ?? "";
             Message = $"Main #{value.Id} chargée (confiance des données : {detail.Hand.Confidence:P0}). Les cartes adverses non montrées sont remplacées par une range.";
         }
     }
