@@ -242,7 +242,12 @@ public class EngineJobTests
         {
             if (game.HandOver)
             {
-                if (!recorded) { debrief.HandEnded(); recorder.RecordHand(game, handStart); recorded = true; }
+                if (!recorded)
+                {
+                    debrief.HandEnded(); recorder.RecordHand(game, handStart); recorded = true;
+                    // Deux mains par niveau : après une main impaire, il en reste une au niveau en cours.
+                    if (game.LevelIndex < TrainerConfig.Structure.Count - 1) Assert.Equal(game.HandNumber % 2, game.HandsUntilNextLevel);
+                }
                 if (game.TournamentOver) break;
                 handStart = DateTimeOffset.Now;
                 game.StartHand();

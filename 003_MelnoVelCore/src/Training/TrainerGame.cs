@@ -205,7 +205,7 @@ public sealed class TrainerGame
 
     /// <summary>Remaining hands at current level (0 = last level).</summary>
     public int HandsUntilNextLevel => LevelIndex < TrainerConfig.Structure.Count - 1
-        ? Config.HandsPerLevel - ((Math.Max(HandNumber, 1) - 1) % Config.HandsPerLevel) - (HandOver ? 0 : 1)
+        ? Config.HandsPerLevel - ((Math.Max(HandNumber, 1) - 1) % Config.HandsPerLevel) - (HandNumber == 0 ? 0 : 1)
         : 0;
 
     public bool IsHeroTurn => !HandOver && ActorIndex is { } a && Players[a].IsHero;
