@@ -15,7 +15,9 @@ public static class LeagueSync
     public static LeagueProgressRequest Compute(AppServices s, DateTimeOffset weekStart)
     {
         // Initial-assessment attempts are excluded, matching the points rules shown to the player.
-        var attempts = s.Academy.GetAttempts(1, since: weekStart, limit: 5000)
+        // created_at is stored in local time and compared as text, so the week start goes in local
+        // time too.
+        var attempts = s.Academy.GetAttempts(1, since: weekStart.ToLocalTime(), limit: 5000)
             .Where(a => a.Mode != "assessment").ToList();
 
         // Only 200 debriefs are read, and then only this week's wins are counted.
