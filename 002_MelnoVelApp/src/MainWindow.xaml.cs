@@ -9,5 +9,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         DataContext = new MainViewModel();
+        // Retour du navigateur après un paiement : le compte se recharge (une heure au plus après).
+        Activated += async (_, _) => await App.Services.Account!.RefreshAfterCheckoutAsync();
     }
 }
