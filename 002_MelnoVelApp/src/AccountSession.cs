@@ -156,7 +156,7 @@ public sealed partial class AccountSession : ObservableObject
         // Only images that were decoded are cached; failures leave no entry, so a later call tries
         // again.
         img = AvatarImages.FromBytes(data);
-        _avatars[key] = img;
+        if (img is not null) _avatars[key] = img;
         return img;
     }
 
