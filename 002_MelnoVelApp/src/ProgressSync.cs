@@ -16,7 +16,7 @@ public static class ProgressSync
             var attempts = s.Academy.GetAttempts();
             var tournaments = new DebriefRepository(s.Database).List(1, int.MaxValue);
             var report = new ProgressReport(
-                Grade: s.Progress.RankStatus().Current.Name,
+                Grade: s.Progress.RankStatus().Current.Rank.ToString(),
                 GlobalRating: s.Progress.GlobalRating(),
                 Exercises: attempts.Count,
                 Tournaments: tournaments.Count,
