@@ -220,6 +220,7 @@ public class EngineJobTests
         Assert.Equal((SelfLevel.Intermediate, 1.0, 0, 20), (record.Rank, record.Score, record.Majors, record.Questions));
         Assert.Equal(SelfLevel.Intermediate, app.Academy.GetProfile().Rank);
         Assert.Equal(SelfLevel.Experienced, app.Progress.ExamStatus().Next!.Rank);
+        Assert.Equal("Examen de grade", SessionKinds.Name(Assert.Single(app.History.Sessions.List()).Kind));
     }
 
     // Métier 13 : un tournoi de l'entraîneur joué jusqu'au vainqueur, enregistré et débriefé.

@@ -36,6 +36,7 @@ public static class SessionKinds
         Flashcards => "Cartes mémoire",
         Quiz => "Quiz de vocabulaire",
         Tournament => "Tournoi d'entraînement",
+        Exam => "Examen de grade",
         _ => kind,
     };
 }
