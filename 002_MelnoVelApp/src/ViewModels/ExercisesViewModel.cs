@@ -658,15 +658,6 @@ public sealed partial class ExercisesViewModel : PageViewModel
 
     private void Finish(bool interrupted)
     {
-        // The sync calls below are started without being awaited, so the report does not wait for
-        // them.
-        var badges = S.CheckBadges();
-        // README §7.3 : la ligue suit la progression hors bilan.
-        if (Mode != ExerciseMode.Assessment) LeagueSync.PushAsync(S);
-        // Synchronisation de la progression (README §36.2) et sauvegarde cloud (§15).
-        ProgressSync.PushAsync(S);
-        CloudSyncRunner.RunAsync(S);
-        BadgeText = badges.Count == 0 ? null : "Nouveau badge : " + string.Join(", ", badges.Select(b => $"« {b.Name} »")) + " !";
         HasSituation = false;
         var notes = new List<string>();
         string? before = null;
@@ -738,6 +729,15 @@ public sealed partial class ExercisesViewModel : PageViewModel
             S.Log.Error("exercises", "Rapport de séance", ex);
             Message = "Rapport indisponible : " + ex.Message;
         }
+        // Badges and syncs come once the session is closed (the « Sans faute » series needs its end)
+        // and the exam or assessment is saved. The syncs are started without being awaited.
+        var badges = S.CheckBadges();
+        // README §7.3 : la ligue suit la progression hors bilan.
+        if (Mode != ExerciseMode.Assessment) LeagueSync.PushAsync(S);
+        // Synchronisation de la progression (README §36.2) et sauvegarde cloud (§15).
+        ProgressSync.PushAsync(S);
+        CloudSyncRunner.RunAsync(S);
+        BadgeText = badges.Count == 0 ? null : "Nouveau badge : " + string.Join(", ", badges.Select(b => $"« {b.Name} »")) + " !";
         // Mode is reset below, so Repeat needs the mode kept here.
         _lastMode = Mode;
         CanRepeat = Mode == ExerciseMode.Free;
