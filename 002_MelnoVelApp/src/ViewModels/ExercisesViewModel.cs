@@ -379,8 +379,9 @@ public sealed partial class ExercisesViewModel : PageViewModel
         Answered = false;
         // README §41.2 : interrompre un bilan l'annule (pas de niveau calculé sur 2 réponses).
         if (Mode == ExerciseMode.Assessment && _done > 0) _adaptive = null;
-        // With no answers given, the empty session is deleted instead of producing a report.
-        if (_done > 0) Finish(interrupted: true);
+        // With no answers given, the empty session is deleted instead of producing a report, except
+        // in an exam: quitting it counts as a failure (RankExams.Rules, ProgressService.CompleteExam).
+        if (_done > 0 || Mode == ExerciseMode.Exam) Finish(interrupted: true);
         else
         {
             if (_sessionId is { } s0) try { S.History.Sessions.Delete(s0); } catch (Exception ex) { S.Log.Error("exercises", "Séance vide", ex); }
