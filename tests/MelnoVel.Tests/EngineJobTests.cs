@@ -328,6 +328,33 @@ public class EngineJobTests
         Assert.Equal(SkillId.BlindDefense, report.WeakestSkill);
     }
 
+    // Métier 15, chemins d'erreur : ce que l'import compte illisible (texte d'en-tête, autre jeu, blindes
+    // absentes, main sans cartes du joueur, autre site), un fichier trop récent, et une main après un BOM de jonction.
+    [Fact]
+    public void Job15_UnreadableHandsAndRecentFilesAreCounted()
+    {
+        using var app = new App();
+        var good = HandHistoryParser.Split(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "pokerstars-nl2.txt"))).First();
+        const string seats = "\nSeat 1: A ($2 in chips)\nSeat 2: B ($2 in chips)\nA: folds\n";
+        var joined = "Export du 14/03/2024\n"
+            + "PokerStars Hand #1: Omaha Pot Limit ($0.01/$0.02 USD) - 2024/03/14 20:00:00 CET" + seats + "Dealt to A [Ah Kh Qh Jh]\n\n"
+            + "PokerStars Hand #2: Hold'em No Limit - 2024/03/14 20:01:00 CET" + seats + "Dealt to A [Ah Kh]\n\n"
+            + "PokerStars Hand #3: Hold'em No Limit ($0.01/$0.02 USD) - 2024/03/14 20:02:00 CET" + seats + "\n\uFEFF" + good;
+        var files = new[] { ("joint.txt", joined, -1), ("autre-site.txt", "Poker Hand #RC1: Hold'em No Limit ($0.01/$0.02) - 2024/03/14 20:03:00" + seats, -1), ("en-cours.txt", good, 0) }
+            .Select(f =>
+            {
+                var path = Path.Combine(app.Dir, f.Item1);
+                File.WriteAllText(path, f.Item2);
+                File.SetLastWriteTime(path, DateTime.Now.AddDays(f.Item3));
+                return path;
+            }).ToList();
+        var store = new HandStore(Path.Combine(app.Dir, "hands.db"));
+
+        var result = new HandImportService(store, app.Strategy).Import(files, "fichiers", null, DateTime.Now);
+        Assert.Equal((3, 1, 0, 5, 1), (result.Files, result.Added, result.Duplicates, result.Unreadable, result.TooRecentFiles));
+        Assert.Equal("PokerStars:248315664012", Assert.Single(store.Hands(result.ImportId)).Key);
+    }
+
     // Métier 22 : équité et outs du labo sous permission, refus en direct, analyse de spot et rapport HTML.
     [Fact]
     public void Job22_LabCalculatesUnderPermissionsAndExportsAStudyReport()

@@ -1,4 +1,5 @@
 using MelnoVel.Core.Academy;
+using MelnoVel.Core.Data;
 using MelnoVel.Core.Debrief;
 using MelnoVel.Core.Mental;
 using MelnoVel.Core.Ranges;
@@ -110,5 +111,64 @@ public class MentalAndRangeJobsTests
         Assert.InRange(r.CashRate, 0.15, 0.25);
         Assert.Equal(5, r.SampleCurves.Count);
         Assert.All(r.SampleCurves, c => Assert.Equal(51, c.Count));
+    }
+
+    // Métier 20 : le rapport mental de la semaine et le résumé transmis au coach, tirés du journal enregistré.
+    [Fact]
+    public void WeeklyMentalReportAndCoachSummaryReadTheJournal()
+    {
+        using var t = new TestDb();
+        var mental = new MentalRepository(t.Database);
+        var now = DateTimeOffset.Now.AddMinutes(1);
+        mental.SaveCheckIn(new CheckIn(4, 4, 4, 4));
+        using (var c = t.Database.Open())
+            Db.Execute(c, "UPDATE mental_entries SET created_at = $t", new() { ["$t"] = now.AddDays(-8).ToString("o") });
+        mental.SaveCheckIn(new CheckIn(2, 4, 2, 3));
+        void Closed(MentalSession s) => mental.CloseSession(mental.StartSession(s), s);
+        Closed(new MentalSession { EndedAt = now.AddDays(-10), Tilt = 3, RespectedLimits = false, Chasing = true });
+        Closed(new MentalSession { EndedAt = now.AddDays(-2), Tilt = 1, RespectedLimits = false, FollowedIntention = true, Feeling = 2 });
+        Closed(new MentalSession { EndedAt = now.AddHours(-1), Tilt = 2, Feeling = 4, Lesson = "Je m'arrête après deux caves perdues" });
+        mental.StartSession(new MentalSession { Goal = "en cours" });
+        var answers = new int[16];
+        answers[5] = answers[13] = 3;
+        mental.SaveTiltAnswers(new TiltAnswers(answers));
+
+        // La semaine d'avant (check-in à J-8, session à J-10) ne sert qu'aux tendances ; la session ouverte n'est pas comptée.
+        var r = MentalAdvisor.WeeklyReport(mental, now);
+        Assert.Equal(7, r.Count);
+        Assert.Equal("1 check-in sur 7 jours. Moyennes : humeur 2,0/5 (en baisse), énergie 4,0/5 (stable), sommeil 2,0/5 (en baisse), sérénité 3,0/5 (en baisse).", r[0]);
+        Assert.StartsWith("1 jour en « prudence »", r[1]);
+        Assert.StartsWith("Le sommeil est votre point faible", r[2]);
+        Assert.Equal(["2 sessions avec bilan · limites respectées 1/2 · tilt moyen net.", "Intention tenue 1 fois sur 2.",
+            "Leçon à garder : « Je m'arrête après deux caves perdues »."], r.Skip(3).Take(3));
+        Assert.Contains("la routine avant chaque session", r[6]);
+        Assert.Empty(MentalAdvisor.WeeklyReport(mental, now.AddDays(30)));
+
+        Assert.Equal("Check-in du jour : humeur 2/5, énergie 4/5, sommeil 2/5, sérénité 3/5 (Prudence : fatigue).\n" +
+            "Déclencheurs de tilt : fatigue (fort).\n" +
+            "Dernière session : ressenti 4/5, tilt net, leçon notée : « Je m'arrête après deux caves perdues ».", MentalAdvisor.CoachSummary(mental));
+    }
+
+    // Grammaire des ranges (métier 16, cartes de référence) : « + », tirets, poids, casse, erreur ; la notation relue à l'identique.
+    [Fact]
+    public void RangeGrammarExpandsAndFormatsBack()
+    {
+        static string Names(string r) => string.Join(" ", HandClasses.Expand(r).Order().Select(HandClasses.Name));
+        Assert.Equal("JJ QQ KK AA", Names("JJ+"));
+        Assert.Equal("AJo AQo AKo", Names("AJo+"));
+        Assert.Equal("33 44 55", Names("55-33"));
+        Assert.Equal("A2s A3s A4s A5s", Names("A5s-A2s"));
+        Assert.Equal("65s 76s 87s", Names("87s-65s"));
+        Assert.Equal("KK AKs AKo", Names(" kk , KA, aks:0.5,,"));
+        Assert.Empty(HandClasses.Expand(""));
+        foreach (var bad in new[] { "AKx", "ZZ", "AK-", "A" })
+            Assert.StartsWith("Classe de main inconnue", Assert.Throws<ArgumentException>(() => RangeText.Parse(bad)).Message);
+
+        Assert.Equal("77+, A2s-A5s, ATs+, K9o, KQo", RangeText.Format(RangeText.Parse("KQo, ATs+, 77+, K9o, A5s-A2s")));
+        foreach (var range in PreflopCharts.All.SelectMany(c => c.Ranges.Values))
+        {
+            var set = HandClasses.Expand(range);
+            Assert.True(set.SetEquals(RangeText.Parse(RangeText.Format(set))), range);
+        }
     }
 }
