@@ -9,7 +9,6 @@ using MelnoVel.Core.Models;
 using MelnoVel.Core.Permissions;
 using MelnoVel.Core.Strategy;
 using MelnoVel.Core.Training;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace MelnoVel.Tests;
@@ -18,27 +17,18 @@ namespace MelnoVel.Tests;
 public class EngineJobTests
 {
     /// <summary>Base migrée dans un dossier temporaire, moteur natif, stratégie et générateur.</summary>
-    private sealed class App : IDisposable
+    private sealed class App : TestDb
     {
-        public string Dir { get; } = Path.Combine(Path.GetTempPath(), "melnovel-jobs-" + Guid.NewGuid().ToString("N"));
-        public MelnoVelDatabase Database { get; }
         public PokerRepository Repository { get; }
         public PermissionService Permissions { get; }
-        public AcademyRepository Academy { get; }
-        public ProgressService Progress { get; }
         public NativePokerEngine Engine { get; }
         public StrategyService Strategy { get; }
         public SituationGenerator Generator { get; }
-        public HistoryService History { get; }
 
         public App()
         {
-            Database = new MelnoVelDatabase(Path.Combine(Dir, "melnovel.db"));
-            Database.Migrate();
             Repository = new PokerRepository(Database);
             Permissions = new PermissionService(Repository);
-            Academy = new AcademyRepository(Database);
-            Progress = new ProgressService(Academy);
             Assert.True(NativePokerEngine.TryCreate(out var engine, out var error), error);
             Engine = engine!;
             Strategy = new StrategyService(Engine);
@@ -55,12 +45,6 @@ public class EngineJobTests
             var e = Strategy.Grade(s, pick?.Invoke(s, best) ?? best);
             Progress.Record(s, e, mode, 2000, session);
             return e;
-        }
-
-        public void Dispose()
-        {
-            SqliteConnection.ClearAllPools();
-            Directory.Delete(Dir, recursive: true);
         }
     }
 

@@ -6,13 +6,13 @@ using Microsoft.Data.Sqlite;
 namespace MelnoVel.Tests;
 
 /// <summary>Une base MelnoVel migrée dans un dossier temporaire, comme AppServices.Create la prépare.</summary>
-public sealed class TestDb : IDisposable
+public class TestDb : IDisposable
 {
     public string Dir { get; } = Path.Combine(Path.GetTempPath(), "melnovel-tests-" + Guid.NewGuid().ToString("N"));
     public MelnoVelDatabase Database { get; }
     public AcademyRepository Academy { get; }
     public ProgressService Progress { get; }
-    public HistoryService History { get; }
+    public HistoryService History { get; protected init; }
 
     public TestDb()
     {
