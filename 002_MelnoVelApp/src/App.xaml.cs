@@ -133,7 +133,7 @@ public partial class App : Application
         e.Handled = true;
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // Upload the last local changes before closing (bounded wait).
         if (Services != null)
@@ -146,7 +146,7 @@ public partial class App : Application
         }
         if (Services != null)
         {
-            await Services.DisposeAsync();
+            Task.Run(() => Services.DisposeAsync().AsTask()).Wait();
         }
         base.OnExit(e);
     }
