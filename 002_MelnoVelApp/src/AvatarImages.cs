@@ -25,11 +25,14 @@ public static class AvatarImages
         var source = File.ReadAllBytes(path);
         // 1 means no rotation and is kept when the format carries no orientation.
         int orientation = 1;
+        int sourceWidth = 0;
         try
         {
             using var stream = new MemoryStream(source);
             // DelayCreation reads the metadata without decoding the pixels.
-            if (BitmapFrame.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Metadata
+            var frame = BitmapFrame.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
+            sourceWidth = frame.PixelWidth;
+            if (frame.Metadata
                 is BitmapMetadata { } meta
                 && meta.GetQuery("System.Photo.Orientation") is ushort o)
             {
@@ -51,7 +54,10 @@ public static class AvatarImages
         decoder.CacheOption = BitmapCacheOption.OnLoad;
         decoder.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
         // Setting only the width keeps the aspect ratio: 4000×3000 decodes as 1024×768.
-        decoder.DecodePixelWidth = 1024; // still >256 after an EXIF 90° turn of a wide shot
+        if (sourceWidth == 0 || sourceWidth > 1024)
+        {
+            decoder.DecodePixelWidth = 1024; // still >256 after an EXIF 90° turn of a wide shot
+        }
         decoder.EndInit();
         decoder.Freeze();
 
