@@ -16,7 +16,7 @@ public sealed partial class LogsViewModel : PageViewModel
     /// <summary>
     /// A new filter rebuilds the list at once instead of waiting for the next tick.
     /// </summary>
-    partial void OnMinLevelChanged(Core.Infrastructure.LogLevel value) => OnTick();
+    partial void OnMinLevelChanged(Core.Infrastructure.LogLevel value) { Entries.Clear(); OnTick(); }
 
     public override void OnShown() => OnTick();
 
