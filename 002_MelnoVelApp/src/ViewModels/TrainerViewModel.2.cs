@@ -682,8 +682,12 @@ public sealed partial class TrainerViewModel : PageViewModel
         }
         finally
         {
-            Running = false;
-            IsHeroTurn = false;
+            // A loop replaced by a newer tournament leaves the live run's state alone.
+            if (ReferenceEquals(game, _game))
+            {
+                Running = false;
+                IsHeroTurn = false;
+            }
         }
     }
 
