@@ -74,6 +74,7 @@ public sealed class VoiceService : IDisposable
         // At most one pump runs at a time. Synthesis started when the task was queued, so later
         // sentences are prepared while earlier ones play.
         _pump ??= Pump(_generation);
+        if (_pump.IsCompleted) _pump = null;
     }
 
     public Task WhenQuietAsync() => _pump ?? Task.CompletedTask;
@@ -135,7 +136,7 @@ public sealed class VoiceService : IDisposable
         {
             // Only the current pump clears _pump. After StopSpeaking the generation differs, and
             // _pump may already belong to a newer pump.
-            if (generation == _generation && _pump is not null)
+            if (generation == _generation)
             {
                 _pump = null;
                 SpeakingChanged?.Invoke(false);
