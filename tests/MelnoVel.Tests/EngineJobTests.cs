@@ -268,6 +268,10 @@ public class EngineJobTests
         Assert.Equal(game.HandNumber + 1, saved.StackCurve.Count);
         Assert.Equal(DebriefBuilder.GradeOf(saved.Score), saved.Grade);
         Assert.Equal(id, Assert.Single(new DebriefRepository(app.Database).List()).Id);
+
+        // Sous la référence « Tapis » de la petite blinde, suivre (limper) n'est pas conforme.
+        var push = new CoachAdvice { Kind = AdviceKind.AllIn, Headline = "Tapis", Reason = "", FromReference = true, ToCall = 50, BigBlind = 100, StackBb = 8 };
+        Assert.False(new Coach(equity, app.Strategy).Evaluate(push, TrainerAction.Call).Good);
     }
 
     // Métier 15 : un historique PokerStars et un Winamax importés, lus, analysés et résumés.

@@ -540,7 +540,7 @@ public sealed class Coach
             AdviceKind.Fold => played == TrainerAction.Fold,
             AdviceKind.Call => played == TrainerAction.Call,
             AdviceKind.Check => played == TrainerAction.Check,
-            AdviceKind.AllIn => played == TrainerAction.AllIn || (played == TrainerAction.Call && a.ToCall > 0),
+            AdviceKind.AllIn => played == TrainerAction.AllIn,
             _ => Aggressive(played) && (played != TrainerAction.AllIn || a.StackBb <= 25)
         };
         if (conforms)
