@@ -153,7 +153,7 @@ public sealed class TrainerGame
     /// <summary>Ajuste le niveau des bots selon le stack du héros.</summary>
     private void AdaptBots()
     {
-        if (!Config.AdaptiveBots || Hero.Eliminated) return;
+        if (!Config.AdaptiveBots || !HasHero || Hero.Eliminated) return;
         var alive = Players.Count(p => !p.Eliminated);
         // The floor of 1 keeps the ratio above zero, so Log2 stays finite.
         var hero = Math.Max(Hero.Stack, 1);
