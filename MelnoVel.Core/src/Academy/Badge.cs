@@ -1,6 +1,6 @@
 namespace MelnoVel.Core.Academy;
 
-//! ACAD-05. Les badges sont des agrégats **calculés**, jamais un compteur
+//! Les badges sont des agrégats **calculés**, jamais un compteur
 //! incrémenté : on peut les recalculer n'importe quand sans incohérence.
 
 public sealed record Badge(

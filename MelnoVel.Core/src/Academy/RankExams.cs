@@ -1,6 +1,6 @@
 namespace MelnoVel.Core.Academy;
 
-// Académie de poker — examens de grade (lot 17) : nombre de situations, seuil de réussite,
+// Académie de poker — examens de grade : nombre de situations, seuil de réussite,
 // difficulté de base et règles affichées, selon le grade cible.
 //
 // Règles : 2 erreurs importantes maximum, sinon c'est l'échec (pas d'indice ni de leçon

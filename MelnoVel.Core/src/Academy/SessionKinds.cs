@@ -1,6 +1,6 @@
 namespace MelnoVel.Core.Academy;
 
-// Différenciation des modes d'entraînement (lot 2) — identifiants de mode stockés en base.
+// Différenciation des modes d'entraînement — identifiants de mode stockés en base.
 
 public static class SessionKinds
 {
@@ -16,9 +16,9 @@ public static class SessionKinds
     /// Flashcards, Quiz and Tournament are the kinds that IsExercise rejects.
     /// </summary>
     public const string Flashcards = "flashcards";
-    public const string Quiz = "quiz";                 // quiz de vocabulaire (lot 15)
-    public const string Tournament = "tournament";     // tournoi d'entraînement (lot 16)
-    public const string Exam = "exam";                 // examen de grade (lot 17)
+    public const string Quiz = "quiz";                 // quiz de vocabulaire
+    public const string Tournament = "tournament";     // tournoi d'entraînement
+    public const string Exam = "exam";                 // examen de grade
 
     // Les modes qui font un « exercice » : l'évaluation initiale, le programme du jour,
     // l'entraînement libre, la révision d'erreurs et l'examen de grade. Les autres modes

@@ -1,6 +1,6 @@
 namespace MelnoVel.Core.Academy;
 
-// Évolution d'une compétence suite au programme du jour (lot 13) : valeurs avant/après la
+// Évolution d'une compétence suite au programme du jour : valeurs avant/après la
 // séance, nombre de situations et score moyen ; Delta arrondi au dixième.
 public sealed record SkillChange(SkillId Skill, double Before, double After, int Count, double AverageScore)
 {
