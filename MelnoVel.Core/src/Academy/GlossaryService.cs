@@ -90,7 +90,7 @@ public sealed class GlossaryService(MelnoVelDatabase db)
         var at = now ?? DateTimeOffset.Now;
         var progress = Progress(userId);
         var filtered = Glossary.All.Where(t => (category is null || t.Category == category)
-                                             && (maxLevel is null || (int)t.Level <= (int)maxLevel)).ToList();
+                                             && (maxLevel is null || t.Level <= maxLevel)).ToList();
         // Seed 0 gives a different order on each call. Any other seed gives a repeatable order.
         var rng = new Random(seed == 0 ? Environment.TickCount : seed);
         // Lowest boxes come first, and terms in the same box are shuffled.

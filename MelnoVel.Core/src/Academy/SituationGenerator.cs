@@ -1352,8 +1352,8 @@ public sealed class SituationGenerator
         var used = hero.Concat(villain).Concat(board).ToHashSet();
         // Counts cards that raise the hero's hand category without being outs.
         var facts = Card.FullDeck().Count(c => !used.Contains(c)
-            && (int)_engine.EvaluateHand(hero.Concat(board).Append(c)).Category
-                > (int)_engine.EvaluateHand(hero.Concat(board)).Category
+            && _engine.EvaluateHand(hero.Concat(board).Append(c)).Category
+                > _engine.EvaluateHand(hero.Concat(board)).Category
             && !outs.Cards.Contains(c));
         if (facts > 0) diff++;
         diff = Math.Clamp(diff, 1, 5);
@@ -1645,7 +1645,7 @@ public sealed class SituationGenerator
         var target = stacks[1];
         // Rejects deals where the effective stack exceeds 25 BB or any stack falls below 2 BB
         // after the top-up.
-        if (Math.Min(me, target) / (double)bb > 25 || stacks.Any(x => x < 2 * bb)) return null;
+        if (Math.Min(me, target) / bb > 25 || stacks.Any(x => x < 2 * bb)) return null;
 
         // Stored values use the invariant culture so they parse the same under any current
         // culture.
@@ -1656,7 +1656,7 @@ public sealed class SituationGenerator
         // pot of 7 BB and 5 BB to call.
         var call = Math.Min(me, target);
         var others = Enumerable.Range(2, players - 2)
-            .Select(i => $"Joueur {i - 1} : {stacks[i]:N0} jetons ({stacks[i] / (double)bb:0.#} BB)").ToList();
+            .Select(i => $"Joueur {i - 1} : {stacks[i]:N0} jetons ({stacks[i] / bb:0.#} BB)").ToList();
 
         var skeleton = new Situation
         {
@@ -1668,21 +1668,21 @@ public sealed class SituationGenerator
             HeroPosition = "BB",
             VillainPosition = "SB",
             HeroCards = new[] { hero.Item1, hero.Item2 },
-            StackBb = me / (double)bb,
-            PotBb = (target + bb) / (double)bb,
-            ToCallBb = (call - bb) / (double)bb,
+            StackBb = me / bb,
+            PotBb = (target + bb) / bb,
+            ToCallBb = (call - bb) / bb,
             History = new[]
             {
                 $"{Skills.FormatName(f)} · {players} joueurs restants · gains 50 / 30 / 20 % pour les 3 premiers{(bulle ? " : c'est la bulle" : "")}.",
                 $"Blindes {bb / 2:N0} / {bb:N0}.",
-                $"Vous (grosse blinde) : {me:N0} jetons ({me / (double)bb:0.#} BB) · petite blinde : {target:N0} jetons ({target / (double)bb:0.#} BB)."
+                $"Vous (grosse blinde) : {me:N0} jetons ({me / bb:0.#} BB) · petite blinde : {target:N0} jetons ({target / bb:0.#} BB)."
             }.Concat(others).Concat(new[] { "Tout le monde passe, la petite blinde fait tapis." }).ToList(),
-            Question = $"{(bulle ? "Bulle" : "Places payées")} : {players} joueurs, gains 50 / 30 / 20 %. La petite blinde ({target / (double)bb:0.#} BB) fait tapis. " +
-                $"Vous êtes en grosse blinde avec {Card.Format(hero.Item1, hero.Item2)} et {me / (double)bb:0.#} BB. Suivez-vous ?",
+            Question = $"{(bulle ? "Bulle" : "Places payées")} : {players} joueurs, gains 50 / 30 / 20 %. La petite blinde ({target / bb:0.#} BB) fait tapis. " +
+                $"Vous êtes en grosse blinde avec {Card.Format(hero.Item1, hero.Item2)} et {me / bb:0.#} BB. Suivez-vous ?",
             Options = new[]
             {
                 new AnswerOption("fold", "Passer"),
-                new AnswerOption("call", $"Suivre ({(call - bb) / (double)bb:0.#} BB)")
+                new AnswerOption("call", $"Suivre ({(call - bb) / bb:0.#} BB)")
             },
             Data = new() { ["stacks"] = string.Join(";", stacks.Select(Inv)), ["bb"] = Inv(bb), ["payouts"] = string.Join(";", payouts.Select(Inv)) }
         };
