@@ -46,8 +46,7 @@ public sealed class ProgressService(AcademyRepository repo)
     {
         // Math.Round sends halves to the even value, so rating 20 gives difficulty 1, 40 gives 3
         // and 60 gives 3. Exact midpoints do not always round up.
-        int d = Math.Clamp((int)Math.Round((rating - DifficultyRating(1)) / 20d) + 1, 1, 5);
-        return d;
+        return Math.Clamp((int)Math.Round((rating - DifficultyRating(1)) / 20d) + 1, 1, 5);
     }
 
     /// <summary>

@@ -1212,7 +1212,7 @@ public sealed class SituationGenerator
 
         // Choix imposé : chaque force est nommée clairement, sans demander
         // de vocabulaire.
-        var situation = new Situation
+        return new Situation
         {
             Id = id,
             Skill = SkillId.HandRead,
@@ -1226,7 +1226,6 @@ public sealed class SituationGenerator
             Options = MadeHandLabels.Select((l, i) => new AnswerOption(i.ToString(), l)).ToList(),
             Data = new() { ["answer"] = madeTier.ToString(), ["facts"] = string.Join("|", facts) }
         };
-        return situation;
     }
 
     // ------------------------------------------------------------
@@ -1383,7 +1382,7 @@ public sealed class SituationGenerator
             Board = board,
             History = new[] { phase + " : " + Card.Format(board), "L'adversaire montre " + Card.Format(villain) + "." },
             Question = $"{phase} {Card.Format(board)}. Vous avez {Card.Format(hero)}, l'adversaire {Card.Format(villain)}. Combien avez-vous d'outs pour passer devant à la prochaine carte ?",
-            Options = offered.Select(o => { var r = o.ToString(); return new AnswerOption(r, $"{o} out{(o > 1 ? "s" : "")}"); }).ToList()
+            Options = offered.Select(o => new AnswerOption(o.ToString(), $"{o} out{(o > 1 ? "s" : "")}")).ToList()
         };
     }
 
