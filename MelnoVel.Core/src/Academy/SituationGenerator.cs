@@ -41,9 +41,9 @@ public sealed class SituationGenerator
             // Weighted average of equity against all 169 classes, each weighted by its combo
             // count. Pairs have 6 combos, suited hands 4 and offsuit hands 12, so the weights sum
             // to 78·6 + 78·4 + 78·12 = 1326.
-            return Enumerable.Range(0, 169)
-                .Select(i => Enumerable.Range(0, 169)
-                    .Sum(j => t[i, j] * HandClasses.Combos(j)) / 1326)
+            return Enumerable.Range(0, HandClasses.Count)
+                .Select(i => Enumerable.Range(0, HandClasses.Count)
+                    .Sum(j => t[i, j] * HandClasses.Combos(j)) / HandClasses.TotalCombos)
                 .ToArray();
         });
     }
@@ -1097,7 +1097,7 @@ public sealed class SituationGenerator
             {
                 // Keeps hands in this position's range but not in the previous one's. An empty
                 // band makes the indexing below throw.
-                var band = Enumerable.Range(0, 169).Where(c => ranges[target].Contains(c) && (target == 0 || !ranges[target - 1].Contains(c))).ToList();
+                var band = Enumerable.Range(0, HandClasses.Count).Where(c => ranges[target].Contains(c) && (target == 0 || !ranges[target - 1].Contains(c))).ToList();
                 cls = band[rng.Next(band.Count)];
             }
 
@@ -1154,7 +1154,7 @@ public sealed class SituationGenerator
     {
         var width = RangeGrid.Percent(range);
         // Hands are ordered from farthest to nearest to the range's width, in percentile terms.
-        var ordered = Enumerable.Range(0, 169).Where(c => range.Contains(c) == inside && !exclude.Contains(c))
+        var ordered = Enumerable.Range(0, HandClasses.Count).Where(c => range.Contains(c) == inside && !exclude.Contains(c))
             .Select(c => (c, gap: Math.Abs(PreflopRanking.Percentile(c) - width))).OrderByDescending(x => x.gap).ToList();
         var n = ordered.Count;
         // Level d takes the d-th fifth of that list, so higher levels land closer to the boundary.
