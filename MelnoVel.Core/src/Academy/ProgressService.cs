@@ -464,8 +464,8 @@ public sealed class ProgressService(AcademyRepository repo)
         RankExamRecord? last = repo.GetExams().FirstOrDefault(e => e.Rank == status.Next.Rank);
         // A failed attempt blocks the same rank for 24 hours from its time. A pass, or a wait that
         // has run out, gives a null cooldown.
-        DateTimeOffset? cooldown = last is { Passed: false } && last.At.AddHours(24) > DateTimeOffset.Now
-            ? last.At.AddHours(24) : null;
+        DateTimeOffset? cooldown = last is { Passed: false } && last.At.AddHours(RankExams.CooldownHours) > DateTimeOffset.Now
+            ? last.At.AddHours(RankExams.CooldownHours) : null;
         return new RankExamStatus(status.Current, status.Next, status.Requirements.All(r => r.Met), cooldown, last);
     }
 
@@ -511,7 +511,7 @@ public sealed class ProgressService(AcademyRepository repo)
         int major = answers.Count(a => a.Verdict == Verdict.MajorError);
         // Réussite : examen complet, score suffisant et au plus deux erreurs importantes.
         bool passed = !abandoned && answers.Count >= total && gross >= RankExams.PassScore(target.Rank)
-            && major <= 2;
+            && major <= RankExams.MaxMajorErrors;
         repo.SaveExam(target.Rank, Math.Round(gross, 4), major, total, passed);
         if (passed)
         {
