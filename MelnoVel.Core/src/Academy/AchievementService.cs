@@ -65,7 +65,7 @@ public sealed class AchievementService
     public AchievementService(MelnoVelDatabase db) => _db = db;
 
     /// Tout ce que l'on a débloqué, avec la date du déblocage.
-    public List<EarnedBadge> Earned(long userId = 1)
+    public List<EarnedBadge> Earned(long userId = AcademyRepository.LocalUser)
     {
         using var conn = _db.Open();
         var rows = Db.Query(conn,
@@ -83,7 +83,7 @@ public sealed class AchievementService
     }
 
     /// Débloque un succès (idempotent) ; retourne vrai s'il vient d'être obtenu.
-    public bool Award(string code, long userId = 1)
+    public bool Award(string code, long userId = AcademyRepository.LocalUser)
     {
         using var conn = _db.Open();
         // An ignored insert affects zero rows, so this is true only when a row was actually
@@ -96,7 +96,7 @@ public sealed class AchievementService
 
     /// Recalcule tous les succès à partir des sessions et des tournois enregistrés ;
     /// retourne ceux qui viennent d'être obtenus.
-    public IReadOnlyList<Badge> Check(long userId = 1)
+    public IReadOnlyList<Badge> Check(long userId = AcademyRepository.LocalUser)
     {
         // Codes already held are never queued, so due holds only new candidates.
         var earned = Earned(userId).Select(e => e.Badge.Code).ToHashSet();
@@ -157,7 +157,7 @@ public sealed class AchievementService
 
     /// Jours de suite travaillés jusqu'à aujourd'hui (ou hier, sans pénaliser
     /// l'heure de réveil).
-    public int CurrentStreak(long userId = 1)
+    public int CurrentStreak(long userId = AcademyRepository.LocalUser)
     {
         // Days are taken in local time, and the set merges several activities on the same day.
         var days = new HashSet<DateTime>(

@@ -93,7 +93,7 @@ public sealed class HistoryService
     {
         // An empty session returns before any database read.
         if (attempts.Count == 0) return new();
-        var all = _academy.GetAttempts(1);
+        var all = _academy.GetAttempts(AcademyRepository.LocalUser);
         var profile = _academy.GetProfile();
         // A skill's starting rating is the RatingAfter of its latest earlier attempt. Without one,
         // it is the self-level prior, else 30. Example: earlier attempt id 35 at 52, session

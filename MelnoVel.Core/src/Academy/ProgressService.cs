@@ -96,7 +96,7 @@ public sealed class ProgressService(AcademyRepository repo)
         // First throws when the skill has no stored rating.
         SkillRating current = repo.GetSkills().First(x => x.Skill == s.Skill);
         SkillRating updated = Update(current, s.Difficulty, e.Score, mode == "assessment");
-        repo.SaveAttempt(1, s, e, mode, durationMs, updated, sessionId);
+        repo.SaveAttempt(AcademyRepository.LocalUser, s, e, mode, durationMs, updated, sessionId);
         // Course advancement is checked only after the attempt is stored, and only for program
         // attempts.
         if (mode == "program")
@@ -171,8 +171,8 @@ public sealed class ProgressService(AcademyRepository repo)
         UserProfile profile = repo.GetProfile();
         // Borné à la session en cours quand elle est connue.
         List<AttemptRow> attempts = sessionId is { } sid
-            ? repo.GetAttempts(1, sessionId: sid)
-            : repo.GetAttempts(1, DateTimeOffset.Now.AddHours(-3), 5000)
+            ? repo.GetAttempts(AcademyRepository.LocalUser, sessionId: sid)
+            : repo.GetAttempts(AcademyRepository.LocalUser, DateTimeOffset.Now.AddHours(-3), 5000)
                 .Where(a => a.Mode == "assessment")
                 .ToList();
         var diag = Diagnosis.Analyze(attempts, repo.GetSkills(), profile.PreferredFormats);
@@ -307,16 +307,16 @@ public sealed class ProgressService(AcademyRepository repo)
 
     public PlayerDiagnosis Diagnose()
     {
-        List<AttemptRow> recent = repo.GetAttempts(1, DateTimeOffset.Now.AddDays(-30), 400);
+        List<AttemptRow> recent = repo.GetAttempts(AcademyRepository.LocalUser, DateTimeOffset.Now.AddDays(-30), 400);
         // With fewer than 8 decision attempts in 30 days, it falls back to the latest 400 attempts
         // of any date.
         if (recent.Count(a => Diagnosis.DecisionSkills.Contains(a.Skill)) < 8)
-            recent = repo.GetAttempts(1, limit: 400);
+            recent = repo.GetAttempts(AcademyRepository.LocalUser, limit: 400);
         return Diagnosis.Analyze(recent, repo.GetSkills(), repo.GetProfile().PreferredFormats);
     }
 
     public PlayerDiagnosis Diagnose(long sessionId) =>
-        Diagnosis.Analyze(repo.GetAttempts(1, limit: 5000, sessionId: sessionId), repo.GetSkills(), repo.GetProfile().PreferredFormats);
+        Diagnosis.Analyze(repo.GetAttempts(AcademyRepository.LocalUser, limit: 5000, sessionId: sessionId), repo.GetSkills(), repo.GetProfile().PreferredFormats);
 
     /// <summary>
     /// Only situations with an error in the last 60 days (at most 3000 attempts) qualify. Results
@@ -326,7 +326,7 @@ public sealed class ProgressService(AcademyRepository repo)
     {
         DateTime today = DateTime.Today;
         // Fenêtre de 60 jours : les situations en erreur plus anciennes reviennent aussi.
-        return repo.GetAttempts(1, DateTimeOffset.Now.AddDays(-60), 3000)
+        return repo.GetAttempts(AcademyRepository.LocalUser, DateTimeOffset.Now.AddDays(-60), 3000)
             .GroupBy(a => a.SituationId)
             .Select(g => g.OrderBy(a => a.Id).ToList())
             .Where(h => h.Any(a => a.Verdict is Verdict.MinorError or Verdict.MajorError))
@@ -550,7 +550,7 @@ public sealed class ProgressService(AcademyRepository repo)
     public WeeklyReport Weekly()
     {
         DateTimeOffset now = DateTimeOffset.Now;
-        List<AttemptRow> all = repo.GetAttempts(1, now.AddDays(-14));
+        List<AttemptRow> all = repo.GetAttempts(AcademyRepository.LocalUser, now.AddDays(-14));
         List<AttemptRow> week = all.Where(a => a.CreatedAt >= now.AddDays(-7)).ToList();
         List<AttemptRow> previous = all.Where(a => a.CreatedAt < now.AddDays(-7)).ToList();
         // Only positive gains are kept, largest first.
