@@ -68,7 +68,7 @@ public sealed class AcademyRepository
             new Dictionary<string, object?> { ["$u"] = userId }).ToDictionary(s => s.Skill);
         // A skill with no stored row is reported with rating 30 and zero attempts and successes,
         // so the list always covers every skill in Skills.All.
-        return Skills.All.Select(s => rows.TryGetValue(s.Id, out var sr) ? sr : new SkillRating(s.Id, 30, 0, 0)).ToList();
+        return Skills.All.Select(s => rows.TryGetValue(s.Id, out var sr) ? sr : new SkillRating(s.Id, ProgressService.InitialRating, 0, 0)).ToList();
     }
 
     /// <summary>

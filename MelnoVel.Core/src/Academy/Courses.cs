@@ -76,7 +76,7 @@ public static class Courses
             // The goal is the current rating plus 8, capped at 80, and a missing rating counts as
             // 30. For example, 42.6 rounds to 43 and gives 51, 75 gives 80, and no entry gives 38.
             // Math.Round rounds halves to even, so 42.5 gives 42.
-            var target = Math.Min(80, Math.Round(skillEntry?.Rating ?? 30) + 8);
+            var target = Math.Min(80, Math.Round(skillEntry?.Rating ?? ProgressService.InitialRating) + 8);
             plan.Add(D("Consolider : " + SkillName(fromPriority(i)),
                 $"Remonter {SkillName(fromPriority(i))} au-dessus de {target:0}/100",
                 S(fromPriority(i), 8), S(fromPriority(i + 1), 3)));

@@ -98,7 +98,7 @@ public sealed class HistoryService
         // A skill's starting rating is the RatingAfter of its latest earlier attempt. Without one,
         // it is the self-level prior, else 30. Example: earlier attempt id 35 at 52, session
         // attempts 40 and 41, so the change runs from 52 to the RatingAfter of 41.
-        var start = profile.SelfLevel is { } self ? SelfLevels.Get(self).PriorRating : 30d;
+        var start = profile.SelfLevel is { } self ? SelfLevels.Get(self).PriorRating : ProgressService.InitialRating;
         return attempts.GroupBy(a => a.Skill).Select(g =>
         {
             var first = g.Min(a => a.Id);
