@@ -109,7 +109,7 @@ public sealed class SituationGenerator
         // target.
         for (var attempt = 0; attempt < candidates && bestGap > 0; attempt++)
         {
-            var now = skill switch
+            var candidate = skill switch
             {
                 SkillId.Positions => positionsVersion == 1
                     ? PositionsV1(id, format, difficulty, rng)
@@ -132,19 +132,19 @@ public sealed class SituationGenerator
             };
             // A null result still uses up an attempt. If every attempt is null, the exception
             // below is thrown.
-            if (now is null) continue;
+            if (candidate is null) continue;
 
-            var gap = Math.Abs(now.Difficulty - difficulty);
+            var gap = Math.Abs(candidate.Difficulty - difficulty);
             // A penalty of 100 is larger than any difficulty gap, which is at most 4. Any
             // candidate whose recommended answer matches the target therefore beats every
             // candidate that does not. If none matches, the one closest in difficulty is still
             // returned.
-            if (target is not null && !Matches(target, _strategy.Evaluate(now).RecommendedOption))
+            if (target is not null && !Matches(target, _strategy.Evaluate(candidate).RecommendedOption))
                 gap += 100;
             // The comparison is strict, so among equal gaps the earliest candidate is kept.
             if (gap < bestGap)
             {
-                best = now;
+                best = candidate;
                 bestGap = gap;
             }
         }
@@ -417,14 +417,14 @@ public sealed class SituationGenerator
         // The threshold is the weakest defended hand across call and 3bet together. Min throws if
         // both ranges are empty.
         var marginal = call.Concat(threeBet).Min(i => strength[i]);
-        var error = Math.Abs(strength[cls] - marginal);
+        var distance = Math.Abs(strength[cls] - marginal);
 
         // 3bet hands are always level 2. Otherwise, example: a distance of 0.02 from the threshold
         // gives level 4 and makes the spot marginal.
-        int diff = action == "3bet" ? 2 : error < 0.015 ? 5 : error < 0.03 ? 4 : error < 0.06 ? 3 : error < 0.1 ? 2 : 1;
+        int diff = action == "3bet" ? 2 : distance < 0.015 ? 5 : distance < 0.03 ? 4 : distance < 0.06 ? 3 : distance < 0.1 ? 2 : 1;
 
         // Below 0.03, picking the wrong side of the call/fold line is only a minor error.
-        var marginalSpot = error < 0.03;
+        var marginalSpot = distance < 0.03;
         var severity = new Dictionary<string, string>();
         switch (action)
         {
@@ -1332,11 +1332,11 @@ public sealed class SituationGenerator
         var villain = deck.Skip(2).Take(2).ToArray();
         var boardLen = rng.Next(3) == 0 ? 4 : 3;
         var board = deck.Skip(4).Take(boardLen).ToArray();
-        var heroCat = _engine.EvaluateHand(hero.Concat(board)).Value;
-        var villainCat = _engine.EvaluateHand(villain.Concat(board)).Value;
+        var heroValue = _engine.EvaluateHand(hero.Concat(board)).Value;
+        var villainValue = _engine.EvaluateHand(villain.Concat(board)).Value;
         // Le joueur doit être derrière : les outs sont les cartes qui le
         // font passer devant.
-        if (heroCat >= villainCat) return null;
+        if (heroValue >= villainValue) return null;
 
         var outs = _engine.CalculateOuts(string.Concat(hero.Select(c => c.ToString())),
             string.Concat(villain.Select(c => c.ToString())), Card.Format(board));
@@ -1350,11 +1350,11 @@ public sealed class SituationGenerator
         // rendent le compte plus piégeux.
         var used = hero.Concat(villain).Concat(board).ToHashSet();
         // Counts cards that raise the hero's hand category without being outs.
-        var facts = Card.FullDeck().Count(c => !used.Contains(c)
+        var improvingCards = Card.FullDeck().Count(c => !used.Contains(c)
             && _engine.EvaluateHand(hero.Concat(board).Append(c)).Category
                 > _engine.EvaluateHand(hero.Concat(board)).Category
             && !outs.Cards.Contains(c));
-        if (facts > 0) diff++;
+        if (improvingCards > 0) diff++;
         diff = Math.Clamp(diff, 1, 5);
 
         // Les autres propositions sont la vraie quantité décalée de quelques
@@ -1393,8 +1393,8 @@ public sealed class SituationGenerator
     private Situation? EquityQuiz(string id, PokerFormat f, int targetDifficulty, Random rng)
     {
         var deck = Shuffled(rng);
-        var a = deck.Take(2).ToArray();
-        var b = deck.Skip(2).Take(2).ToArray();
+        var hero = deck.Take(2).ToArray();
+        var villain = deck.Skip(2).Take(2).ToArray();
         // Tapis préflop deux fois sur trois aux paliers élevés, une fois sur
         // trois sinon.
         var preflop = targetDifficulty >= 3 ? rng.Next(3) != 0 : rng.Next(3) == 0;
@@ -1402,10 +1402,10 @@ public sealed class SituationGenerator
         // Preflop equity comes from the class table, so suits are ignored. Flop equity is
         // simulated with a fixed seed.
         var equity = preflop
-            ? _table.Value[HandClasses.Of(a[0], a[1]), HandClasses.Of(b[0], b[1])]
+            ? _table.Value[HandClasses.Of(hero[0], hero[1]), HandClasses.Of(villain[0], villain[1])]
             : _engine.CalculateEquity(new EquityRequest
             {
-                Players = new[] { string.Concat(a.Select(c => c.ToString())), string.Concat(b.Select(c => c.ToString())) },
+                Players = new[] { string.Concat(hero.Select(c => c.ToString())), string.Concat(villain.Select(c => c.ToString())) },
                 Board = Card.Format(board),
                 Iterations = 3000,
                 Seed = 3
@@ -1422,15 +1422,15 @@ public sealed class SituationGenerator
             Format = f,
             Difficulty = Math.Clamp(diff, 1, 5),
             Players = 2,
-            HeroCards = a,
-            VillainCards = b,
+            HeroCards = hero,
+            VillainCards = villain,
             Board = board,
             History = preflop
                 ? new[] { "Les deux joueurs sont à tapis avant le flop." }
                 : new[] { "Flop : " + Card.Format(board), "Les deux joueurs sont à tapis." },
             Question = preflop
-                ? $"Tapis préflop : {Card.Format(a)} contre {Card.Format(b)}. Quelle est votre équité ?"
-                : $"Flop {Card.Format(board)} : {Card.Format(a)} contre {Card.Format(b)}, à tapis. Quelle est votre équité ?",
+                ? $"Tapis préflop : {Card.Format(hero)} contre {Card.Format(villain)}. Quelle est votre équité ?"
+                : $"Flop {Card.Format(board)} : {Card.Format(hero)} contre {Card.Format(villain)}, à tapis. Quelle est votre équité ?",
             Options = StrategyService.EquityBucketLabels.Select((l, i) => new AnswerOption(i.ToString(), l)).ToList()
         };
     }
@@ -1641,10 +1641,10 @@ public sealed class SituationGenerator
 
         // Index 0 is the hero in the big blind, and index 1 is the small blind who shoves.
         var me = stacks[0];
-        var target = stacks[1];
+        var villainStack = stacks[1];
         // Rejects deals where the effective stack exceeds 25 BB or any stack falls below 2 BB
         // after the top-up.
-        if (Math.Min(me, target) / bb > 25 || stacks.Any(x => x < 2 * bb)) return null;
+        if (Math.Min(me, villainStack) / bb > 25 || stacks.Any(x => x < 2 * bb)) return null;
 
         // Stored values use the invariant culture so they parse the same under any current
         // culture.
@@ -1653,7 +1653,7 @@ public sealed class SituationGenerator
         var hero = RandomHand(rng);
         // The effective stack is the smaller one. Example: bb 400, hero 3000 and shove 2400 give a
         // pot of 7 BB and 5 BB to call.
-        var call = Math.Min(me, target);
+        var call = Math.Min(me, villainStack);
         var others = Enumerable.Range(2, players - 2)
             .Select(i => $"Joueur {i - 1} : {stacks[i]:N0} jetons ({stacks[i] / bb:0.#} BB)").ToList();
 
@@ -1668,15 +1668,15 @@ public sealed class SituationGenerator
             VillainPosition = "SB",
             HeroCards = new[] { hero.Item1, hero.Item2 },
             StackBb = me / bb,
-            PotBb = (target + bb) / bb,
+            PotBb = (villainStack + bb) / bb,
             ToCallBb = (call - bb) / bb,
             History = new[]
             {
                 $"{Skills.FormatName(f)} · {players} joueurs restants · gains 50 / 30 / 20 % pour les 3 premiers{(bulle ? " : c'est la bulle" : "")}.",
                 $"Blindes {bb / 2:N0} / {bb:N0}.",
-                $"Vous (grosse blinde) : {me:N0} jetons ({me / bb:0.#} BB) · petite blinde : {target:N0} jetons ({target / bb:0.#} BB)."
+                $"Vous (grosse blinde) : {me:N0} jetons ({me / bb:0.#} BB) · petite blinde : {villainStack:N0} jetons ({villainStack / bb:0.#} BB)."
             }.Concat(others).Concat(new[] { "Tout le monde passe, la petite blinde fait tapis." }).ToList(),
-            Question = $"{(bulle ? "Bulle" : "Places payées")} : {players} joueurs, gains 50 / 30 / 20 %. La petite blinde ({target / bb:0.#} BB) fait tapis. " +
+            Question = $"{(bulle ? "Bulle" : "Places payées")} : {players} joueurs, gains 50 / 30 / 20 %. La petite blinde ({villainStack / bb:0.#} BB) fait tapis. " +
                 $"Vous êtes en grosse blinde avec {Card.Format(hero.Item1, hero.Item2)} et {me / bb:0.#} BB. Suivez-vous ?",
             Options = new[]
             {
