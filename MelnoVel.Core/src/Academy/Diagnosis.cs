@@ -196,11 +196,11 @@ public static class Diagnosis
         double? avgEvLoss = evd.Count < 3 ? null : Math.Round(evd.Average(a => Math.Max(0, a.EvLoss!.Value)) * 100.0, 1);
 
         // 4. Notes par compétence, complétées par les compteurs de l'historique.
-        var counts2 = attempts.GroupBy(a => a.Skill).ToDictionary(g => g.Key, g => (Attempts: g.Count(), Good: g.Count(a => a.Score >= 0.75)));
+        var historyCounts = attempts.GroupBy(a => a.Skill).ToDictionary(g => g.Key, g => (Attempts: g.Count(), Good: g.Count(a => a.Score >= 0.75)));
         // History counts replace the stored attempts and success rate; skills rated but absent
         // from the history keep their stored figures.
-        var skills = ratings.Where(r => counts2.ContainsKey(r.Skill) || r.Rated)
-            .Select(r => counts2.TryGetValue(r.Skill, out var n)
+        var skills = ratings.Where(r => historyCounts.ContainsKey(r.Skill) || r.Rated)
+            .Select(r => historyCounts.TryGetValue(r.Skill, out var n)
                 ? new SkillDiagnosis(r.Skill, r.Rating, n.Attempts, (double)n.Good / n.Attempts)
                 : new SkillDiagnosis(r.Skill, r.Rating, r.Attempts, r.SuccessRate))
             .OrderByDescending(s => s.Rating).ToList();
