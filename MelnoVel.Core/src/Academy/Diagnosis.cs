@@ -209,7 +209,7 @@ public static class Diagnosis
         var strengths = skills.Where(s => s.Rating >= 45 && s.Attempts >= 2)
             .Take(2).Select(s => s.Skill).ToList();
 
-        // Priorities and Advice start empty because steps 5 read MainTendencies from this record;
+        // Priorities and Advice start empty because step 5 reads MainTendencies from this record;
         // they are filled in through the `with` at the end.
         var result = new PlayerDiagnosis(decisions.Count, accuracy, counts, math.Count,
             mathAccuracy, mathOver, mathUnder, avgSec, avgEvLoss, behavior,

@@ -1,7 +1,7 @@
 namespace MelnoVel.Core.Academy;
 
 /// <summary>
-/// Diagnosis synthétique du joueur à partir de ses sessions et mains analysées :
+/// Diagnostic synthétique du joueur à partir de ses sessions et mains analysées :
 /// exactitude des décisions, lacunes mathématiques (cotes, EV, équité), compétences
 /// du moteur Skills réellement sollicitées.
 /// </summary>

@@ -40,7 +40,7 @@ public sealed class SituationGenerator
             var t = _table.Value;
             // Weighted average of equity against all 169 classes, each weighted by its combo
             // count. Pairs have 6 combos, suited hands 4 and offsuit hands 12, so the weights sum
-            // to 78·6 + 78·4 + 78·12 = 1326.
+            // to 13·6 + 78·4 + 78·12 = 1326.
             return Enumerable.Range(0, HandClasses.Count)
                 .Select(i => Enumerable.Range(0, HandClasses.Count)
                     .Sum(j => t[i, j] * HandClasses.Combos(j)) / HandClasses.TotalCombos)
