@@ -86,8 +86,8 @@ public static class CoachExplainer
         var action = ActionPhrase(r.RecommendedOption, best);
         // For these skills the answer is the option label itself, such as a position or a hand.
         // The other skills are phrased as an action to take.
-        var openers = s.Skill is SkillId.Positions or SkillId.HandRead or SkillId.OpponentRead or SkillId.RangeRead;
-        var verdictLine = openers
+        var answerIsLabel = s.Skill is SkillId.Positions or SkillId.HandRead or SkillId.OpponentRead or SkillId.RangeRead;
+        var verdictLine = answerIsLabel
             ? (e.Verdict == Verdict.Correct ? "Oui : " + best + "." : "La bonne réponse : " + best + ".")
             : (e.Verdict == Verdict.Correct ? $"Oui, il fallait {action}." : $"Ici, il fallait {action}.");
         string rest = s.Skill switch
