@@ -9,6 +9,7 @@ using MelnoVel.Core.Contracts;
 using MelnoVel.Core.Data;
 using MelnoVel.Core.Models;
 using MelnoVel.Core.Permissions;
+using MelnoVel.Core.Strategy;
 
 /// <summary>
 /// Service GTO : analyse de spots au-dessus du moteur d'équité, étalon de range (MDF, ratio
@@ -198,9 +199,9 @@ public GtoService(IPokerEngine engine, IPermissionService permissions,
         // over all possible hands.
         var findings = new List<GtoFinding>
         {
-            new("Range A", $"{combosA} combinaisons (poids {weightA:0.#}) soit {weightA / 1326:P1} des mains",
+            new("Range A", $"{combosA} combinaisons (poids {weightA:0.#}) soit {weightA / HandClasses.TotalCombos:P1} des mains",
                 ResultKind.Exact),
-            new("Range B", $"{combosB} combinaisons (poids {weightB:0.#}) soit {weightB / 1326:P1} des mains",
+            new("Range B", $"{combosB} combinaisons (poids {weightB:0.#}) soit {weightB / HandClasses.TotalCombos:P1} des mains",
                 ResultKind.Exact),
             new("Équité A contre B",
                 $"{eq.Players[0].Equity:P2} / {eq.Players[1].Equity:P2}" +

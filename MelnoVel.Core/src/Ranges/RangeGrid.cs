@@ -38,7 +38,7 @@ public static class RangeGrid
     /// Returns a fraction of the 1326 two-card combos, not a percentage: AA alone gives 6 / 1326 ≈
     /// 0.0045.
     /// </summary>
-    public static double Percent(IEnumerable<int> classes) => Combos(classes) / 1326d;
+    public static double Percent(IEnumerable<int> classes) => Combos(classes) / (double)HandClasses.TotalCombos;
 }
 
 /// <summary>Lecture de la notation de range utilisée par les cartes : "77+, ATs+,

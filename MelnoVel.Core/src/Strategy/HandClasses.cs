@@ -157,7 +157,7 @@ public static class HandClasses
     }
 
     /// <summary>Pourcentage du jeu (1326) représenté par un ensemble de classes.</summary>
-    public static double Percent(IEnumerable<int> classes) => classes.Sum(Combos) / 1326.0;
+    public static double Percent(IEnumerable<int> classes) => classes.Sum(Combos) / (double)TotalCombos;
 
     /// <summary>Cartes « représentatives » d'une classe pour test de carte bloquante.</summary>
     public static (Card, Card) SampleCards(int index, Random rng)

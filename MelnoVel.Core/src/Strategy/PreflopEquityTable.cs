@@ -23,7 +23,7 @@ public sealed class PreflopEquityTable
     /// <summary>
     /// Row-major 169×169 grid; the cell at i*169+j holds class i's equity against class j.
     /// </summary>
-    public float[] Equity { get; init; } = new float[169 * 169];
+    public float[] Equity { get; init; } = new float[HandClasses.Count * HandClasses.Count];
 
     public int Iterations { get; init; }
 

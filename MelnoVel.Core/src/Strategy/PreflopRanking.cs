@@ -50,14 +50,14 @@ public static class PreflopRanking
     {
         // Equal Chen scores are ordered pairs first, then suited, then by the higher top card. Any
         // remaining ties keep class-index order, since the sort is stable.
-        var ordered = Enumerable.Range(0, 169)
+        var ordered = Enumerable.Range(0, HandClasses.Count)
             .OrderByDescending(Chen)
             .ThenByDescending(i => HandClasses.IsPair(i))
             .ThenByDescending(i => HandClasses.IsSuited(i))
             .ThenByDescending(i => RankChars.IndexOf(HandClasses.Name(i)[0]))
             .ToList();
 
-        var result = new double[169];
+        var result = new double[HandClasses.Count];
         double total = HandClasses.TotalCombos, cumulative = 0;
         foreach (int c in ordered)
         {

@@ -14,7 +14,7 @@ public static class PushFoldSolver
     {
         // Hand classes are indexed 0..168 throughout; eq[a, b] is the equity of class a against
         // class b.
-        const int n = 169;
+        const int n = HandClasses.Count;
         double S = p.StackBb, A = p.AnteBb;
         // With ante A = 0.1 this gives 1.7 bb, which the shover wins when the big blind folds.
         double blinds = 1.5 + 2 * A;            // SB 0.5 + BB 1 + 2 antes

@@ -515,7 +515,7 @@ public sealed class StrategyService
         double weight = 0, equity = 0;
         // Averages the hero's equity over the SB's pushing range across the 169 hand classes,
         // weighting each class by push frequency × combos. An empty range falls back to 0.5.
-        for (int h = 0; h < 169; h++)
+        for (int h = 0; h < HandClasses.Count; h++)
         {
             double w = line.PushFrequency[h] * HandClasses.Combos(h);
             weight += w; equity += w * _table.Value[hand, h];

@@ -40,8 +40,8 @@ public sealed class Coach
             // Each class's strength is its equity against every class, weighted by combos: 6 per
             // pair, 4 per suited, 12 per offsuit hand, for 13·6 + 78·4 + 78·12 = 1326 in all. The
             // result is equity against a random hand.
-            return Enumerable.Range(0, 169)
-                .Select(i => Enumerable.Range(0, 169).Sum(j => equityTable[i, j] * HandClasses.Combos(j)) / 1326.0)
+            return Enumerable.Range(0, HandClasses.Count)
+                .Select(i => Enumerable.Range(0, HandClasses.Count).Sum(j => equityTable[i, j] * HandClasses.Combos(j)) / HandClasses.TotalCombos)
                 .ToArray();
         });
     }
@@ -303,7 +303,7 @@ public sealed class Coach
         double mine = strength[cls];
         // Counts the combos at least as strong as this class, including its own, so even the best
         // class reads 6/1326 ≈ 0.5 % and never 0. A lower value means a stronger hand.
-        return Enumerable.Range(0, 169).Where(i => strength[i] >= mine).Sum(HandClasses.Combos) / 1326.0;
+        return Enumerable.Range(0, HandClasses.Count).Where(i => strength[i] >= mine).Sum(HandClasses.Combos) / (double)HandClasses.TotalCombos;
     }
 
     private string PercentileText(int cls) => _strength == null ? "" : $"dans les {Percentile(cls):P0} meilleures mains";
