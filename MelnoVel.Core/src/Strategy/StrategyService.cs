@@ -497,7 +497,7 @@ public sealed class StrategyService
     /// son équité contre la range de tapis de la SB (<c>F</c>), le pourcentage de mains poussées,
     /// l'équité requise en jetons seulement puis avec l'ICM, et la provenance de la range.
     /// </summary>
-    public (double M, double H, double F, double PushPercent, double CleverCallThreshold, double MovedSlot, ReferenceSource Source) IcmAnalysis(Situation s)
+    public (double M, double H, double F, double PushPercent, double ChipCallThreshold, double IcmCallThreshold, ReferenceSource Source) IcmAnalysis(Situation s)
     {
         var (stacks, bb, pay) = IcmData(s);
         // Each scenario starts from a copy of the original stacks; only the hero (index 0) and the
@@ -534,8 +534,8 @@ public sealed class StrategyService
         // Chip-only threshold. The hero has already posted bb, calls bet − bb and can win a pot of
         // 2·bet. For example, bet 10 and bb 1 give 9/20 = 45 %.
         double stakesThreshold = (bet - bb) / (2 * bet);
-        // The order is positional: the chip-only threshold fills CleverCallThreshold and the ICM
-        // threshold fills MovedSlot. IcmCall deconstructs in this same order.
+        // The order is positional: the chip-only threshold fills ChipCallThreshold and the ICM
+        // threshold fills IcmCallThreshold. IcmCall deconstructs in this same order.
         return (m, h2, equity, line.PushPercent, stakesThreshold, f, source);
     }
 
