@@ -46,19 +46,19 @@ public static class PushFoldSolver
             // Mise à jour du pusher : gagne les blinds si l'adversaire passe ; sinon eq·pot − (S − 0.5).
             for (int u = 0; u < n; u++)
             {
-                double tot = 0, open = 0, opened = 0;
+                double tot = 0, callWeight = 0, weightedEquity = 0;
                 for (int h = 0; h < n; h++)
                 {
                     tot += w[h];
                     double v = w[h] * call[h];
-                    open += v;
-                    opened += v * eq[u, h];
+                    callWeight += v;
+                    weightedEquity += v * eq[u, h];
                 }
                 // The share of combos that call, so 1 − o is the fold probability.
-                double o = open / tot;
+                double o = callWeight / tot;
                 // Équité moyenne contre la range d'appel (0.5 si aucun appel).
-                double openWon = open > 0 ? opened / open : 0.5;
-                pushEv[u] = (1 - o) * blinds + o * (openWon * pot - (S - 0.5));
+                double equityVsCall = callWeight > 0 ? weightedEquity / callWeight : 0.5;
+                pushEv[u] = (1 - o) * blinds + o * (equityVsCall * pot - (S - 0.5));
             }
             // Moyennage stochastique
             double inv = 1.0 / (it + 1);
@@ -71,13 +71,13 @@ public static class PushFoldSolver
 
         // Below 0.03 becomes 0 and above 0.97 becomes 1. Anything else rounds to two places, e.g.
         // 0.456 → 0.46.
-        static double rg(double f) => f < 0.03 ? 0 : f > 0.97 ? 1 : Math.Round(f, 2);
+        static double RoundFrequency(double f) => f < 0.03 ? 0 : f > 0.97 ? 1 : Math.Round(f, 2);
         return new PushFoldSolution
         {
             Parameters = p,
             Iterations = iterations,
-            PushFrequency = push.Select(rg).ToArray(),
-            CallFrequency = call.Select(rg).ToArray(),
+            PushFrequency = push.Select(RoundFrequency).ToArray(),
+            CallFrequency = call.Select(RoundFrequency).ToArray(),
             PushEv = pushEv.Select(v => Math.Round(v, 4)).ToArray(),
             CallEv = callEv.Select(v => Math.Round(v, 4)).ToArray(),
         };
