@@ -116,23 +116,23 @@ public sealed class PostflopModel
         // The defense range the villain actually shows down with: the
         // river checks back his bluffs and weak draws too, so a river bet
         // has to beat the top of his range, not the whole of it.
-        var wanted = villain
-            .Select(c => (c, my: engine.EvaluateHand(new[] { c.A, c.B }.Concat(board)).Value))
-            .OrderByDescending(x => x.my).ToList();
+        var ranked = villain
+            .Select(c => (c, value: engine.EvaluateHand(new[] { c.A, c.B }.Concat(board)).Value))
+            .OrderByDescending(x => x.value).ToList();
         // Keep the strongest 55%, with at least one whenever any combo survives: 120 combos keep
         // 66.
-        var kept = wanted.Take(Math.Max(1, (int)Math.Round(wanted.Count * 0.55)))
+        var kept = ranked.Take(Math.Max(1, (int)Math.Round(ranked.Count * 0.55)))
             .ToList();
 
-        double[] myEq = kept.Select(x => mine > x.my ? 1.0 : mine == x.my ? 0.5 : 0.0)
+        double[] myEq = kept.Select(x => mine > x.value ? 1.0 : mine == x.value ? 0.5 : 0.0)
             .ToArray();
         // Villain hand values become Bet's ranking key, so river callers are picked by made-hand
         // strength.
-        double[] theirEq = kept.Select(x => (double)x.my).ToArray();
+        double[] theirValue = kept.Select(x => (double)x.value).ToArray();
         double average = myEq.Average();
 
         var bets = new[] { Bet("bet75", Math.Round(potBb * 0.75 * 2) / 2, potBb,
-            myEq, theirEq, RiverDefense) };
+            myEq, theirValue, RiverDefense) };
 
         return new PostflopAnalysis(average, average * potBb, bets, kept.Count,
             engine.EvaluateHand(hero.Concat(board)).Description);
@@ -156,11 +156,11 @@ public sealed class PostflopModel
             .ToList();
 
         double fold = 1 - (double)keep / n;
-        double want = called.Average(i => eq[i]);
+        double equityWhenCalled = called.Average(i => eq[i]);
         // Folds win the pot. When called, the hero wins his equity of the pot plus both bets,
         // minus his own bet: 4.6 + 0.54 × (0.40 × 25 − 7.5) = 5.95.
-        double ev = fold * pot + (1 - fold) * (want * (pot + 2 * bet) - bet);
-        return new BetOption(id, bet, fold, want, ev);
+        double ev = fold * pot + (1 - fold) * (equityWhenCalled * (pot + 2 * bet) - bet);
+        return new BetOption(id, bet, fold, equityWhenCalled, ev);
     }
 
     /// <summary>
