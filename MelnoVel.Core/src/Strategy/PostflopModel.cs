@@ -174,8 +174,8 @@ public sealed class PostflopModel
         var made = engine.EvaluateHand(cards);
         double s = (int)made.Category;
         // The credit stays under one, so a draw never reaches the next whole category number.
-        if ((int)made.Category <= (int)HandCategory.OnePair && HasDraw(cards, c))
-            s += (int)made.Category == (int)HandCategory.HighCard ? 0.9 : 0.5;
+        if (made.Category <= HandCategory.OnePair && HasDraw(cards, c))
+            s += made.Category == HandCategory.HighCard ? 0.9 : 0.5;
         // Category dominates only while made.Value stays below 1e10; within a category, Value
         // breaks ties.
         return s * 1e10 + made.Value;
