@@ -210,8 +210,7 @@ public sealed class StrategyService
         string option = HandClasses.Expand(ref_.Ranges["3bet"]).Contains(hand) ? "3bet"
             : HandClasses.Expand(ref_.Ranges["call"]).Contains(hand) ? "call" : "fold";
         // équité requise : la mise à payer rapportée au pot après le suivi
-        double potSiReraise = s.PotBb + s.ToCallBb;
-        double required = s.ToCallBb / potSiReraise;
+        double required = s.ToCallBb / (s.PotBb + s.ToCallBb);
         return new StrategyResult
         {
             RecommendedOption = option,

@@ -93,8 +93,7 @@ public sealed class BotBrain
             return (TrainerAction.Raise, Size(game, legal, p, bivEq));
         }
 
-        bool perceptive = skill.ReadsRanges;
-        var opponentRanges = (perceptive
+        var opponentRanges = (skill.ReadsRanges
                 ? game.Players.Where(x => x != p && x.InHand).Select(x => RangeEstimator.Estimate(game, x)).ToList()
                 : null)
             ?? new List<string>();
