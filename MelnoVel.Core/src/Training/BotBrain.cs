@@ -43,7 +43,7 @@ public sealed class BotBrain
         double eq = _equity.Equity(p.Cards, game.Board, Enumerable.Repeat("random", opponents).ToList(), 600);
         // Scales equity against a fair share: 0.4 against two opponents gives 1.2, and 1.0 means
         // exactly a fair share.
-        double bivEq = eq * (opponents + 1);
+        double fairShareRatio = eq * (opponents + 1);
         int bb = game.Level.BigBlind;
         // Stack plus chips already in this street, in big blinds: (900 + 100) / 100 gives 10.
         double spr = (p.Stack + p.StreetBet) / (double)bb;
@@ -51,7 +51,7 @@ public sealed class BotBrain
         double price = legal.ToCall > 0 ? legal.ToCall / (double)(legal.Pot + legal.ToCall) : 0d;
         // Looser styles need less: looseness 0 gives 1.6, looseness 1 gives 1.15.
         double valueBar = 1.6 - 0.45 * s.Looseness;
-        double pay = 1.2 - 0.45 * s.Looseness;
+        double callBar = 1.2 - 0.45 * s.Looseness;
         // One draw is shared by every branch below, so the bet, raise and bluff choices are
         // correlated.
         double u = _rng.NextDouble();
@@ -62,14 +62,14 @@ public sealed class BotBrain
             // Lowers the push bar linearly as the stack shrinks: valueBar at 12 big blinds, 0.25
             // less at zero.
             double push = valueBar - 0.25 * (12 - spr) / 12;
-            if (bivEq >= push || (legal.ToCall == 0 && u < s.BluffFrequency))
+            if (fairShareRatio >= push || (legal.ToCall == 0 && u < s.BluffFrequency))
             {
                 return (TrainerAction.AllIn, 0);
             }
 
             return legal.CanCheck
                 ? (TrainerAction.Check, 0)
-                : eq > price && bivEq >= push - 0.1
+                : eq > price && fairShareRatio >= push - 0.1
                     ? (TrainerAction.Call, 0)
                     : (TrainerAction.Fold, 0);
         }
@@ -83,14 +83,14 @@ public sealed class BotBrain
 
         if (legal.CanCheck)
         {
-            return legal.CanRaise && (bivEq >= valueBar && u < 0.45 + 0.55 * s.Aggression || u < s.BluffFrequency * 0.6)
-                ? (TrainerAction.Bet, Size(game, legal, p, bivEq))
+            return legal.CanRaise && (fairShareRatio >= valueBar && u < 0.45 + 0.55 * s.Aggression || u < s.BluffFrequency * 0.6)
+                ? (TrainerAction.Bet, Size(game, legal, p, fairShareRatio))
                 : (TrainerAction.Check, 0);
         }
 
-        if (legal.CanRaise && bivEq >= valueBar + 0.15 && u < 0.35 + 0.6 * s.Aggression)
+        if (legal.CanRaise && fairShareRatio >= valueBar + 0.15 && u < 0.35 + 0.6 * s.Aggression)
         {
-            return (TrainerAction.Raise, Size(game, legal, p, bivEq));
+            return (TrainerAction.Raise, Size(game, legal, p, fairShareRatio));
         }
 
         var opponentRanges = (skill.ReadsRanges
@@ -103,13 +103,13 @@ public sealed class BotBrain
         double disciplineWeight = 1 - skill.PriceDiscipline;
         // At a discipline of 1 the margin is exactly 1 and the fair-share check below is skipped.
         double callMargin = (1.05 - 0.35 * s.CallingTendency) * disciplineWeight + skill.PriceDiscipline;
-        if (callEq >= price * callMargin && (skill.PriceDiscipline >= 1d || bivEq >= pay * (1 - 0.35 * s.CallingTendency)))
+        if (callEq >= price * callMargin && (skill.PriceDiscipline >= 1d || fairShareRatio >= callBar * (1 - 0.35 * s.CallingTendency)))
         {
             return (TrainerAction.Call, 0);
         }
 
         return legal.CanRaise && u < s.BluffFrequency * 0.35
-            ? (TrainerAction.Raise, Size(game, legal, p, bivEq))
+            ? (TrainerAction.Raise, Size(game, legal, p, fairShareRatio))
             : (TrainerAction.Fold, 0);
     }
 
@@ -153,10 +153,10 @@ public sealed class BotBrain
         double headcount = Math.Clamp(6d / Math.Max(2, seatOrder.Count), 1d, 1.6);
         // Falls in 0.85 to 1.15.
         double jitter = 0.85 + 0.3 * _rng.NextDouble();
-        double stackBb = p.Stack + p.StreetBet;
+        double stackChips = p.Stack + p.StreetBet;
         // The value compared is in chips, so pricey means a call above 30% of stack plus street
         // bet.
-        bool pricey = legal.ToCall > 0.3 * stackBb;
+        bool pricey = legal.ToCall > 0.3 * stackChips;
 
         if (raises == 0)
         {
