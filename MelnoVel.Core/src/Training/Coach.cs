@@ -174,8 +174,8 @@ public sealed class Coach
             {
                 // Push-fold solutions are looked up between 1 and 25 BB, so depths outside are
                 // clamped.
-                int bTap = Math.Clamp((int)Math.Round(s.EffBb), 1, 25);
-                var solution = _strategy.PushFoldSolution(new PushFoldParameters(bTap, anteBb), out var tapSource);
+                int pushFoldBb = Math.Clamp((int)Math.Round(s.EffBb), 1, 25);
+                var solution = _strategy.PushFoldSolution(new PushFoldParameters(pushFoldBb, anteBb), out var tapSource);
                 if (isSb && opp == 1)
                 {
                     bool pousse = solution.PushFrequency[cls] >= 0.5;
@@ -184,7 +184,7 @@ public sealed class Coach
                     {
                         Kind = pousse ? AdviceKind.AllIn : AdviceKind.Fold,
                         Headline = pousse ? "Tapis" : "Passer",
-                        Reason = $"Équilibre de Nash à {bTap} BB : la petite blinde pousse {solution.PushPercent:P0} des mains ; {handName} : {(pousse ? "tapis" : "passe")} " +
+                        Reason = $"Équilibre de Nash à {pushFoldBb} BB : la petite blinde pousse {solution.PushPercent:P0} des mains ; {handName} : {(pousse ? "tapis" : "passe")} " +
                                  $"(EV du tapis {solution.PushEv[cls]:+0.00;-0.00} BB).",
                         PushFoldZone = true, Concept = "Tapis ou passe", Source = "Équilibre de Nash (tapis ou passe)",
                         FromReference = true, Insights = insights, Skill = SkillId.PushFold
@@ -204,7 +204,7 @@ public sealed class Coach
                 {
                     Kind = pousser ? AdviceKind.AllIn : AdviceKind.Fold,
                     Headline = pousser ? "Tapis" : "Passer",
-                    Reason = $"Tapis court ({bTap} BB) avec {opp} joueur(s) derrière : poussez environ les {portee:P0} meilleures mains. {handName} est dans les {Percentile(cls):P0}.",
+                    Reason = $"Tapis court ({pushFoldBb} BB) avec {opp} joueur(s) derrière : poussez environ les {portee:P0} meilleures mains. {handName} est dans les {Percentile(cls):P0}.",
                     PushFoldZone = true, Concept = "Tapis ou passe", Source = "Nash adapté au nombre de joueurs restants",
                     FromReference = true, Insights = insights, Skill = SkillId.PushFold
                 };
@@ -249,10 +249,10 @@ public sealed class Coach
             // Face à la petite blinde qui pousse tout à 25 BB ou moins : tapis ou passe.
             if (villain == "SB" && raise.Action == TrainerAction.AllIn && s.Opponents.Count == 1 && s.EffBb <= 25 && s.Legal.ToCall > 0)
             {
-                int bTap = Math.Clamp((int)Math.Round(s.EffBb), 1, 25);
-                var solution = _strategy.PushFoldSolution(new PushFoldParameters(bTap, anteBb), out var tapSource);
+                int pushFoldBb = Math.Clamp((int)Math.Round(s.EffBb), 1, 25);
+                var solution = _strategy.PushFoldSolution(new PushFoldParameters(pushFoldBb, anteBb), out var tapSource);
                 bool suivi = solution.CallFrequency[cls] >= 0.5;
-                insights.Add($"À {bTap} BB, la petite blinde pousse {solution.PushPercent:P0} des mains : sa range est large.");
+                insights.Add($"À {pushFoldBb} BB, la petite blinde pousse {solution.PushPercent:P0} des mains : sa range est large.");
                 return new CoachAdvice
                 {
                     Kind = suivi ? AdviceKind.Call : AdviceKind.Fold,
@@ -357,7 +357,7 @@ public sealed class Coach
         double fairShare = 1.0 / (s.Opponents.Count + 1);
 
         // Part de l'équité réellement réalisée selon la position et la rue.
-        double BbRate() => postflop
+        double RealizationRate() => postflop
             ? (s.InPosition ? 0.95 : 0.82) * (s.Equity < 0.3 && streetsLeft > 0 ? 0.9 : 1.0)
             : 0.9;
 
@@ -389,11 +389,11 @@ public sealed class Coach
 
         var options = new List<OptionEv>();
         if (legal.CanCheck)
-            options.Add(new OptionEv(AdviceKind.Check, "Checker", s.Equity * pot * BbRate()));
+            options.Add(new OptionEv(AdviceKind.Check, "Checker", s.Equity * pot * RealizationRate()));
         else
         {
             options.Add(new OptionEv(AdviceKind.Fold, "Passer", 0));
-            options.Add(new OptionEv(AdviceKind.Call, $"Suivre {legal.ToCall}", s.Equity * (legal.Pot + legal.ToCall) * BbRate() - legal.ToCall + playBonus));
+            options.Add(new OptionEv(AdviceKind.Call, $"Suivre {legal.ToCall}", s.Equity * (legal.Pot + legal.ToCall) * RealizationRate() - legal.ToCall + playBonus));
         }
         if (legal.CanRaise)
         {
