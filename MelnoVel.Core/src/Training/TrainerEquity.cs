@@ -15,12 +15,12 @@ namespace MelnoVel.Core.Training;
 public sealed class TrainerEquity
 {
     private readonly IPokerEngine _engine;
-    private readonly Random _seed;
+    private readonly Random _rng;
 
     public TrainerEquity(IPokerEngine engine)
     {
         _engine = engine;
-        _seed = new Random();
+        _rng = new Random();
     }
 
     /// <summary>
@@ -41,7 +41,7 @@ public sealed class TrainerEquity
                 Players = players,
                 Board = Card.Format(board),
                 Iterations = (ulong)iterations,
-                Seed = (ulong)_seed.NextInt64(1, long.MaxValue),
+                Seed = (ulong)_rng.NextInt64(1, long.MaxValue),
             });
             return result.Players[0].Equity;
         }

@@ -156,9 +156,9 @@ public sealed class TrainerGame
         if (!Config.AdaptiveBots || !HasHero || Hero.Eliminated) return;
         var alive = Players.Count(p => !p.Eliminated);
         // The floor of 1 keeps the ratio above zero, so Log2 stays finite.
-        var hero = Math.Max(Hero.Stack, 1);
-        var avgOpponent = (double)TotalChips / alive;  // average including hero stack
-        var ratio = hero / avgOpponent;
+        var heroStack = Math.Max(Hero.Stack, 1);
+        var avgStack = (double)TotalChips / alive;  // average including hero stack
+        var ratio = heroStack / avgStack;
         // The target moves at most one level from BotLevel: hero at twice the average gives +1, at
         // half gives −1. It is then clamped to 0..MaxBotLevel.
         var target = Math.Clamp((int)Config.BotLevel + Math.Clamp(Math.Log2(ratio), -1.0, 1.0), 0, (int)Config.MaxBotLevel);
