@@ -14,7 +14,7 @@ namespace MelnoVel.Core.Training;
 ///
 /// L'espérance de gain est un *ordre de grandeur* : l'EV réelle dépend des mains des adversaires
 /// et de leurs décisions à venir, qu'on ne connaît pas. L'estimation s'appuie sur des ranges
-/// estimées, sur la cote du pot, sur les outs au tour et sur un coefficient de realisation ; un
+/// estimées, sur la cote du pot, sur les outs au tour et sur un coefficient de réalisation ; un
 /// bonus de valeur implicite s'appuie sur les outs et les tapis, jamais sur un historique de
 /// joueur. Quand une référence sérieuse existe (charts de préflop, solutions de tapis ou de
 /// passe), elle prime sur l'estimation. Une lecture d'adversaire demande au moins 15 mains
@@ -309,7 +309,7 @@ public sealed class Coach
     private string PercentileText(int cls) => _strength == null ? "" : $"dans les {Percentile(cls):P0} meilleures mains";
 
     /// <summary>Conseil général : calcule l'équité de chaque option, estime son espérance de
-    /// gain (équité contre les ranges estimées, cote du pot, coefficient de realisation, outs au
+    /// gain (équité contre les ranges estimées, cote du pot, coefficient de réalisation, outs au
     /// tour, bonus de valeur implicite), retient la meilleure et raconte le raisonnement en
     /// français accessible.</summary>
     private CoachAdvice Generic(Spot s)
