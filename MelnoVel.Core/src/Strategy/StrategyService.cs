@@ -210,8 +210,7 @@ public sealed class StrategyService
         string option = HandClasses.Expand(ref_.Ranges["3bet"]).Contains(hand) ? "3bet"
             : HandClasses.Expand(ref_.Ranges["call"]).Contains(hand) ? "call" : "fold";
         // équité requise : la mise à payer rapportée au pot après le suivi
-        double potSiReraise = s.PotBb + s.ToCallBb;
-        double required = s.ToCallBb / potSiReraise;
+        double required = s.ToCallBb / (s.PotBb + s.ToCallBb);
         return new StrategyResult
         {
             RecommendedOption = option,
@@ -497,7 +496,7 @@ public sealed class StrategyService
     /// son équité contre la range de tapis de la SB (<c>F</c>), le pourcentage de mains poussées,
     /// l'équité requise en jetons seulement puis avec l'ICM, et la provenance de la range.
     /// </summary>
-    public (double M, double H, double F, double PushPercent, double CleverCallThreshold, double MovedSlot, ReferenceSource Source) IcmAnalysis(Situation s)
+    public (double M, double H, double F, double PushPercent, double ChipCallThreshold, double IcmCallThreshold, ReferenceSource Source) IcmAnalysis(Situation s)
     {
         var (stacks, bb, pay) = IcmData(s);
         // Each scenario starts from a copy of the original stacks; only the hero (index 0) and the
@@ -515,7 +514,7 @@ public sealed class StrategyService
         double weight = 0, equity = 0;
         // Averages the hero's equity over the SB's pushing range across the 169 hand classes,
         // weighting each class by push frequency × combos. An empty range falls back to 0.5.
-        for (int h = 0; h < 169; h++)
+        for (int h = 0; h < HandClasses.Count; h++)
         {
             double w = line.PushFrequency[h] * HandClasses.Combos(h);
             weight += w; equity += w * _table.Value[hand, h];
@@ -534,8 +533,8 @@ public sealed class StrategyService
         // Chip-only threshold. The hero has already posted bb, calls bet − bb and can win a pot of
         // 2·bet. For example, bet 10 and bb 1 give 9/20 = 45 %.
         double stakesThreshold = (bet - bb) / (2 * bet);
-        // The order is positional: the chip-only threshold fills CleverCallThreshold and the ICM
-        // threshold fills MovedSlot. IcmCall deconstructs in this same order.
+        // The order is positional: the chip-only threshold fills ChipCallThreshold and the ICM
+        // threshold fills IcmCallThreshold. IcmCall deconstructs in this same order.
         return (m, h2, equity, line.PushPercent, stakesThreshold, f, source);
     }
 
