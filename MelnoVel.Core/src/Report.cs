@@ -1,6 +1,6 @@
 namespace MelnoVel.Core;
 
-// Modèle de résultat de session (lot 2) — pour les situations d'une session : évaluation
+// Modèle de résultat de session — pour les situations d'une session : évaluation
 // initiale, programme du jour, entraînement libre. Verdict d'une situation (Academy.Verdict) :
 // Correct, Acceptable, MinorError, MajorError, avec une perte d'EV éventuelle.
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace MelnoVel.Core.Data;
 
-/// <summary>Schéma et migrations versionnées. Obligatoire dès l'origine du projet (cahier des charges 4.1).</summary>
+/// <summary>Schéma et migrations versionnées. Obligatoire dès l'origine du projet.</summary>
 internal static class Migrations
 {
     /// <summary>
