@@ -143,7 +143,7 @@ public static class HandHistoryParser
 		}
 
 		ParsedHand hand;
-		var li = 0;
+		var lineIndex = 0;
 
 		var stars = StarsHeader.Match(lines[0]);
 
@@ -225,14 +225,14 @@ public static class HandHistoryParser
 			return null; // pas de grosse blinde lisible.
 		}
 
-		// li starts past the header; seats are read only up to the first "***" line.
-		for (li++; li < lines.Count && !lines[li].StartsWith("***"); li++)
+		// lineIndex starts past the header; seats are read only up to the first "***" line.
+		for (lineIndex++; lineIndex < lines.Count && !lines[lineIndex].StartsWith("***"); lineIndex++)
 		{
-			var seat = SeatLine.Match(lines[li]);
+			var seat = SeatLine.Match(lines[lineIndex]);
 
 			if (seat.Success
-				&& !lines[li].Contains("out of hand")
-				&& !lines[li].Contains("sitting out"))
+				&& !lines[lineIndex].Contains("out of hand")
+				&& !lines[lineIndex].Contains("sitting out"))
 			{
 				hand.Seats.Add(new HandSeat(
 					int.Parse(seat.Groups[1].Value),
@@ -472,11 +472,11 @@ public static class HandHistoryParser
 			// Avec " to ", le montant qui suit est le total de la mise ; sans lui, la relance
 			// s'ajoute à ce que le joueur a déjà misé dans le tour.
 			decimal to;
-			var toIdx = Regex.Match(rest, @" to (\S+)");
+			var toMatch = Regex.Match(rest, @" to (\S+)");
 
-			if (toIdx.Success)
+			if (toMatch.Success)
 			{
-				to = Amount(toIdx.Groups[1].Value);
+				to = Amount(toMatch.Groups[1].Value);
 			}
 			else
 			{

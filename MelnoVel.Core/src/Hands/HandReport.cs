@@ -16,11 +16,11 @@ public sealed record HandReport(
         // Returns 0 for an empty session instead of dividing by zero.
         double P(Func<AnalyzedHand, bool> at) => n == 0 ? 0 : (double)hands.Count(at) / n;
         var cash = hands.Where(h => !h.Tournament).ToList();
-        int ag = hands.Sum(h => h.Aggressive);
-        int pa = hands.Sum(h => h.Passive);
-        int t3 = hands.Count(h => h.ThreeBetChance);
-        int saw = hands.Count(h => h.SawFlop);
-        int sd = hands.Count(h => h.Showdown);
+        int aggressive = hands.Sum(h => h.Aggressive);
+        int passive = hands.Sum(h => h.Passive);
+        int threeBetChances = hands.Count(h => h.ThreeBetChance);
+        int sawFlop = hands.Count(h => h.SawFlop);
+        int showdowns = hands.Count(h => h.Showdown);
         // Each decision keeps its hand so the error list can show both.
         var decs = hands.SelectMany(h => h.Decisions.Select(d => (Hand: h, Decision: d))).ToList();
 
@@ -40,10 +40,10 @@ public sealed record HandReport(
             n, Math.Round(hands.Sum(h => h.NetBb), 1),
             cash.Count < 20 ? null : Math.Round(cash.Sum(h => h.NetBb) / cash.Count * 100, 1),
             P(h => h.Vpip), P(h => h.Pfr),
-            t3 == 0 ? 0 : (double)hands.Count(h => h.ThreeBet) / t3,
-            pa == 0 ? (ag > 0 ? ag : null) : Math.Round((double)ag / pa, 2),
-            saw == 0 ? 0 : (double)sd / saw,
-            sd == 0 ? 0 : (double)hands.Count(h => h.WonShowdown) / sd,
+            threeBetChances == 0 ? 0 : (double)hands.Count(h => h.ThreeBet) / threeBetChances,
+            passive == 0 ? (aggressive > 0 ? aggressive : null) : Math.Round((double)aggressive / passive, 2),
+            sawFlop == 0 ? 0 : (double)showdowns / sawFlop,
+            showdowns == 0 ? 0 : (double)hands.Count(h => h.WonShowdown) / showdowns,
             decs.Count, decs.Count == 0 ? 0 : decs.Average(x => x.Decision.Score),
             decs.GroupBy(x => x.Decision.Skill)
                 .Select(g => (g.Key, g.Count(), g.Average(x => x.Decision.Score),

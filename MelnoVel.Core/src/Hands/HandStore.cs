@@ -7,7 +7,7 @@ namespace MelnoVel.Core.Hands;
 /// <summary>SQLite-Speicher für importierte Hände.</summary>
 public sealed class HandStore
 {
-    private readonly string _cs;
+    private readonly string _connectionString;
 
     public HandStore(string filePath)
     {
@@ -16,7 +16,7 @@ public sealed class HandStore
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath))!);
         // Pooling is off, so disposing a connection closes the database file instead of keeping it
         // open in a pool.
-        _cs = new SqliteConnectionStringBuilder { DataSource = filePath, Pooling = false }.ToString();
+        _connectionString = new SqliteConnectionStringBuilder { DataSource = filePath, Pooling = false }.ToString();
         using var c = Open();
         Exec(c, """
             CREATE TABLE IF NOT EXISTS hand_imports (id INTEGER PRIMARY KEY, imported_at TEXT NOT NULL, source TEXT NOT NULL, hands INTEGER NOT NULL);
@@ -28,7 +28,7 @@ public sealed class HandStore
 
     private SqliteConnection Open()
     {
-        var c = new SqliteConnection(_cs);
+        var c = new SqliteConnection(_connectionString);
         c.Open();
         return c;
     }
