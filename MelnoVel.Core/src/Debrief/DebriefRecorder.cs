@@ -121,7 +121,7 @@ public sealed class DebriefRecorder
         // Showdown requires a winner holding a shown combination, with the hero's cards shown and
         // the hero not folded.
         bool wentToShowdown = g.LastWinners.Any(w => w.Hand != "") && hero.ShowCards && !hero.Folded;
-        var opp = g.Players.Where(p => !p.IsHero && p.ShowCards && !p.Folded && p.Cards.Count == 2).ToList();
+        var opponents = g.Players.Where(p => !p.IsHero && p.ShowCards && !p.Folded && p.Cards.Count == 2).ToList();
         int heroShare = g.LastWinners.Where(w => w.Player == hero).Sum(w => w.Amount);
         // A fold wins over every other outcome, and winning outright requires that no one else
         // shared the pot.
@@ -134,14 +134,14 @@ public sealed class DebriefRecorder
         double? equity = null;
         double? luck = null;
         bool luckApprox = false;
-        if (wentToShowdown && opp.Count > 0)
+        if (wentToShowdown && opponents.Count > 0)
         {
             // Équité du héros au moment de la dernière action volontaire (blindes et antes exclues) :
             // la chance est la part gagnée moins l'équité appliquée au pot contesté.
-            var log = g.HandLog.LastOrDefault(a => a.Action != TrainerAction.PostAnte && a.Action != TrainerAction.PostSmallBlind && a.Action != TrainerAction.PostBigBlind);
+            var lastVoluntary = g.HandLog.LastOrDefault(a => a.Action != TrainerAction.PostAnte && a.Action != TrainerAction.PostSmallBlind && a.Action != TrainerAction.PostBigBlind);
             // The street of the last voluntary action sets how many board cards were known then.
             // With no such action the count is 0, the same as preflop.
-            int boardCount = log == null ? 0 : log.Street switch { Street.Preflop => 0, Street.Flop => 3, Street.Turn => 4, _ => 5 };
+            int boardCount = lastVoluntary == null ? 0 : lastVoluntary.Street switch { Street.Preflop => 0, Street.Flop => 3, Street.Turn => 4, _ => 5 };
             // When that action came on the river, no cards were left to come, so neither equity
             // nor luck is computed.
             if (boardCount < 5)
@@ -149,7 +149,7 @@ public sealed class DebriefRecorder
                 var board = g.Board.Take(boardCount).ToList();
                 // Sample count is set high so that sampling noise stays small next to the luck
                 // figure.
-                equity = _equity.Equity(hero.Cards, board, opp.Select(o => string.Concat(o.Cards.Select(c => c.ToString()))).ToList(), 200_000); // assez de jets — sinon la chance écrase la décision
+                equity = _equity.Equity(hero.Cards, board, opponents.Select(o => string.Concat(o.Cards.Select(c => c.ToString()))).ToList(), 200_000); // assez de jets — sinon la chance écrase la décision
                 int heroIn = hero.Contributed;
                 // Each player counts only up to the hero's own contribution, so chips the hero
                 // could never win are left out.
@@ -162,7 +162,7 @@ public sealed class DebriefRecorder
                 // The figure is only approximate when the showdown is multiway or someone put in
                 // more than the hero, because side pots make the single equity-times-pot share
                 // inexact.
-                luckApprox = opp.Count > 1 || g.Players.Any(p => p != hero && !p.Folded && p.Contributed > heroIn);
+                luckApprox = opponents.Count > 1 || g.Players.Any(p => p != hero && !p.Folded && p.Contributed > heroIn);
             }
         }
 
@@ -178,7 +178,7 @@ public sealed class DebriefRecorder
             StackBefore = _stackBefore,
             StackAfter = hero.Stack,
             WentToShowdown = wentToShowdown,
-            Opponents = string.Join(", ", opp.Select(o => $"{o.Name} {Card.Format(o.Cards)}")),
+            Opponents = string.Join(", ", opponents.Select(o => $"{o.Name} {Card.Format(o.Cards)}")),
             Outcome = result,
             AllInEquity = equity,
             LuckChips = luck is { } l ? Math.Round(l) : null,
@@ -202,13 +202,13 @@ public sealed class DebriefRecorder
         double anteBb = Math.Round(g.Level.Ante / (double)bb, 3);
         // Soit le héros est SB et tous les autres se sont couchés ;
         // soit le héros est BB face au tapis du SB, les autres s'étant couchés.
-        TrainerPlayer other; string hp; string action2;
+        TrainerPlayer other; string heroPosition; string chosen;
         // An empty voluntary list also passes All, so the SB facing an unopened pot qualifies.
         if (heroIdx == g.SmallBlindIndex && preflop.All(a => a.Action == TrainerAction.Fold))
         {
             other = g.Players[g.BigBlindIndex]; // l'adversaire est le BB
             if (!other.InHand) return null;
-            hp = "SB"; action2 = action switch { TrainerAction.Fold => "fold", TrainerAction.Call or TrainerAction.AllIn or TrainerAction.Raise => "push", _ => "" };
+            heroPosition = "SB"; chosen = action switch { TrainerAction.Fold => "fold", TrainerAction.Call or TrainerAction.AllIn or TrainerAction.Raise => "push", _ => "" };
         }
         else if (heroIdx == g.BigBlindIndex && preflop.Count > 0 && preflop[^1].Player == g.Players[g.SmallBlindIndex]
             && preflop[^1].Action == TrainerAction.AllIn
@@ -216,12 +216,12 @@ public sealed class DebriefRecorder
             && preflop.Take(preflop.Count - 1).All(a => a.Action == TrainerAction.Fold))
         {
             other = g.Players[g.SmallBlindIndex];
-            hp = "BB"; action2 = action switch { TrainerAction.Fold => "fold", TrainerAction.Call or TrainerAction.AllIn or TrainerAction.Raise => "call", _ => "" };
+            heroPosition = "BB"; chosen = action switch { TrainerAction.Fold => "fold", TrainerAction.Call or TrainerAction.AllIn or TrainerAction.Raise => "call", _ => "" };
         }
         else return null;
         // Checks, bets and other actions have no push/fold option, so they are not graded against
         // equilibrium.
-        if (action2 == "") return null;
+        if (chosen == "") return null;
 
         // Les piles du spot = celles du DÉBUT DE MAIN.
         double eff = Math.Min(_startStacks.GetValueOrDefault(hero), _startStacks.GetValueOrDefault(other)) / (double)bb;
@@ -237,18 +237,18 @@ public sealed class DebriefRecorder
             Format = PokerFormat.Mtt,
             Difficulty = 3,
             Players = 2,
-            HeroPosition = hp,
-            VillainPosition = hp == "SB" ? "BB" : "SB",
+            HeroPosition = heroPosition,
+            VillainPosition = heroPosition == "SB" ? "BB" : "SB",
             HeroCards = hero.Cards.ToList(),
             StackBb = stackBb,
             AnteBb = anteBb,
             PotBb = g.Pot / (double)bb,
             Question = "",
-            Options = hp == "SB"
+            Options = heroPosition == "SB"
                 ? new[] { new AnswerOption("fold", "Passer"), new AnswerOption("push", "Tapis") }
                 : new[] { new AnswerOption("fold", "Passer"), new AnswerOption("call", "Suivre le tapis") }
         };
-        return (situation, _strategy.Grade(situation, action2));
+        return (situation, _strategy.Grade(situation, chosen));
     }
 
     private SkillId? SkillFor(CoachAdvice a)
