@@ -142,7 +142,7 @@ public static class MentalAdvisor
 
         // Only the entries returned by Sessions(5) are searched. If none of them is closed, no
         // session line is added.
-        var last = repo.Sessions(5).Select(s => s.Item2).FirstOrDefault(s => s.Closed);
+        var last = repo.Sessions(5).Select(s => s.Session).FirstOrDefault(s => s.Closed);
         if (last is not null)
             lines.Add($"Dernière session : ressenti {last.Feeling}/5, tilt {TiltLabel(last.Tilt)}" +
                       (string.IsNullOrWhiteSpace(last.Lesson) ? "." : ", leçon notée : « " + Trim(last.Lesson!, 160) + " »."));
@@ -192,18 +192,18 @@ public static class MentalAdvisor
         var prevStart = end.AddDays(-14);
 
         var all = repo.CheckIns(60);
-        var week = all.Where(c => c.Item1 > weekStart && c.Item1 <= end).Select(c => c.Item2).ToList();
-        var prev = all.Where(c => c.Item1 > prevStart && c.Item1 <= weekStart).Select(c => c.Item2).ToList();
-        var sessions = repo.Sessions(100).Select(s => s.Item2)
+        var week = all.Where(c => c.At > weekStart && c.At <= end).Select(c => c.Value).ToList();
+        var prev = all.Where(c => c.At > prevStart && c.At <= weekStart).Select(c => c.Value).ToList();
+        var sessions = repo.Sessions(100).Select(s => s.Session)
             .Where(s => s.Closed && s.EndedAt > weekStart && s.EndedAt <= end).ToList();
 
-        var R = new List<string>();
+        var report = new List<string>();
         // Returns an empty list when the week has neither check-ins nor closed sessions.
-        if (week.Count == 0 && sessions.Count == 0) return R;
+        if (week.Count == 0 && sessions.Count == 0) return report;
 
         if (week.Count > 0)
         {
-            R.Add($"{week.Count} check-in{(week.Count > 1 ? "s" : "")} sur 7 jours. Moyennes : humeur " +
+            report.Add($"{week.Count} check-in{(week.Count > 1 ? "s" : "")} sur 7 jours. Moyennes : humeur " +
                   $"{Avg(week, c => c.Mood)}/5{Trend(week, prev, c => c.Mood)}, " +
                   $"énergie {Avg(week, c => c.Energy)}/5{Trend(week, prev, c => c.Energy)}, " +
                   $"sommeil {Avg(week, c => c.Sleep)}/5{Trend(week, prev, c => c.Sleep)}, " +
@@ -212,13 +212,13 @@ public static class MentalAdvisor
             // Counts both caution and rest days.
             int risky = week.Count(c => Assess(c).Level != ReadinessLevel.Green);
             if (risky > 0)
-                R.Add($"{risky} jour{(risky > 1 ? "s" : "")} en « prudence » ou « repos conseillé » : c'est là " +
+                report.Add($"{risky} jour{(risky > 1 ? "s" : "")} en « prudence » ou « repos conseillé » : c'est là " +
                       "que le tilt guette le plus.");
             if (week.Average(c => c.Sleep) < 3)
-                R.Add("Le sommeil est votre point faible cette semaine : c'est la base de la concentration, " +
+                report.Add("Le sommeil est votre point faible cette semaine : c'est la base de la concentration, " +
                       "avant toute stratégie.");
         }
-        else R.Add("Aucun check-in cette semaine : 30 secondes par jour suffisent pour repérer les jours à risque.");
+        else report.Add("Aucun check-in cette semaine : 30 secondes par jour suffisent pour repérer les jours à risque.");
 
         if (sessions.Count > 0)
         {
@@ -227,20 +227,20 @@ public static class MentalAdvisor
             // A missing tilt counts as 0. Math.Round rounds halves to even, so an average of 0.5
             // reads "aucun" and 1.5 reads "net".
             var avgTilt = sessions.Average(s => s.Tilt ?? 0);
-            R.Add($"{sessions.Count} session{(sessions.Count > 1 ? "s" : "")} avec bilan · limites respectées " +
+            report.Add($"{sessions.Count} session{(sessions.Count > 1 ? "s" : "")} avec bilan · limites respectées " +
                   $"{kept}/{sessions.Count} · tilt moyen {TiltLabel((int)Math.Round(avgTilt))}.");
 
             // Only an explicit true counts; null and false do not.
             int intent = sessions.Count(s => s.FollowedIntention == true);
-            if (intent > 0) R.Add($"Intention tenue {intent} fois sur {sessions.Count}.");
+            if (intent > 0) report.Add($"Intention tenue {intent} fois sur {sessions.Count}.");
 
             // Takes the lesson of the last matching session in the order Sessions returns them.
             var lesson = sessions.LastOrDefault(s => s.Lesson is not null)?.Lesson;
-            if (lesson is not null) R.Add("Leçon à garder : « " + Trim(lesson, 140) + " ».");
+            if (lesson is not null) report.Add("Leçon à garder : « " + Trim(lesson, 140) + " ».");
         }
         // The risk message takes precedence. The discipline goal appears only when there are
         // sessions and none reported broken limits.
-        R.Add(sessions.Any(s => s.RiskSignal)
+        report.Add(sessions.Any(s => s.RiskSignal)
             ? "Vous avez signalé avoir joué pour vous refaire, dépassé vos limites ou joué pour oublier vos soucis. " +
               "Faites une pause et, si c'est difficile, parlez-en : Joueurs Info Service : 09 74 75 13 13 " +
               "(appel non surtaxé, 7j/7 de 8h à 2h)."
@@ -248,7 +248,7 @@ public static class MentalAdvisor
                 ? "Objectif de la semaine prochaine : garder la même discipline, c'est elle qui fait progresser."
                 : "Objectif de la semaine prochaine : faire la routine avant chaque session (objectif, limites, intention).");
 
-        return R;
+        return report;
     }
 
     /// <summary>

@@ -71,17 +71,17 @@ public static class TiltDetector
         var decisionsOther = new List<DecisionRecord>();
         var triggersCount = 0;
         var badBeatsCount = 0;
-        var bustsAfterCount = 0;
-        var totalCount = 0;
+        var bigLossesCount = 0;
+        var tournamentsCount = 0;
         foreach (var debrief in tournaments)
         {
-            totalCount++;
+            tournamentsCount++;
             var triggers = debrief.Hands.OrderBy(h => h.HandNumber).ToList()
                 .Where(IsTrigger).ToList();
             triggersCount += triggers.Count;
             badBeatsCount += triggers.Count(IsBadBeat);
             // Triggers that are not bad beats can only be losses of 15 big blinds or more.
-            bustsAfterCount += triggers.Count(h => !IsBadBeat(h));
+            bigLossesCount += triggers.Count(h => !IsBadBeat(h));
             // A decision goes to the "after" group if its hand is 1 to Window hands after any
             // trigger in the same tournament. A trigger at hand 20 covers hands 21–28. The trigger
             // hand itself is excluded, and overlapping windows still add each decision only once.
@@ -99,7 +99,7 @@ public static class TiltDetector
             || other.Decisions < MinDecisionsAfter)
         {
             return new TiltReport(TiltLevel.NotEnoughData,
-                triggersCount, badBeatsCount, bustsAfterCount, totalCount,
+                triggersCount, badBeatsCount, bigLossesCount, tournamentsCount,
                 after, other,
                 $"Pas encore assez de données : il faut au moins {MinEvents} coups durs et {MinDecisionsAfter} décisions après ceux-ci "
                     + $"(pour l'instant : {triggersCount} coup{(triggersCount > 1 ? "s" : "")} dur{(triggersCount > 1 ? "s" : "")}, {after.Decisions} décision{(after.Decisions > 1 ? "s" : "")}). "
@@ -135,7 +135,7 @@ public static class TiltDetector
                 + "Parade : nommez le coup dur (« bad beat, la décision était bonne ») puis concentrez-vous sur la main suivante.",
             _ => summary + ". Les coups durs n'affectent pas vos décisions : excellent sang-froid, continuez comme ça."
         };
-        return new TiltReport(level, triggersCount, badBeatsCount, bustsAfterCount, totalCount, after, other, explanation);
+        return new TiltReport(level, triggersCount, badBeatsCount, bigLossesCount, tournamentsCount, after, other, explanation);
     }
 
     private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
