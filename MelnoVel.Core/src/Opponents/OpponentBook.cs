@@ -25,14 +25,14 @@ public static class OpponentBook
                                           .Select(a => a.Player)
                                           .ToHashSet();
 
-            var revealed = h.Board.Count >= 3;
+            var flopDealt = h.Board.Count >= 3;
 
             // La main compte comme allée au showdown si au moins deux joueurs restent en lice avec un flop
             // distribué, ou si au moins deux mains ont été montrées.
             var activeAtShowdown = h.Seats.Count(x => !foldedSeats.Contains(x.Name)) >= 2;
             // Since && binds tighter than ||, two shown hands count as a showdown even when no
             // flop was dealt.
-            bool validation = revealed && activeAtShowdown || h.Shown.Count >= 2;
+            bool showdown = flopDealt && activeAtShowdown || h.Shown.Count >= 2;
 
             foreach (var seat in h.Seats)
             {
@@ -41,21 +41,21 @@ public static class OpponentBook
 
                 // A seated player with no action in either list is skipped, so they get no entry
                 // and no hand is counted.
-                bool hit = obsActions.Any(a => a.Player == seat.Name) ||
+                bool acted = obsActions.Any(a => a.Player == seat.Name) ||
                            h.Actions.Any(a => a.Player == seat.Name);
 
-                if (!hit)
+                if (!acted)
                     continue;
 
                 if (!players.TryGetValue(seat.Name, out var stats))
                     players[seat.Name] = stats = new OpponentStats();
 
                 // Le flop a été distribué et le joueur n'a pas replié préflop.
-                bool freshHand = revealed && !foldedPreflop.Contains(seat.Name);
+                bool sawFlop = flopDealt && !foldedPreflop.Contains(seat.Name);
 
                 // The showdown flag also requires that the player never folded on any street, not
                 // just preflop.
-                OpponentStats.Record(obsActions, seat.Name, freshHand, freshHand && validation && !foldedSeats.Contains(seat.Name), stats);
+                OpponentStats.Record(obsActions, seat.Name, sawFlop, sawFlop && showdown && !foldedSeats.Contains(seat.Name), stats);
             }
         }
 

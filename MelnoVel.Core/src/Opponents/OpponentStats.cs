@@ -81,8 +81,8 @@ public sealed class OpponentStats
         var preflopActs = actions.Where(a => a.Street == 0).ToList();
         // Counts every preflop raise seen so far, including the player's own, because it is only
         // incremented after the player's branch.
-        int raisesBeforeHero = 0;
-        bool vpip = false, pfr = false, threeBet = false, facedAfterAggressor = false;
+        int raisesSoFar = 0;
+        bool vpip = false, pfr = false, threeBet = false, threeBetChance = false;
         string? aggressor = null;
         foreach (var a in preflopActs)
         {
@@ -92,22 +92,22 @@ public sealed class OpponentStats
                 if (a.Kind == ObservedKind.Raise) pfr = true;
                 // A 3-bet chance is counted only once per hand: at the player's first action with
                 // exactly one earlier raise. A raise at that point is the 3-bet.
-                if (raisesBeforeHero == 1 && !facedAfterAggressor)
+                if (raisesSoFar == 1 && !threeBetChance)
                 {
-                    facedAfterAggressor = true;
+                    threeBetChance = true;
                     threeBet = a.Kind == ObservedKind.Raise;
                 }
             }
             if (a.Kind == ObservedKind.Raise)
             {
-                raisesBeforeHero++;
+                raisesSoFar++;
                 // Ends up as the last preflop raiser.
                 aggressor = a.Player;
             }
         }
         if (vpip) s.Vpip++;
         if (pfr) s.Pfr++;
-        if (facedAfterAggressor) { s.ThreeBetChances++; if (threeBet) s.ThreeBets++; }
+        if (threeBetChance) { s.ThreeBetChances++; if (threeBet) s.ThreeBets++; }
 
         // sawFlop comes from the caller and is not derived from the actions.
         if (!sawFlop) return;

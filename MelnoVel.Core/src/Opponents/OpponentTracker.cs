@@ -30,7 +30,7 @@ public sealed class OpponentTracker
     public void HandEnded(TrainerGame game)
     {
         var sawFlop = game.Board.Count >= 3;
-        var showdown = game.LastWinners.Any(w => w.Item3 != "");
+        var showdown = game.LastWinners.Any(w => w.Hand != "");
 
         // The log is converted once and shared by every player in the loop.
         var observed = OpponentStats.FromTrainer(game.HandLog, game.Level.BigBlind);
