@@ -119,7 +119,7 @@ public static class Profiles
 
         // On complète avec le chiffre post-flop, seulement quand il y a
         // assez d'actions pour qu'il vaille quelque chose.
-        if (s.Af is { } af2 && s.Aggressive + s.Calls >= 6)
+        if (s.Af is { } af2 && s.Aggressive + s.Calls >= OpponentStats.MinActions)
         {
             // The figure is shown from 6 post-flop actions on. Below 15 actions (MinHands, reused
             // as an action count) a caution is added. For example, 4 bets plus 3 calls gives 7: it
