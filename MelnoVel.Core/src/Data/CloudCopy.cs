@@ -239,10 +239,10 @@ public static class CloudCopy
             // Reviews are matched on term and timestamp. A review whose session has no mapping
             // gets a NULL session_id.
             foreach (var g in Db.Query(c, "SELECT session_id, term, mode, correct, chosen, created_at FROM r.glossary_reviews",
-                x => (S: Db.Lng(x, "session_id"), T: Db.Str(x, "term"), M: Db.Str(x, "mode"), Ok: Convert.ToInt64(x["correct"]), Ch: Db.Str(x, "chosen"), A: Db.Str(x, "created_at")), tx: tx))
-                if (Db.Scalar(c, "SELECT 1 FROM glossary_reviews WHERE term = $t AND created_at = $a", new() { ["$t"] = g.T, ["$a"] = g.A }, tx) is null)
+                x => (SessionId: Db.Lng(x, "session_id"), Term: Db.Str(x, "term"), Mode: Db.Str(x, "mode"), Correct: Convert.ToInt64(x["correct"]), Chosen: Db.Str(x, "chosen"), CreatedAt: Db.Str(x, "created_at")), tx: tx))
+                if (Db.Scalar(c, "SELECT 1 FROM glossary_reviews WHERE term = $t AND created_at = $a", new() { ["$t"] = g.Term, ["$a"] = g.CreatedAt }, tx) is null)
                     Db.Execute(c, "INSERT INTO glossary_reviews(user_id, session_id, term, mode, correct, chosen, created_at) VALUES (1, $s, $t, $m, $c, $ch, $a)",
-                        new() { ["$s"] = g.S is { } old && sessionMap.TryGetValue(old, out var newId) ? newId : null, ["$t"] = g.T, ["$m"] = g.M, ["$c"] = g.Ok, ["$ch"] = g.Ch, ["$a"] = g.A }, tx);
+                        new() { ["$s"] = g.SessionId is { } old && sessionMap.TryGetValue(old, out var newId) ? newId : null, ["$t"] = g.Term, ["$m"] = g.Mode, ["$c"] = g.Correct, ["$ch"] = g.Chosen, ["$a"] = g.CreatedAt }, tx);
             // The remote row wins only with strictly more reviews, e.g. 6 against 4. Equal counts
             // keep the local row, and the -1 lets a term absent locally always pass.
             Db.Execute(c, @"INSERT OR REPLACE INTO glossary_progress(user_id, term, box, reviews, correct, last_reviewed, due_at)
