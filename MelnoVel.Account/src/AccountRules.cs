@@ -38,11 +38,11 @@ public static class AccountRules
         }
         try
         {
-            System.Net.Mail.MailAddress parts = new(email.Trim());
+            System.Net.Mail.MailAddress address = new(email.Trim());
             // Comparing with the trimmed input refuses forms MailAddress would accept, such as a
             // display name with the address in angle brackets. The dot test refuses hosts like
             // "localhost".
-            return parts.Address == email.Trim() && parts.Host.Contains('.');
+            return address.Address == email.Trim() && address.Host.Contains('.');
         }
         catch (FormatException)
         {
