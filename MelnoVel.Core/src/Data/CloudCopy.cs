@@ -346,7 +346,7 @@ public static class CloudCopy
     private static void Delete(string path)
     {
         // Les connexions poolées gardent le fichier ouvert : on les ferme avant de supprimer
-        // (sinon Windows refuse et la synchronisation suivante echoue avec « Accès refusé »).
+        // (sinon Windows refuse et la synchronisation suivante échoue avec « Accès refusé »).
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         // SQLite may leave -wal and -shm files beside the database, so they are removed too.
         // IOException is ignored so cleanup never replaces an error already propagating, at the

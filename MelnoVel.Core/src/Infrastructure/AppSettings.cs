@@ -27,7 +27,7 @@ public sealed class AppSettings
     public string ServerUrl { get; set; } = "https://learning-hub.example";
     public string SyncAccount { get; set; } = "";      // adresse mail
     public string SyncStamp { get; set; } = "";        // empreinte technique
-    public long SyncVersion { get; set; }              // dernier modele fusionne
+    public long SyncVersion { get; set; }              // dernier modèle fusionné
     public string LicencePublicKeyPem { get; set; } = "";
     public string TournamentsDay { get; set; } = "";   // YYYY-MM-DD du compteur
     public int TournamentsCount { get; set; }
