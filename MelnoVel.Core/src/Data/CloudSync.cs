@@ -53,8 +53,7 @@ public sealed class CloudSync(MelnoVelDatabase db, AppSettings settings, Action 
             return Done(outcome);
         }
 
-        var local = CloudCopy.Stamp(db);
-        var localChanged = local != settings.SyncStamp;          // progression actuelle ≠ dernière copie connue du cloud
+        var localChanged = CloudCopy.Stamp(db) != settings.SyncStamp;          // progression actuelle ≠ dernière copie connue du cloud
 
         if (info is null)
         {

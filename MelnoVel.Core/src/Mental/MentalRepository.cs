@@ -76,8 +76,7 @@ public sealed class MentalRepository
     public long StartSession(MentalSession session)
     {
         // The start time is always set here and any end time is cleared, so the row begins open.
-        var stored = session with { StartedAt = DateTimeOffset.Now, EndedAt = null };
-        return Add("session", stored);
+        return Add("session", session with { StartedAt = DateTimeOffset.Now, EndedAt = null });
     }
     public (long Id, MentalSession Session)? OpenSession()
     {
