@@ -58,7 +58,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
 
     public bool ShowHome => !HasSituation && !Finished && !Positioning && !LessonVisible;
 
-    // README §41.2 : bilan adaptatif (CAT) -- les questions suivantes dépendent des réponses.
+    // Bilan adaptatif (CAT) -- les questions suivantes dépendent des réponses.
     private MelnoVel.Core.Academy.AdaptiveAssessment? _adaptive;
     [ObservableProperty] private bool _assessmentDone;
 
@@ -76,7 +76,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
     [ObservableProperty] private string? _hintText;
     private bool _hintUsed;
 
-    // ----- Coach personnalisé (README §6 : maquette « Coach personnalisé », §39.5 Coach) -----
+    // ----- Coach personnalisé -----
     public CoachChatViewModel Chat { get; } = new();
 
     // ----- Entraînement -----
@@ -128,7 +128,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
     // ----- Situations corrigées dans cette séance (exactes) -----
     private readonly Dictionary<string, Situation> _known = new();
     private readonly HashSet<string> _seen = new();
-    // README §16 : ne pas reproposer des spots trop proches d'un résultat récent.
+    // Ne pas reproposer des spots trop proches d'un résultat récent.
     private readonly Dictionary<SkillId, HashSet<string>> _recent = new();
 
     public override string Title => "Exercices";
@@ -174,7 +174,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
                 QuickAssessment = length == AssessmentLength.Quick;
                 StartAssessment();
                 break;
-            case RankExamRequest: StartExam(); break;   // Rangs (§13)
+            case RankExamRequest: StartExam(); break;   // Rangs
             case string situationId:
                 StartReview([situationId], "Rejouer une situation");
                 break;
@@ -223,7 +223,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
         Positioning = false;
 
         _queue.Clear();
-        // README §41.2 : bilan adaptatif -- la première question est choisie d'après le
+        // Bilan adaptatif -- la première question est choisie d'après le
         // niveau déclaré, les suivantes s'adaptent aux réponses.
         _adaptive = S.Progress.StartAssessment(
             QuickAssessment ? AssessmentLength.Quick : AssessmentLength.Complete,
@@ -377,7 +377,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
         LessonVisible = false;
         _queue.Clear();
         Answered = false;
-        // README §41.2 : interrompre un bilan l'annule (pas de niveau calculé sur 2 réponses).
+        // Interrompre un bilan l'annule (pas de niveau calculé sur 2 réponses).
         if (Mode == ExerciseMode.Assessment && _done > 0) _adaptive = null;
         // With no answers given, the empty session is deleted instead of producing a report, except
         // in an exam: quitting it counts as a failure (RankExams.Rules, ProgressService.CompleteExam).
@@ -562,11 +562,11 @@ public sealed partial class ExercisesViewModel : PageViewModel
         Busy = true;
         try
         {
-            // README §34 : skill_before lit AVANT l'enregistrement pour calculer le gain réel.
+            // skill_before lit AVANT l'enregistrement pour calculer le gain réel.
             double before = S.Academy.GetSkills().First(x => x.Skill == s.Skill).Rating;
 
             var eval = await Task.Run(() => S.Strategy.Grade(s, optionId));
-            // README §10.3 : répondre après avoir consulté l'aide ne peut plus donner une
+            // Répondre après avoir consulté l'aide ne peut plus donner une
             // réussite parfaite — le verdict est ramené à l'erreur mineure (score 0,75).
             if (_hintUsed && eval.Verdict == Verdict.Correct)
                 eval = eval with { Verdict = Verdict.MinorError, Score = 0.75 };
@@ -574,7 +574,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
             // reflects this answer.
             var summary = S.Progress.Record(s, eval, KindOf(Mode), elapsedMs, _sessionId);
 
-            // README §41.2 : l'adaptation attend la réponse -- on demande la question suivante.
+            // L'adaptation attend la réponse -- on demande la question suivante.
             if (Mode == ExerciseMode.Assessment && _adaptive is not null)
             {
                 // Hints are unavailable in assessments, so the score fed to the adaptive test is
@@ -585,13 +585,13 @@ public sealed partial class ExercisesViewModel : PageViewModel
             }
 
             var notes = new List<string>();
-            // Le système n'est qu'un repère pendant un bilan (README §40.1-40.3) :
+            // Le système n'est qu'un repère pendant un bilan :
             // ni promotion ni annonce de grade avant les résultats complets.
             if (Mode != ExerciseMode.Assessment)
             {
             if (S.Progress.CheckPromotion() is { } promoted)
                 notes.Add($"Promotion : vous passez « {promoted.Name} » ! {promoted.Description}");
-            // README §16.3 : annonce l'examen quand la condition est atteinte.
+            // Annonce l'examen quand la condition est atteinte.
             if (Mode != ExerciseMode.Assessment && Mode != ExerciseMode.Exam)
             {
                 var exam = S.Progress.ExamStatus();
@@ -613,10 +613,10 @@ public sealed partial class ExercisesViewModel : PageViewModel
                 .Select(a => a.SituationId).ToList();
 
             var explainLevel = S.Progress.ExplanationLevel();
-            // README §20.2 / §39.16 : explication multicouche + étapes visibles (CoachExplainer).
+            // Explication multicouche + étapes visibles (CoachExplainer).
             var coach = CoachExplainer.Build(new CoachContext(s, eval, explainLevel, recent));
 
-            // README §10.8 : une erreur majeure répétée (3 fois en 7 jours) alimente la mémoire coach.
+            // Une erreur majeure répétée (3 fois en 7 jours) alimente la mémoire coach.
             if (eval.Verdict == Verdict.MajorError && recent.Count >= 3)
                 S.Academy.AddMemory("recurring_error",
                     $"Erreurs répétées en « {Skills.Get(s.Skill).Name} » ({recent.Count} erreurs majeures en 7 jours).");
@@ -627,7 +627,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
                 : " · réponse attendue : " + CoachExplainer.OptionLabel(s, eval.Result.RecommendedOption));
             Explanation = coach.Body;
             Fill(Facts, eval.Result.Facts.Select(f => new FactLine(f)));
-            // README §38.1 : étapes visibles du coach, ordonnées et sobres.
+            // Étapes visibles du coach, ordonnées et sobres.
             Fill(Steps, CoachExplainer.Steps(s, eval).Select((t, i) => $"{i + 1}. {t}"));
             Fill(EvLines, eval.Result.EvBb.Select(kv => new EvLine(
                 CoachExplainer.OptionLabel(s, kv.Key),
@@ -636,7 +636,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
             SourceText = $"{CoachExplainer.SourceName(eval.Result.Source)}{(eval.Result.ReferenceId is { } ref_ ? " · " + ref_ : "")} · confiance {eval.Result.Confidence:P0}";
             LimitsText = eval.Result.Limits;
 
-            // README §6 : chat coach guidé par boutons fixes (« Pourquoi ma réponse est mauvaise ? »...).
+            // Chat coach guidé par boutons fixes (« Pourquoi ma réponse est mauvaise ? »...).
             var (chatReason, chatCore) = CoachChatViewModel.ForExercise(s, eval, coach.Body);
             Chat.SetContext(chatReason, chatCore, eval.Verdict == Verdict.Correct
                 ? ["Quelle est la règle à retenir ?", "Dans quel cas la réponse changerait ?"]
@@ -666,7 +666,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
         // Only a completed assessment yields a global level. Quitting goes to the next branch.
         if (Mode == ExerciseMode.Assessment && !interrupted)
         {
-            // README §35.2 : snapshot AVANT nouveau bilan — delta de niveau mesuré.
+            // Snapshot AVANT nouveau bilan — delta de niveau mesuré.
             var previous = S.Progress.AssessmentHistory().FirstOrDefault();
             // _adaptive is still set here, because quitting a started assessment takes the
             // interrupted path.
@@ -690,7 +690,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
             notes.Add("L'évaluation n'est pas terminée : relancez-la pour obtenir votre niveau global et votre programme personnalisé.");
         else if (Mode == ExerciseMode.Program && !interrupted)
             notes.Add("Programme du jour terminé : revenez demain, il s'adaptera à ces résultats.");
-        // Mode Examen (§16.3) : calcul du résultat et certificat visuel si grade obtenu.
+        // Mode Examen : calcul du résultat et certificat visuel si grade obtenu.
         CertificatePath = null;
         if (Mode == ExerciseMode.Exam && _sessionId is { } exs)
             try
@@ -733,9 +733,9 @@ public sealed partial class ExercisesViewModel : PageViewModel
         // Badges and syncs come once the session is closed (the « Sans faute » series needs its end)
         // and the exam or assessment is saved. The syncs are started without being awaited.
         var badges = S.CheckBadges();
-        // README §7.3 : la ligue suit la progression hors bilan.
+        // La ligue suit la progression hors bilan.
         if (Mode != ExerciseMode.Assessment) LeagueSync.PushAsync(S);
-        // Synchronisation de la progression (README §36.2) et sauvegarde cloud (§15).
+        // Synchronisation de la progression et sauvegarde cloud.
         ProgressSync.PushAsync(S);
         CloudSyncRunner.RunAsync(S);
         BadgeText = badges.Count == 0 ? null : "Nouveau badge : " + string.Join(", ", badges.Select(b => $"« {b.Name} »")) + " !";
@@ -750,19 +750,19 @@ public sealed partial class ExercisesViewModel : PageViewModel
     [RelayCommand]
     private void ShowHint()
     {
-        // README §17.2 : aide sans la réponse, indisponible en bilan et en examen ; elle plafonne la note.
+        // Aide sans la réponse, indisponible en bilan et en examen ; elle plafonne la note.
         if (_situation is null || Answered || Mode is ExerciseMode.Assessment or ExerciseMode.Exam) return;
         HintText = CoachExplainer.Hint(_situation);
         _hintUsed = true;
     }
 
-    /// <summary>Diagnostic, taxonomie CAT et programme personnalisé (README §14).</summary>
+    /// <summary>Diagnostic, taxonomie CAT et programme personnalisé.</summary>
     [RelayCommand] private void OpenPlan() => NavigateTo?.Invoke(typeof(PlanViewModel), null);
 
     [RelayCommand]
     private void OpenCertificate() { if (CertificatePath is { }) Certificates.Open(CertificatePath); }
 
-    /// <summary>Examen de passage de grade (§16.3) : mode fermé non reprenable.</summary>
+    /// <summary>Examen de passage de grade : mode fermé non reprenable.</summary>
     [RelayCommand]
     private void StartExam()
     {
@@ -783,7 +783,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
         Begin(ExerciseMode.Exam, "Examen de passage · grade " + status.Next.Name);
     }
 
-    // ----- Révision des erreurs (§16.2 Revue) --------------------------
+    // ----- Révision des erreurs --------------------------
 
     [ObservableProperty] private string _reviewLabel = "";
     /// <summary>
