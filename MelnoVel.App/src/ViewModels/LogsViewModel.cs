@@ -4,7 +4,7 @@ using MelnoVel.Core.Infrastructure;
 
 namespace MelnoVel.App.ViewModels;
 
-/// <summary>Jernal local des erreurs et événements applicatifs, détails techniques inclus.</summary>
+/// <summary>Journal local des erreurs et événements applicatifs, détails techniques inclus.</summary>
 public sealed partial class LogsViewModel : PageViewModel
 {
     public override string Title => "Journal";
