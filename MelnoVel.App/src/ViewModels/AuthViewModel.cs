@@ -33,7 +33,7 @@ public sealed partial class AuthViewModel : ObservableObject
     [ObservableProperty] private string? _info;
     [ObservableProperty] private string _submitLabel = "Se connecter";
 
-    public string PasswordHint => $"Au moins {10} caractères, avec des lettres et au moins un chiffre ou un symbole.";
+    public string PasswordHint => $"Au moins {AccountRules.MinPasswordLength} caractères, avec des lettres et au moins un chiffre ou un symbole.";
 
     /// <summary>
     /// Setting one mode true clears the other two and resets the messages, so at most one form is

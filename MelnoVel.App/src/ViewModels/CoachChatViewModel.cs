@@ -465,7 +465,7 @@ public sealed partial class CoachChatViewModel : ObservableObject
         if (question.Length == 0 || Busy) return;
         // The limit applies after trimming. Longer text is refused without touching the chat or
         // the input.
-        if (question.Length > 1000) { Error = "Question trop longue : résumez-la en quelques phrases."; return; }
+        if (question.Length > MelnoVel.Account.CoachLimits.MaxQuestionLength) { Error = "Question trop longue : résumez-la en quelques phrases."; return; }
 
         Error = null;
         var history = Lines.Select(l => new MelnoVel.Account.CoachMessage(l.FromCoach ? "assistant" : "user", l.Text)).ToList();

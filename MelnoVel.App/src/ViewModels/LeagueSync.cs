@@ -26,7 +26,7 @@ public static class LeagueSync
 
         // Each tournament win adds 30, so two wins add 60 to the exercise points.
         int points = attempts.Sum(a => LeagueRules.ExercisePoints(a.Verdict.ToString(), a.Difficulty))
-            + wins * 30;
+            + wins * LeagueRules.PointsPerWin;
 
         return new LeagueProgressRequest(
             Grade:   s.Academy.GetProfile(1).Rank.ToString(),

@@ -226,7 +226,7 @@ public sealed partial class LiveViewModel : PageViewModel
             // and is cleared in Refresh. A seat with no new reaction keeps its current one until
             // then.
             var last = t.Reactions.Where(r => r.Seat == src.Seat).OrderBy(r => r.At).LastOrDefault();
-            if (last != null) { vm.Reaction = last.Emoji; vm.ReactionUntil = last.At.AddSeconds(4); }
+            if (last != null) { vm.Reaction = last.Emoji; vm.ReactionUntil = last.At.AddSeconds(LiveRules.ReactionVisibleSeconds); }
         }
 
         Board.Clear();
@@ -310,7 +310,7 @@ public sealed partial class LiveViewModel : PageViewModel
         {
             // Fraction of a 25 s action window, limited to 0..1: 10 s left gives 0.4. Only the
             // acting seat shows a bar.
-            seat.TimeLeft = seat.IsActor && deadline != null ? Math.Clamp((deadline.Value - now).TotalSeconds / 25, 0, 1) : 0;
+            seat.TimeLeft = seat.IsActor && deadline != null ? Math.Clamp((deadline.Value - now).TotalSeconds / LiveRules.ActionSeconds, 0, 1) : 0;
             if (seat.ReactionUntil is { } until && until < now) { seat.Reaction = null; seat.ReactionUntil = null; }
         }
 
