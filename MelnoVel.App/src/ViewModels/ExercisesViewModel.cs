@@ -384,7 +384,7 @@ public sealed partial class ExercisesViewModel : PageViewModel
         if (_done > 0 || Mode == ExerciseMode.Exam) Finish(interrupted: true);
         else
         {
-            if (_sessionId is { } s0) try { S.History.Sessions.Delete(s0); } catch (Exception ex) { S.Log.Error("exercises", "Séance vide", ex); }
+            if (_sessionId is { } sessionId) try { S.History.Sessions.Delete(sessionId); } catch (Exception ex) { S.Log.Error("exercises", "Séance vide", ex); }
             _sessionId = null;
             Mode = ExerciseMode.None;
             HasSituation = false;
@@ -597,8 +597,8 @@ public sealed partial class ExercisesViewModel : PageViewModel
                 var exam = S.Progress.ExamStatus();
                 // Add returns false when the rank was already announced, which suppresses the
                 // duplicate note.
-                if (exam is { CanStart: true, Next: { } next1 } && ExamAnnounced.Add(next1.Rank))
-                    notes.Add($"Examen débloqué : vous pouvez passer l'examen du grade « {next1.Name} » depuis le tableau de bord.");
+                if (exam is { CanStart: true, Next: { } nextRank } && ExamAnnounced.Add(nextRank.Rank))
+                    notes.Add($"Examen débloqué : vous pouvez passer l'examen du grade « {nextRank.Name} » depuis le tableau de bord.");
             }
             }
             foreach (var badge in S.CheckBadges())
@@ -633,12 +633,12 @@ public sealed partial class ExercisesViewModel : PageViewModel
                 CoachExplainer.OptionLabel(s, kv.Key),
                 kv.Value.ToString("+0.00;-0.00;0", Fr) + " " + eval.Result.EvUnit,
                 kv.Key == eval.Result.RecommendedOption)));
-            SourceText = $"{CoachExplainer.SourceName(eval.Result.Source)}{(eval.Result.ReferenceId is { } ref_ ? " · " + ref_ : "")} · confiance {eval.Result.Confidence:P0}";
+            SourceText = $"{CoachExplainer.SourceName(eval.Result.Source)}{(eval.Result.ReferenceId is { } referenceId ? " · " + referenceId : "")} · confiance {eval.Result.Confidence:P0}";
             LimitsText = eval.Result.Limits;
 
             // Chat coach guidé par boutons fixes (« Pourquoi ma réponse est mauvaise ? »...).
-            var (chatReason, chatCore) = CoachChatViewModel.ForExercise(s, eval, coach.Body);
-            Chat.SetContext(chatReason, chatCore, eval.Verdict == Verdict.Correct
+            var (chatContext, chatFacts) = CoachChatViewModel.ForExercise(s, eval, coach.Body);
+            Chat.SetContext(chatContext, chatFacts, eval.Verdict == Verdict.Correct
                 ? ["Quelle est la règle à retenir ?", "Dans quel cas la réponse changerait ?"]
                 : ["Pourquoi ma réponse est une erreur ?", "Comment raisonner la prochaine fois ?", "Dans quel cas ma réponse serait bonne ?"]);
 
@@ -676,9 +676,9 @@ public sealed partial class ExercisesViewModel : PageViewModel
                 before = SelfLevels.Compare(selfLevel, after.Value);
             notes.Add($"Niveau global mesuré : {ProgressService.LevelName(ProgressService.LevelOf(after.Value))} ({after:0}/100)" +
                       (previous is null ? "." : $", {after.Value - previous.Global:+0;-0;0} point(s) depuis votre bilan du {previous.At.LocalDateTime:d MMMM}."));
-            if (_sessionId is { } a0)
+            if (_sessionId is { } assessmentSessionId)
             {
-                var d = S.Progress.Diagnose(a0);
+                var d = S.Progress.Diagnose(assessmentSessionId);
                 notes.Add($"Votre style de jeu : « {d.Style.Name} ». {d.Style.Description}");
                 if (d.Priorities.Count > 0)
                     notes.Add($"Vos priorités : {string.Join(", ", d.Priorities.Select(p => Skills.Get(p).Name))}.");
@@ -692,12 +692,12 @@ public sealed partial class ExercisesViewModel : PageViewModel
             notes.Add("Programme du jour terminé : revenez demain, il s'adaptera à ces résultats.");
         // Mode Examen : calcul du résultat et certificat visuel si grade obtenu.
         CertificatePath = null;
-        if (Mode == ExerciseMode.Exam && _sessionId is { } exs)
+        if (Mode == ExerciseMode.Exam && _sessionId is { } examSessionId)
             try
             {
                 // Only exam attempts of this session are scored. An interrupted exam is still
                 // completed and counts as a failure.
-                var attempts = S.Academy.GetAttempts(limit: 5000, sessionId: exs).Where(a => a.Mode == "exam").ToList();
+                var attempts = S.Academy.GetAttempts(limit: 5000, sessionId: examSessionId).Where(a => a.Mode == "exam").ToList();
                 var record = S.Progress.CompleteExam(attempts, interrupted);
                 var passedRank = Ranks.Get(record.Rank);
                 if (record.Passed)
