@@ -160,9 +160,9 @@ public sealed partial class DashboardViewModel : PageViewModel
                     ? $"Examen non réussi ({exam.Last?.Score:P0}). Nouvel essai possible le {retry.LocalDateTime.ToString("dddd d MMMM à HH:mm", Fr)}."
                     : "Remplissez les critères ci-dessous pour ouvrir l'examen de passage.";
         Certificates.Clear();
-        foreach (var exam0 in S.Progress.ExamHistory().Where(e => e.Passed))
+        foreach (var passedExam in S.Progress.ExamHistory().Where(e => e.Passed))
         {
-            Certificates.Add(new CertificateLine(exam0, $"{Ranks.Get(exam0.Rank).Name} · {exam0.At.LocalDateTime.ToString("d MMM yyyy", Fr)} · {exam0.Score.ToString("P0", Fr)}"));
+            Certificates.Add(new CertificateLine(passedExam, $"{Ranks.Get(passedExam.Rank).Name} · {passedExam.At.LocalDateTime.ToString("d MMM yyyy", Fr)} · {passedExam.Score.ToString("P0", Fr)}"));
         }
         SkillBars.Clear();
         foreach (var s in S.Academy.GetSkills())

@@ -109,7 +109,7 @@ public sealed partial class HistoryViewModel : PageViewModel
                         + (s.Score is { } sc && exercise ? $" · {sc * 100:0} % de réussite" : "")
                         + (s.EndedAt == null ? " · interrompue" : "");
                     lines.Add(new HistoryLine(s.Id, s.Kind, SessionKinds.Name(s.Kind), s.Title,
-                        When(s.StartedAt), detail, s.Score is { } sc2 ? SessionReportBuilder.GradeOf(sc2) : "–",
+                        When(s.StartedAt), detail, s.Score is { } score ? SessionReportBuilder.GradeOf(score) : "–",
                         IconOf(s.Kind), s.EndedAt == null, s.StartedAt));
                 }
             }

@@ -103,8 +103,8 @@ namespace MelnoVel.App.ViewModels
                     // 1.96 standard errors is the half-width of a 95% normal interval. A StdError
                     // of 0.001 shows as ±0.20%. Exact enumeration has no sampling error, so it
                     // shows no margin.
-                    var mc = result.Kind == ResultKind.Exact ? "" : $" ±{1.96 * p.StdError:P2}";
-                    return new GtoFinding($"Joueur {i + 1} : {s}", $"Équité {p.Equity:P2}{mc} — victoire {p.Win:P2}, partage {p.Tie:P2}", result.Kind);
+                    var margin = result.Kind == ResultKind.Exact ? "" : $" ±{1.96 * p.StdError:P2}";
+                    return new GtoFinding($"Joueur {i + 1} : {s}", $"Équité {p.Equity:P2}{margin} — victoire {p.Win:P2}, partage {p.Tie:P2}", result.Kind);
                 }).ToList();
 
                 rows.Add(new GtoFinding("Méthode", result.Kind == ResultKind.Exact
@@ -221,12 +221,12 @@ namespace MelnoVel.App.ViewModels
             // cartes réellement observées, à la place du placeholder de range
             var heroCards = detail.Cards.Where(c => c.Zone == CardZone.Hero).Select(c => c.CardCode);
             var board = detail.Cards.Where(c => c.Zone == CardZone.Board).Select(c => c.CardCode);
-            var newPlayers = detail.Cards.Where(c => c.Zone == CardZone.Showdown)
+            var shownHands = detail.Cards.Where(c => c.Zone == CardZone.Showdown)
                 .GroupBy(c => c.PlayerId).Select(g => string.Concat(g.Select(c => c.CardCode)));
 
             // The hero line comes first, then one line per opponent with shown cards. "random"
             // stands in when none were shown, so Equity still gets two players.
-            Players = string.Join("\n", new[] { string.Concat(heroCards) }.Concat(newPlayers.Any() ? newPlayers : new[] { "random" }));
+            Players = string.Join("\n", new[] { string.Concat(heroCards) }.Concat(shownHands.Any() ? shownHands : new[] { "random" }));
             Board = string.Join(" ", board);
             // A missing pot becomes 0, which hides the pot-odds rows in Equity.
             Pot = detail.Hand.Pot ?? 0;

@@ -43,8 +43,8 @@ public static class LeagueSync
             return null;
         try
         {
-            var (_, ws, _) = LeagueRules.WeekOf(DateTimeOffset.UtcNow);
-            return await s.Account.LeagueProgressAsync(Compute(s, ws));
+            var (_, weekStart, _) = LeagueRules.WeekOf(DateTimeOffset.UtcNow);
+            return await s.Account.LeagueProgressAsync(Compute(s, weekStart));
         }
         catch (Exception e)
         {

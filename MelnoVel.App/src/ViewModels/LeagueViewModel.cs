@@ -161,9 +161,9 @@ public sealed partial class LeagueViewModel : PageViewModel
             // The local flag is set only after the server has accepted the join.
             S.Settings.LeagueJoined = true;
             S.SaveSettings();
-            var (_, ws, _) = LeagueRules.WeekOf(DateTimeOffset.UtcNow);
+            var (_, weekStart, _) = LeagueRules.WeekOf(DateTimeOffset.UtcNow);
             // This week's totals are pushed right away so the player appears in the ranking.
-            Show(await S.Account.LeagueProgressAsync(LeagueSync.Compute(S, ws)));
+            Show(await S.Account.LeagueProgressAsync(LeagueSync.Compute(S, weekStart)));
         }
         catch (AccountException e) { Error = e.Message; }
         finally { Loading = false; }
