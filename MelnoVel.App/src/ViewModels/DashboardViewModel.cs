@@ -242,8 +242,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         WordEnglish = word.English;
         WordDefinition = word.Definition;
         {
-            var glossary = new GlossaryService(S.Database);
-            var (learned, _, due, total) = glossary.Stats();
+            var (learned, _, due, total) = new GlossaryService(S.Database).Stats();
             VocabularyText = $"Vocabulaire : {learned}/{total} mots appris" + (due > 0 ? $" · {due} à réviser" : "");
         }
     }

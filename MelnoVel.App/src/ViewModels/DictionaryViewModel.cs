@@ -439,10 +439,9 @@ public sealed partial class DictionaryViewModel : PageViewModel
             FinishQuiz();
             return;
         }
-        IEnumerable<GlossaryTerm> pool = Glossary.All
+        var candidates = Glossary.All
             .Where(t => Category?.Value == null || t.Category == Category.Value)
-            .Where(t => Level?.Value == null || t.Level == Level.Value);
-        var candidates = pool.ToList();
+            .Where(t => Level?.Value == null || t.Level == Level.Value).ToList();
         // A filter that matches nothing falls back to the whole glossary, so a question can always
         // be drawn.
         if (candidates.Count == 0) candidates = Glossary.All.ToList();

@@ -612,9 +612,8 @@ public sealed partial class ExercisesViewModel : PageViewModel
                 .Where(a => a.Skill == s.Skill && a.Verdict == Verdict.MajorError)
                 .Select(a => a.SituationId).ToList();
 
-            var explainLevel = S.Progress.ExplanationLevel();
             // Explication multicouche + étapes visibles (CoachExplainer).
-            var coach = CoachExplainer.Build(new CoachContext(s, eval, explainLevel, recent));
+            var coach = CoachExplainer.Build(new CoachContext(s, eval, S.Progress.ExplanationLevel(), recent));
 
             // Une erreur majeure répétée (3 fois en 7 jours) alimente la mémoire coach.
             if (eval.Verdict == Verdict.MajorError && recent.Count >= 3)

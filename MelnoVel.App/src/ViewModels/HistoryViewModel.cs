@@ -148,10 +148,9 @@ public sealed partial class HistoryViewModel : PageViewModel
         IsEmpty = Lines.Count == 0;
         // Falls back to the newest line when the target is gone, filtered out by kind, or older
         // than the free-plan window.
-        var found = target is { } t2
+        Selected = target is { } t2
             ? (Lines.FirstOrDefault(l => l.Id == t2.Item2 && (pendingSession ? !l.IsTournament : l.Kind == t2.Item1)) ?? Lines.FirstOrDefault())
             : Lines.FirstOrDefault();
-        Selected = found;
         // Selected may already be null, so the setter raises no change. The report and tournament
         // flag are cleared here instead.
         if (Selected is null)
