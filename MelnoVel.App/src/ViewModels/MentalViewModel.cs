@@ -12,11 +12,11 @@ using MelnoVel.Core.Mental;
 namespace MelnoVel.App.ViewModels;
 
 /// <summary>
-/// Préparation mentale. Lot VII, axe 5. L'application <i>conseille</i> ; elle ne
-/// décide pas à la place du joueur et ne lit rien de la partie en cours
-/// (SMOKE_C7B_01) : tout ici est saisi par le joueur et reste sur son poste. Les
-/// décisions profitables et évitables de l'axe 2 ne sont pas reprises ici : c'est
-/// la tendance au <i>déclenchement</i> qui est mesurée (SMOKE_C7B_06).
+/// Préparation mentale. L'application <i>conseille</i> ; elle ne
+/// décide pas à la place du joueur et ne lit rien de la partie en cours :
+/// tout ici est saisi par le joueur et reste sur son poste. Les
+/// décisions profitables et évitables ne sont pas reprises ici : c'est
+/// la tendance au <i>déclenchement</i> qui est mesurée.
 /// </summary>
 public sealed partial class MentalViewModel : PageViewModel
 {
@@ -95,7 +95,7 @@ public sealed partial class MentalViewModel : PageViewModel
 
     private void LoadMentalCoach()
     {
-        // Module premium (SMOKE_C9A_17_03). Réservé séparément du micro-coach
+        // Module premium. Réservé séparément du micro-coach
         // contextuel, plus large, pour que l'offre puisse évoluer en bloc.
         CanMentalCoach = S.Account.Gate.Has(Feature.MentalCoach);
 

@@ -14,7 +14,7 @@ using Microsoft.Win32;
 
 namespace MelnoVel.App.ViewModels;
 
-/// <summary>Paramètres : automatisation par salle (§19), import des modèles vérifiés par empreinte §13, sauvegarde et confidentialité §18.</summary>
+/// <summary>Paramètres : automatisation par salle, import des modèles vérifiés par empreinte, sauvegarde et confidentialité.</summary>
 public sealed partial class SettingsViewModel : PageViewModel
 {
     public override string Title => "Profil";
@@ -183,7 +183,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         LoadProfile();
     }
 
-    /// <summary>Efface progression, tentatives, historique du programme et mémoire du coach (§6.2). Les profils adverses et les mains importées sont des données distinctes, conservées.</summary>
+    /// <summary>Efface progression, tentatives, historique du programme et mémoire du coach. Les profils adverses et les mains importées sont des données distinctes, conservées.</summary>
     [RelayCommand]
     private void ResetProgress()
     {
@@ -225,7 +225,7 @@ public sealed partial class SettingsViewModel : PageViewModel
             }
     }
 
-    /// <summary>Ajoute une salle : toutes ses fonctionnalités restent refusées tant que vous ne les avez pas documentées (§19).</summary>
+    /// <summary>Ajoute une salle : toutes ses fonctionnalités restent refusées tant que vous ne les avez pas documentées.</summary>
     [RelayCommand]
     private void AddPlatform()
     {
@@ -393,7 +393,7 @@ public sealed partial class SettingsViewModel : PageViewModel
         catch (Exception exception) { Message = exception.Message; }
     }
 
-    /// <summary>Supprime toutes les sessions importées (et leurs tables et mains) ; accessible d'un geste depuis §18.</summary>
+    /// <summary>Supprime toutes les sessions importées (et leurs tables et mains) ; accessible d'un geste.</summary>
     [RelayCommand]
     private void DeleteAllSessions()
     {
