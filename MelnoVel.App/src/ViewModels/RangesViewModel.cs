@@ -270,9 +270,9 @@ public sealed partial class RangesViewModel : PageViewModel
 
             // A missing key yields an empty set. An opening chart is expected to carry "raise", a
             // defense chart "3bet" and "call".
-            var raises = reference.Ranges.TryGetValue("3bet", out var r1) ? HandClasses.Expand(r1) : [];
-            var calls = reference.Ranges.TryGetValue("call", out var g1) ? HandClasses.Expand(g1) : [];
-            var opens = reference.Ranges.TryGetValue("raise", out var o1) ? HandClasses.Expand(o1) : [];
+            var raises = reference.Ranges.TryGetValue("3bet", out var threeBetNotation) ? HandClasses.Expand(threeBetNotation) : [];
+            var calls = reference.Ranges.TryGetValue("call", out var callNotation) ? HandClasses.Expand(callNotation) : [];
+            var opens = reference.Ranges.TryGetValue("raise", out var raiseNotation) ? HandClasses.Expand(raiseNotation) : [];
             foreach (var cell in Cells)
             {
                 // Order matters: opens take precedence, then raises, so a class listed under both
@@ -324,10 +324,10 @@ public sealed partial class RangesViewModel : PageViewModel
     /// communauté.
     private static string Width(IEnumerable<int> set)
     {
-        var l = set.ToList();
+        var classes = set.ToList();
         // Percent yields a fraction that P1 scales to a percentage. 1 326 is the number of
         // two-card combinations from 52 cards, so 187 combinations is about 14.1 %.
-        return $"{RangeGrid.Percent(l).ToString("P1", Fr)} des mains · {RangeGrid.Combos(l)} combinaisons sur 1 326";
+        return $"{RangeGrid.Percent(classes).ToString("P1", Fr)} des mains · {RangeGrid.Combos(classes)} combinaisons sur 1 326";
     }
 
     public void BeginPaint(RangeCell cell)

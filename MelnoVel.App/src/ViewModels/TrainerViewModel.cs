@@ -707,9 +707,9 @@ public sealed partial class TrainerViewModel : PageViewModel
         _recorder?.End();
         try
         {
-            var felt = _debrief!.Build();
-            LastDebriefId = new DebriefRepository(S.Database).Save(felt, "trainer", 1);
-            ResultText += $" Note de décision : {felt.Score:0}/100 ({felt.Grade}).";
+            var debrief = _debrief!.Build();
+            LastDebriefId = new DebriefRepository(S.Database).Save(debrief, "trainer", 1);
+            ResultText += $" Note de décision : {debrief.Score:0}/100 ({debrief.Grade}).";
         }
         catch (Exception x)
         { S.Log.Error("trainer", "Débrief impossible", x); }
