@@ -159,7 +159,7 @@ public sealed partial class PlanViewModel : PageViewModel
             // and the live rating is "now". Skills that no longer have a current rating are
             // skipped.
             foreach ((SkillId skill, double before) in (history.Count >= 2 ? history[1] : history[0]).Skills
-                         .OrderBy(kv => (int)kv.Key))
+                         .OrderBy(kv => kv.Key))
             {
                 if (!ratings.TryGetValue(skill, out SkillRating? current)) continue;
                 double now = history.Count >= 2 && history[0].Skills.TryGetValue(skill, out double p)
