@@ -645,8 +645,7 @@ public sealed partial class TrainerViewModel : PageViewModel
                     // The evaluation and the debrief record must come before game.Act, because the
                     // advice describes the table as it stood when the hero had to decide.
                     var fb = _coach!.Evaluate(advice, action);
-                    var decisionAction = action;
-                    var record = await Task.Run(() => _debrief!.RecordDecision(advice, fb, decisionAction), ct);
+                    var record = await Task.Run(() => _debrief!.RecordDecision(advice, fb, action), ct);
                     if (S.Account.Gate.Has(Feature.MentalCoach) &&
                         _tilt.Decision(record) is { } tip) { MentalTip = tip; _tipHand = game.HandNumber; }
                     Feedback.Insert(0, new FeedbackLine(fb.Good, $"Main {game.HandNumber} · {game.Street.ToCode()} — {fb.Text}"));
@@ -854,8 +853,7 @@ public sealed partial class TrainerViewModel : PageViewModel
             s.Winner = showWinners && game.LastWinners.Any(w => w.Player == p);
             if (s.Winner)
             {
-                var wins = game.LastWinners.Where(w => w.Player == p).ToList();
-                s.Action = $"Gagne {wins.Sum(w => w.Amount)}";
+                s.Action = $"Gagne {game.LastWinners.Where(w => w.Player == p).Sum(w => w.Amount)}";
             }
             bool showFace = p.IsHero || p.ShowCards;
             // Card backs are drawn only for players still in the hand who hold two unrevealed
