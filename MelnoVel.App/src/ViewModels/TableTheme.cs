@@ -45,7 +45,7 @@ public sealed class TableTheme
     /// </summary>
     public override string ToString() => Name;
 
-    // ------------------------------------------------------- outils interne
+    // ------------------------------------------------------- outils internes
 
     private static Color C(string hex) => (Color)ColorConverter.ConvertFromString(hex);
 
