@@ -645,8 +645,7 @@ public sealed partial class TrainerViewModel : PageViewModel
                     // The evaluation and the debrief record must come before game.Act, because the
                     // advice describes the table as it stood when the hero had to decide.
                     var fb = _coach!.Evaluate(advice, action);
-                    var decisionAction = action;
-                    var record = await Task.Run(() => _debrief!.RecordDecision(advice, fb, decisionAction), ct);
+                    var record = await Task.Run(() => _debrief!.RecordDecision(advice, fb, action), ct);
                     if (S.Account.Gate.Has(Feature.MentalCoach) &&
                         _tilt.Decision(record) is { } tip) { MentalTip = tip; _tipHand = game.HandNumber; }
                     Feedback.Insert(0, new FeedbackLine(fb.Good, $"Main {game.HandNumber} · {game.Street.ToCode()} — {fb.Text}"));
@@ -707,9 +706,9 @@ public sealed partial class TrainerViewModel : PageViewModel
         _recorder?.End();
         try
         {
-            var felt = _debrief!.Build();
-            LastDebriefId = new DebriefRepository(S.Database).Save(felt, "trainer", 1);
-            ResultText += $" Note de décision : {felt.Score:0}/100 ({felt.Grade}).";
+            var debrief = _debrief!.Build();
+            LastDebriefId = new DebriefRepository(S.Database).Save(debrief, "trainer", 1);
+            ResultText += $" Note de décision : {debrief.Score:0}/100 ({debrief.Grade}).";
         }
         catch (Exception x)
         { S.Log.Error("trainer", "Débrief impossible", x); }
@@ -854,8 +853,7 @@ public sealed partial class TrainerViewModel : PageViewModel
             s.Winner = showWinners && game.LastWinners.Any(w => w.Player == p);
             if (s.Winner)
             {
-                var wins = game.LastWinners.Where(w => w.Player == p).ToList();
-                s.Action = $"Gagne {wins.Sum(w => w.Amount)}";
+                s.Action = $"Gagne {game.LastWinners.Where(w => w.Player == p).Sum(w => w.Amount)}";
             }
             bool showFace = p.IsHero || p.ShowCards;
             // Card backs are drawn only for players still in the hand who hold two unrevealed
