@@ -183,15 +183,15 @@ public sealed class VoiceService : IDisposable
         }
         // A natural voice id is not a Windows voice name, so null lets the first French voice be
         // chosen.
-        var synthesizer = await SynthesizeStream(text, IsNatural(voiceName) ? null : voiceName, rate);
+        var speech = await SynthesizeStream(text, IsNatural(voiceName) ? null : voiceName, rate);
         using var memory = new MemoryStream();
         // The envelope is read from a clone, so the position of the stream handed to the player is
         // left alone.
-        using (var stream = synthesizer.CloneStream().AsStreamForRead())
+        using (var stream = speech.CloneStream().AsStreamForRead())
             await stream.CopyToAsync(memory);
         var bytes = memory.ToArray();
-        var opened = await Task.Run(() => Envelope(bytes));
-        return new Spoken(synthesizer, synthesizer.ContentType, opened);
+        var levels = await Task.Run(() => Envelope(bytes));
+        return new Spoken(speech, speech.ContentType, levels);
     }
 
     private static async Task<SpeechSynthesisStream> SynthesizeStream(
