@@ -93,45 +93,45 @@ public static class ScreenshotTour
             // an early return.
             if (Environment.GetEnvironmentVariable("MELNOVEL_TOUR") == "ranges")
             {
-                var rv = (RangesViewModel)vm.Pages.First(p => p is RangesViewModel);
+                var ranges = (RangesViewModel)vm.Pages.First(p => p is RangesViewModel);
                 Nav(typeof(RangesViewModel));
-                rv.Mode = 0;   // consultation
-                rv.SelectedSpot = rv.Spots.First(s => s.Spot?.Id == "rfi-BTN");
+                ranges.Mode = 0;   // consultation
+                ranges.SelectedSpot = ranges.Spots.First(s => s.Spot?.Id == "rfi-BTN");
                 await Shot("ranges-reference", 1500);
-                rv.SelectedSpot = rv.Spots.First(s => s.Spot?.Id == "bb-btn-call");
+                ranges.SelectedSpot = ranges.Spots.First(s => s.Spot?.Id == "bb-btn-call");
                 await Shot("ranges-defense", 1000);
-                rv.Mode = 1;   // construction
-                rv.SelectedSpot = rv.Spots.First(s => s.Spot?.Id == "rfi-CO");
+                ranges.Mode = 1;   // construction
+                ranges.SelectedSpot = ranges.Spots.First(s => s.Spot?.Id == "rfi-CO");
                 // Paints every cell whose class percentile is below 0.30 before the check.
-                foreach (var c in rv.Cells.Where(c => PreflopRanking.Percentile(c.Class) < 0.30))
+                foreach (var c in ranges.Cells.Where(c => PreflopRanking.Percentile(c.Class) < 0.30))
                 {
-                    rv.BeginPaint(c);
+                    ranges.BeginPaint(c);
                 }
                 await Shot("ranges-construction", 800);
-                rv.CheckCommand.Execute(null);
+                ranges.CheckCommand.Execute(null);
                 await Shot("ranges-correction", 1200);
                 return;
             }
 
             if (Environment.GetEnvironmentVariable("MELNOVEL_TOUR") == "opponents")
             {
-                var tt = (TrainerViewModel)vm.Pages.First(p => p is TrainerViewModel);
+                var trainerVm = (TrainerViewModel)vm.Pages.First(p => p is TrainerViewModel);
                 Nav(typeof(TrainerViewModel));
-                tt.NewTournamentCommand.Execute(null);
+                trainerVm.NewTournamentCommand.Execute(null);
                 // Quelques mains défilent en se couchant à chaque tour.
-                for (int i = 0; i < 26 && tt.Running; i++)
+                for (int i = 0; i < 26 && trainerVm.Running; i++)
                 {
                     // Up to 120 × 100 ms = 12 s per hand for the hero's turn. The capture comes on
                     // the 23rd pass.
-                    for (int t = 0; t < 120 && !tt.IsHeroTurn && tt.Running; t++)
+                    for (int t = 0; t < 120 && !trainerVm.IsHeroTurn && trainerVm.Running; t++)
                         await Task.Delay(100);
                     if (i == 22) await Shot("adversaires-entraineur", 1200);
-                    if (tt.FoldCommand.CanExecute(null)) tt.FoldCommand.Execute(null);
+                    if (trainerVm.FoldCommand.CanExecute(null)) trainerVm.FoldCommand.Execute(null);
                     await Task.Delay(300);
                 }
-                var opp = tt.Opponents.FirstOrDefault();
+                var opp = trainerVm.Opponents.FirstOrDefault();
                 // Needs at least five profile choices.
-                if (opp != null) opp.Guess = tt.ProfileChoices[4];
+                if (opp != null) opp.Guess = trainerVm.ProfileChoices[4];
                 var col = FindScroll(w, "coach-column");
                 col?.ScrollToVerticalOffset(900);
                 await Shot("adversaires-lectures", 800);
@@ -237,22 +237,22 @@ public static class ScreenshotTour
             }
 
             // Un exercice avec leçon (préflop), la question, puis la correction.
-            var ex = (ExercisesViewModel)vm.Pages.First(p => p is ExercisesViewModel);
+            var exercisesVm = (ExercisesViewModel)vm.Pages.First(p => p is ExercisesViewModel);
             Nav(typeof(ExercisesViewModel), (SkillId.PreflopOpen, PokerFormat.Cash));
             await Task.Delay(800);
-            if (ex.LessonVisible)
+            if (exercisesVm.LessonVisible)
             {
                 await Shot("lecon", 1800);
-                await ex.CloseLessonCommand.ExecuteAsync(null);
+                await exercisesVm.CloseLessonCommand.ExecuteAsync(null);
             }
-            for (int i = 0; i < 60 && !ex.HasSituation; i++) await Task.Delay(250);
+            for (int i = 0; i < 60 && !exercisesVm.HasSituation; i++) await Task.Delay(250);
             await Shot("exercice-question", 1200);
-            var sit = S.Generator.FromId(ex.SituationId);
+            var sit = S.Generator.FromId(exercisesVm.SituationId);
             // Answers with the recommended option, so the correction shows a right answer.
             string reco = S.Strategy.Evaluate(sit).RecommendedOption;
-            await ex.AnswerCommand.ExecuteAsync(reco);
+            await exercisesVm.AnswerCommand.ExecuteAsync(reco);
             await Shot("exercice-correction", 1500);
-            ex.QuitCommand.Execute(null);
+            exercisesVm.QuitCommand.Execute(null);
 
             // L'entraîneur : l'accueil, puis deux mains jouées en suivant.
             var trainer = (TrainerViewModel)vm.Pages.First(p => p is TrainerViewModel);
