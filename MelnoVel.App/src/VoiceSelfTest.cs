@@ -77,7 +77,7 @@ public static class VoiceSelfTest
             var padded = Enumerable.Range(0, 9600).Select(_ => Noise()).Concat(audio)
                 .Concat(Enumerable.Range(0, 24000).Select(_ => Noise())).ToArray();
 
-            var detector = new SpeechDetector(16000);
+            var detector = new SpeechDetector(WhisperListener.SampleRate);
             bool started = false, ended = false;
             // Feeds 640-sample chunks (40 ms at 16 kHz), the last one possibly shorter. Feeding
             // stops as soon as the end of speech is reported.
@@ -137,7 +137,7 @@ public static class VoiceSelfTest
         // Only stereo is mixed down. Other channel counts pass through unchanged.
         if (sample.WaveFormat.Channels == 2)
             sample = sample.ToMono(0.5f, 0.5f);
-        sample = new WdlResamplingSampleProvider(sample, 16000);
+        sample = new WdlResamplingSampleProvider(sample, WhisperListener.SampleRate);
 
         // Relecture par blocs : la voix naturelle produit des milliers d'échantillons par phrase.
         var values = new List<short>();

@@ -56,7 +56,7 @@ public sealed class VoiceService : IDisposable
         status?.Invoke("Je vous ai entendu…");
         var heard = await _whisper.TranscribeAsync(pcm, default);
         // Dividing by 16000 gives seconds, for example 24000 entries show "1.5 s".
-        LastListenStatus = $"{pcm.Length / 16000.0:0.0} s de parole · « {heard} »";
+        LastListenStatus = $"{pcm.Length / (double)WhisperListener.SampleRate:0.0} s de parole · « {heard} »";
         // A null transcription throws after LastListenStatus has already been set.
         return heard ?? throw new NothingHeardException("Je n'ai pas compris, pouvez-vous répéter ?");
     }
