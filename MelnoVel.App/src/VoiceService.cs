@@ -158,7 +158,7 @@ public sealed class VoiceService : IDisposable
                 // direct y est refusé ("IO error: La plateforme d'exécution
                 // actuelle ne prend pas en charge"). D'où le détour par un
                 // vrai flux de sortie WinRT, comme celui que produit
-                // SpeakTextToStreamAsync côté système.
+                // SynthesizeTextToStreamAsync côté système.
                 var output = new InMemoryRandomAccessStream();
                 using (var writer = new DataWriter(output.GetOutputStreamAt(0)))
                 {
