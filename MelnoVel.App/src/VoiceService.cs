@@ -56,7 +56,7 @@ public sealed class VoiceService : IDisposable
         status?.Invoke("Je vous ai entendu…");
         var heard = await _whisper.TranscribeAsync(pcm, default);
         // Dividing by 16000 gives seconds, for example 24000 entries show "1.5 s".
-        LastListenStatus = $"{pcm.Length / 16000.0:0.0} s de parole · « {heard} »";
+        LastListenStatus = $"{pcm.Length / (double)WhisperListener.SampleRate:0.0} s de parole · « {heard} »";
         // A null transcription throws after LastListenStatus has already been set.
         return heard ?? throw new NothingHeardException("Je n'ai pas compris, pouvez-vous répéter ?");
     }
@@ -158,7 +158,7 @@ public sealed class VoiceService : IDisposable
                 // direct y est refusé ("IO error: La plateforme d'exécution
                 // actuelle ne prend pas en charge"). D'où le détour par un
                 // vrai flux de sortie WinRT, comme celui que produit
-                // SpeakTextToStreamAsync côté système.
+                // SynthesizeTextToStreamAsync côté système.
                 var output = new InMemoryRandomAccessStream();
                 using (var writer = new DataWriter(output.GetOutputStreamAt(0)))
                 {
@@ -183,15 +183,15 @@ public sealed class VoiceService : IDisposable
         }
         // A natural voice id is not a Windows voice name, so null lets the first French voice be
         // chosen.
-        var synthesizer = await SynthesizeStream(text, IsNatural(voiceName) ? null : voiceName, rate);
+        var speech = await SynthesizeStream(text, IsNatural(voiceName) ? null : voiceName, rate);
         using var memory = new MemoryStream();
         // The envelope is read from a clone, so the position of the stream handed to the player is
         // left alone.
-        using (var stream = synthesizer.CloneStream().AsStreamForRead())
+        using (var stream = speech.CloneStream().AsStreamForRead())
             await stream.CopyToAsync(memory);
         var bytes = memory.ToArray();
-        var opened = await Task.Run(() => Envelope(bytes));
-        return new Spoken(synthesizer, synthesizer.ContentType, opened);
+        var levels = await Task.Run(() => Envelope(bytes));
+        return new Spoken(speech, speech.ContentType, levels);
     }
 
     private static async Task<SpeechSynthesisStream> SynthesizeStream(
