@@ -5,6 +5,7 @@ using MelnoVel.Core.Debrief;
 using MelnoVel.Core.Engine;
 using MelnoVel.Core.Gto;
 using MelnoVel.Core.Hands;
+using MelnoVel.Core.Mental;
 using MelnoVel.Core.Models;
 using MelnoVel.Core.Permissions;
 using MelnoVel.Core.Strategy;
@@ -272,6 +273,23 @@ public class EngineJobTests
         // Sous la référence « Tapis » de la petite blinde, suivre (limper) n'est pas conforme.
         var push = new CoachAdvice { Kind = AdviceKind.AllIn, Headline = "Tapis", Reason = "", FromReference = true, ToCall = 50, BigBlind = 100, StackBb = 8 };
         Assert.False(new Coach(equity, app.Strategy).Evaluate(push, TrainerAction.Call).Good);
+
+        // En tête-à-tête à 15 BB, le bot passe jusqu'à ce que le héros, petite blinde, le couvre.
+        var hu = new TrainerGame(new TrainerConfig { Players = 2, StartingStack = 300, Seed = 1 }, c => app.Engine.EvaluateHand(c).Value);
+        var huDebrief = new DebriefRecorder(hu, app.Strategy, equity);
+        for (hu.StartHand(); !hu.IsHeroTurn || hu.Hero.Stack <= hu.Players[1].Stack; hu.StartHand())
+            while (!hu.HandOver) hu.Act(hu.IsHeroTurn ? TrainerAction.Raise : TrainerAction.Fold, hu.CurrentBet * 2);
+        huDebrief.HandStarted();
+        // Limper n'est pas pousser : la décision n'est pas jugée comme le tapis de l'équilibre.
+        var limp = coach.Advise(hu);
+        Assert.True(TiltDetector.IsError(huDebrief.RecordDecision(limp, coach.Evaluate(limp, TrainerAction.Call), TrainerAction.Call)));
+        // Puis le tapis du héros au flop, payé par le tapis plus court du bot : l'excédent lui revient sans être disputé.
+        foreach (var action in new[] { TrainerAction.Call, TrainerAction.Check, TrainerAction.Check, TrainerAction.AllIn, TrainerAction.Call })
+            hu.Act(action);
+        huDebrief.HandEnded();
+        // Il perd le pot disputé (deux fois la mise du bot) : ni partage, ni chance comptée sur cet excédent.
+        var shown = huDebrief.Hands[^1];
+        Assert.Equal(("Perd le pot", Math.Round(-shown.AllInEquity!.Value * (2 * hu.Players[1].Contributed))), (shown.Outcome, shown.LuckChips));
     }
 
     // Métier 15 : un historique PokerStars et un Winamax importés, lus, analysés et résumés.

@@ -122,7 +122,10 @@ public sealed class DebriefRecorder
         // the hero not folded.
         bool wentToShowdown = g.LastWinners.Any(w => w.Hand != "") && hero.ShowCards && !hero.Folded;
         var opponents = g.Players.Where(p => !p.IsHero && p.ShowCards && !p.Folded && p.Cards.Count == 2).ToList();
-        int heroShare = g.LastWinners.Where(w => w.Player == hero).Sum(w => w.Amount);
+        // The hero's chips beyond the largest other contribution come back to him uncontested, so
+        // they are neither won nor part of the pot he contests.
+        int heroExcess = Math.Max(0, hero.Contributed - g.Players.Where(p => p != hero).Max(p => p.Contributed));
+        int heroShare = g.LastWinners.Where(w => w.Player == hero).Sum(w => w.Amount) - heroExcess;
         // A fold wins over every other outcome, and winning outright requires that no one else
         // shared the pot.
         string result = hero.Folded ? "Couché"
@@ -150,7 +153,7 @@ public sealed class DebriefRecorder
                 // Sample count is set high so that sampling noise stays small next to the luck
                 // figure.
                 equity = _equity.Equity(hero.Cards, board, opponents.Select(o => string.Concat(o.Cards.Select(c => c.ToString()))).ToList(), 200_000); // assez de jets — sinon la chance écrase la décision
-                int heroIn = hero.Contributed;
+                int heroIn = hero.Contributed - heroExcess;
                 // Each player counts only up to the hero's own contribution, so chips the hero
                 // could never win are left out.
                 int toHero = g.Players.Sum(p => Math.Min(p.Contributed, heroIn));
@@ -208,7 +211,7 @@ public sealed class DebriefRecorder
         {
             other = g.Players[g.BigBlindIndex]; // l'adversaire est le BB
             if (!other.InHand) return null;
-            heroPosition = "SB"; chosen = action switch { TrainerAction.Fold => "fold", TrainerAction.Call or TrainerAction.AllIn or TrainerAction.Raise => "push", _ => "" };
+            heroPosition = "SB"; chosen = action switch { TrainerAction.Fold => "fold", TrainerAction.AllIn or TrainerAction.Raise => "push", _ => "" };
         }
         else if (heroIdx == g.BigBlindIndex && preflop.Count > 0 && preflop[^1].Player == g.Players[g.SmallBlindIndex]
             && preflop[^1].Action == TrainerAction.AllIn
@@ -219,8 +222,8 @@ public sealed class DebriefRecorder
             heroPosition = "BB"; chosen = action switch { TrainerAction.Fold => "fold", TrainerAction.Call or TrainerAction.AllIn or TrainerAction.Raise => "call", _ => "" };
         }
         else return null;
-        // Checks, bets and other actions have no push/fold option, so they are not graded against
-        // equilibrium.
+        // Checks, a limp, bets and other actions have no push/fold option, so they are not graded
+        // against equilibrium.
         if (chosen == "") return null;
 
         // Les piles du spot = celles du DÉBUT DE MAIN.
